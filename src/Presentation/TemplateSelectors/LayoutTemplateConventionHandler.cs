@@ -1,0 +1,19 @@
+using System;
+
+namespace VELNORA.Desktop.Presentation.TemplateSelectors
+{
+    internal class LayoutTemplateConventionHandler : AbstractTemplateConventionHandler
+    {
+        public override Type GetTemplateTypeFor(object item)
+        {
+            var itemType = item.GetType();
+            // For example, an item of type A.B.Foo maps to A.B.FooLayout.
+            var templateType = $"{itemType.Namespace}.{itemType.Name}Layout";
+            // With no assembly name given, only this assembly and mscorlib are searched. A missing
+            // type throws.
+            var result = Type.GetType(templateType, true);
+
+            return result;
+        }
+    }
+}
