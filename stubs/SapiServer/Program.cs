@@ -1,0 +1,1 @@
+namespace SapiServer { internal static class Program { static void Main(string[] args) { } } }
