@@ -7,7 +7,7 @@ namespace MSHTML
     /// COM interop declaration; the Guid and DispId must match the MSHTML type library or the calls
     /// fail.
     /// </summary>
-    [ComImport, TypeIdentifier, Guid("332C4425-26CB-11D0-B483-00C04FD90119")]
+    [ComImport, TypeIdentifier, Guid("332C4425-26CB-11D0-B483-00C04FD90119"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IHTMLDocument2 : IHTMLDocument
     {
         /// <summary>

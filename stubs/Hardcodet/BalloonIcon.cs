@@ -1,0 +1,11 @@
+// Stand-in for Hardcodet's WPF tray icon library: the balloon icon kinds (Hardcodet.Wpf.TaskbarNotification.BalloonIcon).
+namespace Hardcodet.Wpf.TaskbarNotification
+{
+    public enum BalloonIcon
+    {
+        None,
+        Info,
+        Warning,
+        Error
+    }
+}

@@ -1,0 +1,98 @@
+// Stand-in for the Radical framework's Castle Windsor bootstrapper (Topics.Radical.Windows.Presentation.Boot.WindsorBootstrapper).
+using System.Reflection;
+using System.Windows.Threading;
+using Castle.MicroKernel.Registration;
+using Castle.Windsor;
+using Topics.Radical.ComponentModel;
+using Topics.Radical.ComponentModel.Messaging;
+using Topics.Radical.Messaging;
+using Topics.Radical.Windows.Presentation.ComponentModel;
+using Topics.Radical.Windows.Presentation.Services;
+using Topics.Radical.Windows.Threading;
+
+namespace Topics.Radical.Windows.Presentation.Boot
+{
+    /// <summary>
+    /// Registers the framework's services in the container, subscribes the message handlers and
+    /// runs the boot and shutdown callbacks. The program registers its own types.
+    /// </summary>
+    public class WindsorBootstrapper
+    {
+        private static readonly MethodInfo subscribeHandler = typeof(WindsorBootstrapper).GetMethod("SubscribeHandler", BindingFlags.Static | BindingFlags.NonPublic);
+
+        /// <summary>
+        /// Registers, as singletons, the container itself, IDispatcher (over the current thread's
+        /// dispatcher), IMessageBroker, IConventionsHandler and IViewResolver, each only when the
+        /// container has none yet. The view services are built on first resolve.
+        /// </summary>
+        public WindsorBootstrapper(IWindsorContainer container)
+        {
+            this.Container = container;
+
+            if (!container.Kernel.HasComponent(typeof(IWindsorContainer)))
+            {
+                container.Register(Component.For<IWindsorContainer>().Instance(container));
+            }
+
+            if (!container.Kernel.HasComponent(typeof(IDispatcher)))
+            {
+                container.Register(Component.For<IDispatcher>().Instance(new WpfDispatcher(Dispatcher.CurrentDispatcher)));
+            }
+
+            if (!container.Kernel.HasComponent(typeof(IMessageBroker)))
+            {
+                container.Register(Component.For<IMessageBroker>().ImplementedBy<MessageBroker>().LifestyleSingleton());
+            }
+
+            // Built by factory methods, so that no PresentationFramework type is loaded before a
+            // view service is resolved.
+            if (!container.Kernel.HasComponent(typeof(IConventionsHandler)))
+            {
+                container.Register(Component.For<IConventionsHandler>()
+                    .UsingFactoryMethod<IConventionsHandler>(k => new DefaultConventionsHandler(k.Resolve<IWindsorContainer>()))
+                    .LifestyleSingleton());
+            }
+
+            if (!container.Kernel.HasComponent(typeof(IViewResolver)))
+            {
+                container.Register(Component.For<IViewResolver>()
+                    .UsingFactoryMethod<IViewResolver>(k => new DefaultViewResolver(k.Resolve<IWindsorContainer>(), k.Resolve<IMessageBroker>(), k.Resolve<IConventionsHandler>()))
+                    .LifestyleSingleton());
+            }
+        }
+
+        public IWindsorContainer Container { get; private set; }
+
+        /// <summary>
+        /// Subscribes every registered IHandleMessage to the broker (Safe when it implements
+        /// INeedSafeSubscription, else Synchronous), then calls every IExpectBootCallback.
+        /// </summary>
+        public void Boot()
+        {
+            var broker = this.Container.Resolve<IMessageBroker>();
+            foreach (var handler in this.Container.ResolveAll<IHandleMessage>())
+            {
+                var invocationModel = handler is INeedSafeSubscription ? InvocationModel.Safe : InvocationModel.Synchronous;
+                subscribeHandler.MakeGenericMethod(handler.MessageType).Invoke(null, new object[] { broker, handler, invocationModel });
+            }
+
+            foreach (var callback in this.Container.ResolveAll<IExpectBootCallback>())
+            {
+                callback.OnBootCompleted();
+            }
+        }
+
+        public void Shutdown(ApplicationShutdownReason reason)
+        {
+            foreach (var callback in this.Container.ResolveAll<IExpectShutdownCallback>())
+            {
+                callback.OnShutdown(reason);
+            }
+        }
+
+        private static void SubscribeHandler<T>(IMessageBroker broker, IHandleMessage handler, InvocationModel invocationModel)
+        {
+            broker.Subscribe<T>(handler, invocationModel, (s, m) => handler.Handle(s, m));
+        }
+    }
+}

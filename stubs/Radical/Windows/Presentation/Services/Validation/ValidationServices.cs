@@ -1,0 +1,212 @@
+// Stand-in for the Radical framework's validation services (Topics.Radical.Windows.Presentation.Services.Validation).
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.Linq;
+using System.Linq.Expressions;
+using Topics.Radical.Windows.Presentation.ComponentModel;
+
+namespace Topics.Radical.Windows.Presentation.Services.Validation
+{
+    public enum RuleEvaluation
+    {
+        Failed,
+        Succeeded
+    }
+
+    public class ValidationContext<T>
+    {
+        internal ValidationContext(T entity)
+        {
+            this.Entity = entity;
+        }
+
+        public T Entity { get; private set; }
+    }
+
+    /// <summary>
+    /// A set of rules, each on one property of T with the message it gives when it fails.
+    /// </summary>
+    public interface IValidator<T>
+    {
+        IValidator<T> AddRule(Expression<Func<T, object>> property, Func<ValidationContext<T>, RuleEvaluation> rule, string errorMessage);
+
+        /// <summary>
+        /// The failed rules as (property name, message) pairs.
+        /// </summary>
+        IEnumerable<KeyValuePair<string, string>> Validate(T entity);
+    }
+
+    public class ValidatorBaseFactory
+    {
+        public IValidator<T> CreateValidator<T>()
+        {
+            return new RuleValidator<T>();
+        }
+
+        private sealed class RuleValidator<T> : IValidator<T>
+        {
+            private readonly List<Tuple<string, Func<ValidationContext<T>, RuleEvaluation>, string>> rules = new List<Tuple<string, Func<ValidationContext<T>, RuleEvaluation>, string>>();
+
+            public IValidator<T> AddRule(Expression<Func<T, object>> property, Func<ValidationContext<T>, RuleEvaluation> rule, string errorMessage)
+            {
+                this.rules.Add(Tuple.Create(PropertyNames.Of(property), rule, errorMessage));
+                return this;
+            }
+
+            public IEnumerable<KeyValuePair<string, string>> Validate(T entity)
+            {
+                var context = new ValidationContext<T>(entity);
+                return this.rules
+                    .Where(r => r.Item2(context) == RuleEvaluation.Failed)
+                    .Select(r => new KeyValuePair<string, string>(r.Item1, r.Item3))
+                    .ToArray();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Validates the entity with the rules of a validator built by ValidatorBaseFactory.
+    /// </summary>
+    public class EntityValidationService<T> : IValidationService
+    {
+        private readonly T entity;
+        private readonly IValidator<T> validator;
+        private readonly ValidationErrors errors = new ValidationErrors();
+
+        public EntityValidationService(T entity, IValidator<T> validator)
+        {
+            this.entity = entity;
+            this.validator = validator;
+        }
+
+        public bool Validate()
+        {
+            return this.errors.Set(this.validator.Validate(this.entity));
+        }
+
+        public IEnumerable<string> InvalidProperties
+        {
+            get { return this.errors.InvalidProperties; }
+        }
+
+        public IEnumerable<string> GetPropertyErrors(string propertyName)
+        {
+            return this.errors.Get(propertyName);
+        }
+
+        public void Reset()
+        {
+            this.errors.Set(Enumerable.Empty<KeyValuePair<string, string>>());
+        }
+    }
+
+    /// <summary>
+    /// Validates the entity with the System.ComponentModel.DataAnnotations attributes on its
+    /// properties.
+    /// </summary>
+    public class DataAnnotationValidationService<T> : IValidationService
+    {
+        private readonly T entity;
+        private readonly ValidationErrors errors = new ValidationErrors();
+
+        public DataAnnotationValidationService(T entity)
+        {
+            this.entity = entity;
+        }
+
+        public bool Validate()
+        {
+            var results = new List<ValidationResult>();
+            Validator.TryValidateObject(this.entity, new ValidationContext(this.entity, null, null), results, true);
+
+            var failures = from result in results
+                           from member in result.MemberNames.DefaultIfEmpty(string.Empty)
+                           select new KeyValuePair<string, string>(member, result.ErrorMessage);
+
+            return this.errors.Set(failures);
+        }
+
+        public IEnumerable<string> InvalidProperties
+        {
+            get { return this.errors.InvalidProperties; }
+        }
+
+        public IEnumerable<string> GetPropertyErrors(string propertyName)
+        {
+            return this.errors.Get(propertyName);
+        }
+
+        public void Reset()
+        {
+            this.errors.Set(Enumerable.Empty<KeyValuePair<string, string>>());
+        }
+    }
+
+    /// <summary>
+    /// Always valid: the service of view models that declare none.
+    /// </summary>
+    internal sealed class NullValidationService : IValidationService
+    {
+        public bool Validate()
+        {
+            return true;
+        }
+
+        public IEnumerable<string> InvalidProperties
+        {
+            get { return Enumerable.Empty<string>(); }
+        }
+
+        public IEnumerable<string> GetPropertyErrors(string propertyName)
+        {
+            return Enumerable.Empty<string>();
+        }
+
+        public void Reset()
+        {
+        }
+    }
+
+    /// <summary>
+    /// The errors of the last validation, by property name.
+    /// </summary>
+    internal sealed class ValidationErrors
+    {
+        private readonly object syncRoot = new object();
+        private ILookup<string, string> errors = new string[0].ToLookup(e => e);
+
+        /// <summary>
+        /// Keeps the failures and tells whether there are none.
+        /// </summary>
+        public bool Set(IEnumerable<KeyValuePair<string, string>> failures)
+        {
+            var lookup = failures.ToLookup(f => f.Key, f => f.Value);
+            lock (this.syncRoot)
+            {
+                this.errors = lookup;
+            }
+
+            return lookup.Count == 0;
+        }
+
+        public IEnumerable<string> InvalidProperties
+        {
+            get
+            {
+                lock (this.syncRoot)
+                {
+                    return this.errors.Select(g => g.Key).ToArray();
+                }
+            }
+        }
+
+        public IEnumerable<string> Get(string propertyName)
+        {
+            lock (this.syncRoot)
+            {
+                return this.errors[propertyName ?? string.Empty].ToArray();
+            }
+        }
+    }
+}
