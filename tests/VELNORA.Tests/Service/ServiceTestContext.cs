@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Topics.Radical.ComponentModel.Messaging;
+using VELNORA.ComponentModel;
+
+namespace VELNORA.Tests.Service
+{
+    /// <summary>
+    /// The server stand-in on a free loopback port with a temporary data folder, and a configuration pointing at it.
+    /// </summary>
+    public abstract class ServiceTestContext : IDisposable
+    {
+        protected ServiceTestContext()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            this.Folder = Path.Combine(Path.GetTempPath(), "velnora-service-" + Guid.NewGuid().ToString("N"));
+            this.Url = "http://127.0.0.1:" + port + "/";
+            this.Server = new SapiServer.Server(this.Url, Path.Combine(this.Folder, "data"));
+            this.Server.Start();
+            this.Server.AddAccount("alice", "secret");
+
+            this.Configuration = new ApplicationConfiguration(Path.Combine(this.Folder, "client"));
+            this.Configuration.Initialize();
+            this.Configuration.SetConnectionInfo("alice", "secret", this.Url);
+            this.Broker = new RecordingBroker();
+        }
+
+        protected string Folder { get; private set; }
+
+        protected string Url { get; private set; }
+
+        protected SapiServer.Server Server { get; private set; }
+
+        protected ApplicationConfiguration Configuration { get; private set; }
+
+        protected RecordingBroker Broker { get; private set; }
+
+        protected string[] StoredFiles(string area)
+        {
+            var folder = Path.Combine(this.Folder, "data", area, "alice");
+            return Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
+        }
+
+        public void Dispose()
+        {
+            this.Server.Stop();
+            Directory.Delete(this.Folder, true);
+        }
+
+        /// <summary>
+        /// Keeps what was broadcast.
+        /// </summary>
+        protected class RecordingBroker : IMessageBroker
+        {
+            public readonly List<object> Messages = new List<object>();
+
+            public void Subscribe<T>(object subscriber, Action<object, T> callback)
+            {
+            }
+
+            public void Subscribe<T>(object subscriber, InvocationModel invocationModel, Action<object, T> callback)
+            {
+            }
+
+            public void Unsubscribe(object subscriber)
+            {
+            }
+
+            public void Broadcast(object sender, object message)
+            {
+                lock (this.Messages)
+                {
+                    this.Messages.Add(message);
+                }
+            }
+        }
+    }
+}
