@@ -1,6 +1,5 @@
 using System;
 using VELNORA.Desktop.Presentation;
-using Topics.Radical.ComponentModel.Validation;
 using Topics.Radical.Windows.Presentation.ComponentModel;
 using Topics.Radical.Diagnostics;
 using VELNORA.Desktop.Properties;

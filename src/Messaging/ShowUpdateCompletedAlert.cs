@@ -1,5 +1,4 @@
 using System;
-using Topics.Radical.ComponentModel.Validation;
 using Topics.Radical.Windows.Presentation.ComponentModel;
 
 namespace VELNORA.Desktop.Messaging

@@ -26,7 +26,6 @@ using Environment = System.Environment;
 namespace VELNORA.Desktop.Presentation
 {
     using OAuth2 = VELNORA.Desktop.Properties.OAuth2;
-    using Settings = VELNORA.Desktop.Properties.Settings;
 
     public class LoginOAuth2WebViewModel : AbstractViewModel, ICanBeValidated, IExpectViewClosedCallback
     {
@@ -116,7 +115,7 @@ namespace VELNORA.Desktop.Presentation
         {
             get
             {
-                return ShutdownConfirmation.WindowTitle.Replace("{applicationName}",Settings.Default.ApplicationName);
+                return ShutdownConfirmation.WindowTitle.Replace("{applicationName}",Properties.Settings.Default.ApplicationName);
             }
         }
 
@@ -443,7 +442,7 @@ namespace VELNORA.Desktop.Presentation
 
                                 var serverInfo = tt.Result;
 
-                                if (serverInfo.ServerSapiVersion < Settings.Default.ServerMinAllowedVersion)
+                                if (serverInfo.ServerSapiVersion < Properties.Settings.Default.ServerMinAllowedVersion)
                                 {
                                     _securityService.LogoffAsync().ContinueWith(tas =>
                                                                                     {
@@ -467,7 +466,7 @@ namespace VELNORA.Desktop.Presentation
 
                     if (loginResult.PaymentRequired)
                     {
-                        string errorMsg = WelcomeWizard.LoginPage_LoginPaymentRequiredErrorText.Replace("{cloudName}", Settings.Default.CloudName);
+                        string errorMsg = Resources.Localization.WelcomeWizard.LoginPage_LoginPaymentRequiredErrorText.Replace("{cloudName}", Properties.Settings.Default.CloudName);
                         _broker.Broadcast(this, new ShowErrorMessage(errorMsg));
                         PointBrowserToLoginPage();
                         return;
@@ -475,7 +474,7 @@ namespace VELNORA.Desktop.Presentation
 
                     if (loginResult.Forbidden)
                     {
-                        string errorMsg = WelcomeWizard.LoginPage_LoginPaymentRequiredErrorText;
+                        string errorMsg = Resources.Localization.WelcomeWizard.LoginPage_LoginPaymentRequiredErrorText;
                         _broker.Broadcast(this, new ShowErrorMessage(errorMsg));
                         PointBrowserToLoginPage();
                         return;

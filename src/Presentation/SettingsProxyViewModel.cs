@@ -24,7 +24,7 @@ namespace VELNORA.Desktop.Presentation
     {
         private static readonly TraceSource logger = Tracing.GetDefaultSource();
         private static readonly SettingsProxy _localization = new SettingsProxy();
-        private static readonly Settings _localizationSettings = new Settings();
+        private static readonly VELNORA.Desktop.Resources.Localization.Settings _localizationSettings = new VELNORA.Desktop.Resources.Localization.Settings();
 
         /// <summary>
         /// The shown log calls pass this in place of the password, so the password never reaches
@@ -80,7 +80,7 @@ namespace VELNORA.Desktop.Presentation
             get { return _localization; }
         }
 
-        public Settings LocalizationSettings
+        public VELNORA.Desktop.Resources.Localization.Settings LocalizationSettings
         {
             get { return _localizationSettings; }
         }

@@ -1,7 +1,5 @@
 namespace VELNORA.Desktop.Presentation {
     using VELNORA.ComponentModel;
-    using VELNORA.Desktop.Presentation.Views;
-    using VELNORA.Desktop.Logging;
     using VELNORA.Messaging;
     using Topics.Radical.ComponentModel;
     using Topics.Radical.ComponentModel.Messaging;
@@ -26,10 +24,7 @@ namespace VELNORA.Desktop.Presentation {
     using VELNORA.Desktop.Properties;
     using VELNORA.Data;
     using System.Threading.Tasks;
-    using VELNORA.Core.Utils;
-    using VELNORA.Diagnostics;
     using System.Net.NetworkInformation;
-    using Settings = VELNORA.Desktop.Properties.Settings;
     
     /// <summary>
     /// Drives the tray icon, tooltip, status line, menu state and balloons from broker messages. It
@@ -106,36 +101,36 @@ namespace VELNORA.Desktop.Presentation {
         private bool isManualRefresh;
 
         public string ApplicationName {
-            get { return Settings.Default.ApplicationName; }
+            get { return Properties.Settings.Default.ApplicationName; }
         }
 
         public string ExitMenuLabel {
-            get { return NotificationIcon.ExitMenuLabel.Replace("{applicationName}", Settings.Default.ApplicationName); }
+            get { return NotificationIcon.ExitMenuLabel.Replace("{applicationName}", Properties.Settings.Default.ApplicationName); }
         }
 
         public string ViewContentOnCloudLabel {
-            get { return NotificationIcon.ViewContentOnCloudLabel.Replace("{cloudName}", Settings.Default.CloudName); }
+            get { return NotificationIcon.ViewContentOnCloudLabel.Replace("{cloudName}", Properties.Settings.Default.CloudName); }
         }
 
         public void OpenCustomInternetSite()
         {
             logger.Information("Menu action by user: opening custom Web site with default browser.");
-            Process.Start(Settings.Default.GoToCustomWebsiteUri);
+            Process.Start(Properties.Settings.Default.GoToCustomWebsiteUri);
         }
 
         public string ViewCustomInternetSite
         {
-            get { return NotificationIcon.ViewCustomInternetSite.Replace("{customName}", Settings.Default.CustomName); }
+            get { return NotificationIcon.ViewCustomInternetSite.Replace("{customName}", Properties.Settings.Default.CustomName); }
         }
 
         public Boolean EnableViewCustomInternetSite
         {
-            get { return Settings.Default.EnableViewCustomInternetSite; }
+            get { return Properties.Settings.Default.EnableViewCustomInternetSite; }
         }
 
         public Boolean EnableGoToOnlineFolderLabel
         {
-            get { return Settings.Default.EnableGoToOnlineFolderLabel; }
+            get { return Properties.Settings.Default.EnableGoToOnlineFolderLabel; }
         }
 
         public string SettingsMenuLabel {
@@ -147,12 +142,12 @@ namespace VELNORA.Desktop.Presentation {
         }
 
         public string OpenDefaultApplicationFolder {
-            get { return NotificationIcon.OpenDefaultApplicationFolder.Replace("{applicationName}", Settings.Default.ApplicationName); }
+            get { return NotificationIcon.OpenDefaultApplicationFolder.Replace("{applicationName}", Properties.Settings.Default.ApplicationName); }
         }
 
         public Boolean EnableMediaSupport
         {
-            get { return Settings.Default.EnableMediaSupport; }
+            get { return Properties.Settings.Default.EnableMediaSupport; }
         }
 
         public void Exit() {
@@ -169,7 +164,7 @@ namespace VELNORA.Desktop.Presentation {
         public void ShowOnlineFolder()
         {
             logger.Information("Menu action by user: opening online folder Web site with default browser.");
-            Process.Start(Settings.Default.GoToOnlineFolder);
+            Process.Start(Properties.Settings.Default.GoToOnlineFolder);
         }
 
         public void ShowAbout()
@@ -224,7 +219,7 @@ namespace VELNORA.Desktop.Presentation {
 
         public void OpenOneMediaHubPortal() {
             logger.Information("Menu action by user: opening Web Portal with default browser.");
-            Process.Start(Settings.Default.GoToWebsiteUri);
+            Process.Start(Properties.Settings.Default.GoToWebsiteUri);
         }
 
         public Boolean CanOpenOneMediaHubFolder {
@@ -265,8 +260,8 @@ namespace VELNORA.Desktop.Presentation {
             {
                 // The no-connection and logged-out icons override the stored value without
                 // replacing it. Animation frames still written meanwhile are not shown.
-                if (!IsNetworkAvailable) return Settings.Default.NotifyIconNoConnectionUri;
-                if (!configuration.IsLoggedIn) return Settings.Default.NotifyIconLoggedOutUri;
+                if (!IsNetworkAvailable) return Properties.Settings.Default.NotifyIconNoConnectionUri;
+                if (!configuration.IsLoggedIn) return Properties.Settings.Default.NotifyIconLoggedOutUri;
                 return GetPropertyValue(() => IconUri);
             }
             private set { SetPropertyValue(() => IconUri, value); }
@@ -343,7 +338,7 @@ namespace VELNORA.Desktop.Presentation {
             this.dispatcher = dispatcher;                        
 
             SetInitialPropertyValue(() => this.CurrentSyncStatus, GetLastUpdateLabelValue(this.syncService));
-            SetInitialPropertyValue(() => this.IconUri, Settings.Default.NotifyIconUri);
+            SetInitialPropertyValue(() => this.IconUri, Properties.Settings.Default.NotifyIconUri);
             SetInitialPropertyValue(() => this.IsVisible, true);
             SetInitialPropertyValue(() => this.Tooltip, this.ApplicationName);            
 
@@ -423,9 +418,9 @@ namespace VELNORA.Desktop.Presentation {
                             // is running, so the icon keeps spinning across sources.
                             if (isManualRefresh) StartAnimation();
                             CurrentSyncStatus = NotificationIcon.RefreshConnecting;
-                            if (Settings.Default.EnableSyncBaloon && this.configuration.DefaultSyncBaloonCheckBoxValue)
+                            if (Properties.Settings.Default.EnableSyncBaloon && this.configuration.DefaultSyncBaloonCheckBoxValue)
                                 {
-                                this.broker.Broadcast(this, new ShowBaloonMessage(Settings.Default.ApplicationName, NotificationIcon.SyncStartedLabel, BalloonIcon.Info));
+                                this.broker.Broadcast(this, new ShowBaloonMessage(Properties.Settings.Default.ApplicationName, NotificationIcon.SyncStartedLabel, BalloonIcon.Info));
                             }
 
                             Tooltip = GetTooltipMessage(false);
@@ -478,9 +473,9 @@ namespace VELNORA.Desktop.Presentation {
                             this.CheckShowMessageCodeAfterUpdate();
                             ClearUploadAndDownloadStatus();
 
-                            if (Settings.Default.EnableSyncBaloon && this.configuration.DefaultSyncBaloonCheckBoxValue)
+                            if (Properties.Settings.Default.EnableSyncBaloon && this.configuration.DefaultSyncBaloonCheckBoxValue)
                             {
-                                this.broker.Broadcast(this, new ShowBaloonMessage(Settings.Default.ApplicationName, NotificationIcon.SyncEndedLabel, BalloonIcon.Info));
+                                this.broker.Broadcast(this, new ShowBaloonMessage(Properties.Settings.Default.ApplicationName, NotificationIcon.SyncEndedLabel, BalloonIcon.Info));
                             }
 
                             Tooltip = GetTooltipMessage(true);
@@ -510,13 +505,13 @@ namespace VELNORA.Desktop.Presentation {
 
                             // The warning icon is set only after StopAnimation above, because
                             // StopAnimation puts IconUri back to its default.
-                            IconUri = Settings.Default.NotifyIconWarningUri;
-                            HistoryIconUri = Settings.Default.WarningIconUri;                            
+                            IconUri = Properties.Settings.Default.NotifyIconWarningUri;
+                            HistoryIconUri = Properties.Settings.Default.WarningIconUri;                            
 
                             CurrentSyncStatus = GetLastUpdateLabelValue(this.syncService);
 
                             // ShowBaloon Message and connect to History command
-                            this.broker.Broadcast(this, new ShowBaloonMessage(Settings.Default.ApplicationName, NotificationIcon.ServerQuotaError, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowHistoryCommand()); } });
+                            this.broker.Broadcast(this, new ShowBaloonMessage(Properties.Settings.Default.ApplicationName, NotificationIcon.ServerQuotaError, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowHistoryCommand()); } });
 
                             ClearUploadAndDownloadStatus();
 
@@ -535,13 +530,13 @@ namespace VELNORA.Desktop.Presentation {
                             isManualRefresh = false;
                             this.CheckRestartMonitor();
                             
-                            IconUri = Settings.Default.NotifyIconWarningUri;
-                            HistoryIconUri = Settings.Default.WarningIconUri;
+                            IconUri = Properties.Settings.Default.NotifyIconWarningUri;
+                            HistoryIconUri = Properties.Settings.Default.WarningIconUri;
 
                             CurrentSyncStatus = GetLastUpdateLabelValue(this.syncService);
 
                             // ShowBaloon Message and connect to History command
-                            this.broker.Broadcast(this, new ShowBaloonMessage(Settings.Default.ApplicationName, NotificationIcon.ClientQuotaError, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowHistoryCommand()); } });
+                            this.broker.Broadcast(this, new ShowBaloonMessage(Properties.Settings.Default.ApplicationName, NotificationIcon.ClientQuotaError, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowHistoryCommand()); } });
 
                             ClearUploadAndDownloadStatus();
 
@@ -560,7 +555,7 @@ namespace VELNORA.Desktop.Presentation {
 
                             CurrentSyncStatus = NotificationIcon.GenericSyncError;                            
                             // ShowBaloon Message and connect to History command
-                            this.broker.Broadcast(this, new ShowBaloonMessage(Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowHistoryCommand()); } });
+                            this.broker.Broadcast(this, new ShowBaloonMessage(Properties.Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowHistoryCommand()); } });
 
                             ClearUploadAndDownloadStatus();
 
@@ -571,7 +566,7 @@ namespace VELNORA.Desktop.Presentation {
                             StopAnimation();
                             isManualRefresh = false;
 
-                            IconUri = Settings.Default.NotifyIconWarningUri;
+                            IconUri = Properties.Settings.Default.NotifyIconWarningUri;
                             HistoryIconUri = null;
                             // The balloon text below is read back through the CurrentSyncStatus
                             // getter. That getter returns Disconnected whenever the configuration
@@ -583,7 +578,7 @@ namespace VELNORA.Desktop.Presentation {
                             configuration.WipeSensibleUserData();
 
                             // ShowBaloon Message and connect to Settings command
-                            this.broker.Broadcast(this, new ShowBaloonMessage(Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowSettingsCommand()); } });
+                            this.broker.Broadcast(this, new ShowBaloonMessage(Properties.Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowSettingsCommand()); } });
 
                             ClearUploadAndDownloadStatus();
 
@@ -594,12 +589,12 @@ namespace VELNORA.Desktop.Presentation {
                             StopAnimation();
                             isManualRefresh = false;
 
-                            IconUri = Settings.Default.NotifyIconWarningUri;
+                            IconUri = Properties.Settings.Default.NotifyIconWarningUri;
                             HistoryIconUri = null;
                             CurrentSyncStatus = NotificationIcon.ProxyCredentialsNotValidError;
 
                             // ShowBaloon Message and connect to Settings command
-                            this.broker.Broadcast(this, new ShowBaloonMessage(Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowSettingsCommand()); } });
+                            this.broker.Broadcast(this, new ShowBaloonMessage(Properties.Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowSettingsCommand()); } });
 
                             ClearUploadAndDownloadStatus();
 
@@ -610,12 +605,12 @@ namespace VELNORA.Desktop.Presentation {
                             StopAnimation();
                             isManualRefresh = false;
 
-                            IconUri = Settings.Default.NotifyIconWarningUri;
+                            IconUri = Properties.Settings.Default.NotifyIconWarningUri;
                             HistoryIconUri = null;
-                            CurrentSyncStatus = WelcomeWizard.LoginPage_LoginPaymentRequiredErrorText.Replace("{cloudName}", Settings.Default.CloudName);
+                            CurrentSyncStatus = Resources.Localization.WelcomeWizard.LoginPage_LoginPaymentRequiredErrorText.Replace("{cloudName}", Properties.Settings.Default.CloudName);
 
                             // ShowBaloon Message and connect to Settings command
-                            this.broker.Broadcast(this, new ShowBaloonMessage(Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowSettingsCommand()); } });
+                            this.broker.Broadcast(this, new ShowBaloonMessage(Properties.Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowSettingsCommand()); } });
 
                             ClearUploadAndDownloadStatus();
 
@@ -634,7 +629,7 @@ namespace VELNORA.Desktop.Presentation {
                             StopAnimation();
                             isManualRefresh = false;
 
-                            IconUri = Settings.Default.NotifyIconWarningUri;
+                            IconUri = Properties.Settings.Default.NotifyIconWarningUri;
                             HistoryIconUri = null;
 
                             // Each forbidden code has its own localized message. The outer case
@@ -668,7 +663,7 @@ namespace VELNORA.Desktop.Presentation {
                             }
 
                             // ShowBaloon Message and connect to Settings command
-                            this.broker.Broadcast(this, new ShowBaloonMessage(Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowSettingsCommand()); } });
+                            this.broker.Broadcast(this, new ShowBaloonMessage(Properties.Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowSettingsCommand()); } });
 
                             ClearUploadAndDownloadStatus();
 
@@ -679,7 +674,7 @@ namespace VELNORA.Desktop.Presentation {
                             isSyncProcessRunning = false;
                             StopAnimation();
 
-                            IconUri = Settings.Default.NotifyIconWarningUri;
+                            IconUri = Properties.Settings.Default.NotifyIconWarningUri;
                             HistoryIconUri = null;
 
                             // This status shows the update alert instead of a balloon and leaves
@@ -695,14 +690,14 @@ namespace VELNORA.Desktop.Presentation {
                             StopAnimation();
                             isManualRefresh = false;
 
-                            IconUri = Settings.Default.NotifyIconWarningUri;
+                            IconUri = Properties.Settings.Default.NotifyIconWarningUri;
                             HistoryIconUri = null;
-                            CurrentSyncStatus = WelcomeWizard.LoginPage_LoginPaymentRequiredErrorText.Replace("{cloudName}", Settings.Default.CloudName);
+                            CurrentSyncStatus = Resources.Localization.WelcomeWizard.LoginPage_LoginPaymentRequiredErrorText.Replace("{cloudName}", Properties.Settings.Default.CloudName);
 
                             securityService.LogoffAsync();
 
                             // ShowBaloon Message and connect to Settings command
-                            this.broker.Broadcast(this, new ShowBaloonMessage(Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowSettingsCommand()); } });
+                            this.broker.Broadcast(this, new ShowBaloonMessage(Properties.Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowSettingsCommand()); } });
 
                             ClearUploadAndDownloadStatus();
 
@@ -738,7 +733,7 @@ namespace VELNORA.Desktop.Presentation {
                             isManualRefresh = false;
                             this.CheckRestartMonitor();
                             CurrentSyncStatus = NotificationIcon.NetworkSyncError;
-                            HistoryIconUri = Settings.Default.WarningIconUri;
+                            HistoryIconUri = Properties.Settings.Default.WarningIconUri;
                             ClearUploadAndDownloadStatus();
                             Tooltip = GetTooltipMessage(false);
                             break;
@@ -1008,7 +1003,7 @@ namespace VELNORA.Desktop.Presentation {
             this.broker.Subscribe<UserLoggedOff>(this, InvocationModel.Synchronous, (s, msg) =>
             {
                 CurrentSyncStatus = NotificationIcon.Disconnected;
-                IconUri = Settings.Default.NotifyIconLoggedOutUri;
+                IconUri = Properties.Settings.Default.NotifyIconLoggedOutUri;
                 Tooltip = this.GetTooltipMessage(false);
                 OnPropertyChanged(() => CanToggleManualSync);
                 OnPropertyChanged(() => CanViewHistory);
@@ -1091,7 +1086,7 @@ namespace VELNORA.Desktop.Presentation {
                     progress = 0;
                 }
                 var iconIndex = ++progress;
-                var iconUri = string.Format(Settings.Default.ProgressIconUriFormat, iconIndex);
+                var iconUri = string.Format(Properties.Settings.Default.ProgressIconUriFormat, iconIndex);
                 IconUri = iconUri;
             };
 
@@ -1104,7 +1099,7 @@ namespace VELNORA.Desktop.Presentation {
 
         private void ResetErrorStatusIfAny()
         {
-            IconUri = Settings.Default.NotifyIconUri;
+            IconUri = Properties.Settings.Default.NotifyIconUri;
             HistoryIconUri = null;
         }
 
@@ -1129,11 +1124,11 @@ namespace VELNORA.Desktop.Presentation {
 
         protected void ShowItemNotValidatedMessage()
         {
-            IconUri = Settings.Default.NotifyIconWarningUri;
-            HistoryIconUri = Settings.Default.WarningIconUri;
+            IconUri = Properties.Settings.Default.NotifyIconWarningUri;
+            HistoryIconUri = Properties.Settings.Default.WarningIconUri;
             CurrentSyncStatus = VELNORA.Desktop.Resources.Localization.NotificationIcon.RefreshFailedItemInfected;
 
-            broker.Broadcast(this, new ShowBaloonMessage(Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowSettingsCommand()); } });
+            broker.Broadcast(this, new ShowBaloonMessage(Properties.Settings.Default.ApplicationName, CurrentSyncStatus, BalloonIcon.Warning) { Callback = () => { this.broker.Broadcast(this, new ShowSettingsCommand()); } });
         }
 
         private SyncReport GetSyncReport()
@@ -1154,7 +1149,7 @@ namespace VELNORA.Desktop.Presentation {
 
         private void SendReport()
         {
-            if (Settings.Default.EnableSendReport)
+            if (Properties.Settings.Default.EnableSendReport)
             {
 
                 // This returns the current undelivered report, the one whose end time and status

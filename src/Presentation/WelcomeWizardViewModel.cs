@@ -90,16 +90,16 @@ namespace VELNORA.Desktop.Presentation
         }
 
         /// <summary>
-        /// If a page answers anything other than MoveForward, it is skipped, and the next page in
-        /// the same direction is tried recursively. The index must stay inside the array, because
-        /// indexing past either end throws.
+        /// If a page answers anything other than AllowNavigation, it is skipped, and the next
+        /// page in the same direction is tried recursively. The index must stay inside the array,
+        /// because indexing past either end throws.
         /// </summary>
         private void MoveToPage(int index, VELNORA.Desktop.ComponentModel.WizardNavigationDirection direction)
         {
             var selectedPage = pages[index];
             var result = selectedPage.OnNavigatingTo(direction);
 
-            if (result == WizardNavigatingBehavior.MoveForward)
+            if (result == WizardNavigatingBehavior.AllowNavigation)
             {
                 CurrentPage = selectedPage;
                 CurrentPage.OnNavigatedTo(direction);

@@ -7,7 +7,6 @@ namespace VELNORA.Desktop.Services {
     using Topics.Radical.Windows.Presentation.Boot;
     using VELNORA.Messaging;
     using VELNORA.ComponentModel;
-    using VELNORA.Collections;
 
     /// <summary>
     /// Defines the Network Status Monitor services context.

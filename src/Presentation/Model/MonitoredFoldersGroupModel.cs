@@ -4,7 +4,6 @@ using System.Linq;
 using VELNORA.ComponentModel;
 using VELNORA.Desktop.Properties;
 using VELNORA.Desktop.Resources.Localization;
-using VELNORA.Enumerations;
 using VELNORA.Messaging;
 using VELNORA.Model;
 using Topics.Radical;
@@ -268,8 +267,8 @@ namespace VELNORA.Desktop.Presentation.Model
                 {
                     // The placeholders are replaced by name and not by string.Format, so the
                     // resource text can hold other braces safely.
-                    result = FoldersSettings.MagicFolderToolTip.Replace("{cloudName}", Settings.Default.CloudName)
-                        .Replace("{mediaHubFolderName}", Settings.Default.MediaHubFolderName);
+                    result = FoldersSettings.MagicFolderToolTip.Replace("{cloudName}", Properties.Settings.Default.CloudName)
+                        .Replace("{mediaHubFolderName}", Properties.Settings.Default.MediaHubFolderName);
                 }
                 return result;
             }

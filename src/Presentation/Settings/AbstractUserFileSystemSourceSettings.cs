@@ -9,7 +9,6 @@ using VELNORA.Desktop.Messaging;
 using VELNORA.Desktop.Properties;
 using VELNORA.Desktop.Resources.Localization;
 using VELNORA.Helpers;
-using Topics.Radical.ChangeTracking;
 using Topics.Radical.ComponentModel;
 using Topics.Radical.ComponentModel.ChangeTracking;
 using Topics.Radical.ComponentModel.Messaging;

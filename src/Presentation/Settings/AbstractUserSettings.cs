@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using VELNORA.ComponentModel;
 using VELNORA.Desktop.ComponentModel;
-using VELNORA.Desktop.Presentation.ViewModels;
 using VELNORA.Desktop.Properties;
 using Localization = VELNORA.Desktop.Resources.Localization;
 using VELNORA.Messaging;

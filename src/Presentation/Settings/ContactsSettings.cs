@@ -14,11 +14,8 @@ using Topics.Radical.Model;
 using Topics.Radical.Windows.Presentation;
 using Topics.Radical.Windows.Presentation.ComponentModel;
 using Topics.Radical.Windows.Presentation.Messaging;
-using Topics.Radical.Windows.Presentation.Windows;
 using Topics.Radical.Windows.Threading;
 using VELNORA.ComponentModel;
-using Topics.Radical.Windows.Presentation.Windows.Handlers.Stateful;
-using System.Windows.Interactivity;
 using VELNORA.Operations;
 using Topics.Radical.Diagnostics;
 

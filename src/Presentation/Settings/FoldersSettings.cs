@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using Topics.Radical.ChangeTracking;
 using Topics.Radical.ComponentModel;
 using Topics.Radical.ComponentModel.ChangeTracking;
 using Topics.Radical.ComponentModel.Messaging;

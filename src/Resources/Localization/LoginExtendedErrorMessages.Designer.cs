@@ -122,7 +122,7 @@ namespace VELNORA.Desktop.Resources.Localization {
         /// <summary>
         ///   Looks up a localized string similar to Welcome to Briletia. Connect your device with USB for fast syncing using the Briletia USB Client..
         /// </summary>
-        internal static string LoginExtendedErrorMessageBriletia {
+        internal static string LoginExtendedErrorMessageWassup {
             get {
                 return ResourceManager.GetString("LoginExtendedErrorMessageBriletia", resourceCulture);
             }

@@ -1,0 +1,10 @@
+namespace VELNORA.Desktop.Messaging
+{
+    /// <summary>
+    /// Asks to show the settings window.
+    /// </summary>
+    public class ShowSettingsCommand
+    {
+
+    }
+}
