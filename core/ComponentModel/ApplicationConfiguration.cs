@@ -16,8 +16,8 @@ namespace VELNORA.ComponentModel
     /// </summary>
     public class ApplicationConfiguration : IApplicationConfiguration
     {
-        internal const string FoldersSourceKey = "FOLDERS";
-        internal const string ContactsSourceKey = "CONTACTS";
+        internal const string FoldersSourceKey = "file";
+        internal const string ContactsSourceKey = "contact";
         internal const string FileName = "configuration.xml";
 
         private static readonly TraceSource logger = Tracing.GetDefaultSource();

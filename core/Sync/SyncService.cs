@@ -238,10 +238,16 @@ namespace VELNORA.Sync
                 this.cancelCompletion = null;
             }
 
-            this.Broadcast(new SyncProcessStatusChanged(end));
-            if (completion != null)
+            try
             {
-                completion.TrySetResult(null);
+                this.Broadcast(new SyncProcessStatusChanged(end));
+            }
+            finally
+            {
+                if (completion != null)
+                {
+                    completion.TrySetResult(null);
+                }
             }
         }
 
