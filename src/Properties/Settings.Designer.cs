@@ -60,7 +60,7 @@ namespace VELNORA.Desktop.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("CONTACTS")]
+        [global::System.Configuration.DefaultSettingValueAttribute("contact")]
         public string ContactSourceKey {
             get {
                 return ((string)(this["ContactSourceKey"]));
@@ -195,7 +195,7 @@ namespace VELNORA.Desktop.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("FOLDERS")]
+        [global::System.Configuration.DefaultSettingValueAttribute("file")]
         public string FoldersSourceKey {
             get {
                 return ((string)(this["FoldersSourceKey"]));

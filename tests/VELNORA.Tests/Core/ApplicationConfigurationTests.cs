@@ -16,7 +16,7 @@ namespace VELNORA.Tests.Core
                 var configuration = new ApplicationConfiguration(folder.Path);
                 Assert.True(configuration.Initialize());
                 Assert.True(configuration.IsFirstRun);
-                Assert.Equal(new[] { "FOLDERS", "CONTACTS" }, configuration.Sources.ToArray());
+                Assert.Equal(new[] { "file", "contact" }, configuration.Sources.ToArray());
 
                 configuration.SetConnectionInfo("alice", "secret", "http://127.0.0.1:9999/");
                 configuration.SetProxyInfo("proxy", "proxypwd");
@@ -25,11 +25,11 @@ namespace VELNORA.Tests.Core
                 configuration.IsLoggedIn = true;
                 configuration.HasTcAccepted = true;
                 configuration.UpgradeCompletedExitCode = 13;
-                var folders = (IFileSystemSourceConfiguration)configuration.OpenSourceConfiguration("FOLDERS");
+                var folders = (IFileSystemSourceConfiguration)configuration.OpenSourceConfiguration("file");
                 folders.OfflineFolderEnabled = "1";
                 folders.AddNetworkMonitoredFolder(@"\\server\share", true, false);
                 folders.SetError(SourceErrors.InaccessibleStorage);
-                var contacts = (IPimSourceConfiguration)configuration.OpenSourceConfiguration("CONTACTS");
+                var contacts = (IPimSourceConfiguration)configuration.OpenSourceConfiguration("contact");
                 contacts.SyncBehavior = SyncBehaviors.Active;
                 contacts.FolderPath = @"\\Outlook\Contacts";
                 contacts.GetOutlookMonitoredFolders().Single().IsEnabled = false;
@@ -47,15 +47,15 @@ namespace VELNORA.Tests.Core
                 Assert.True(reread.HasTcAccepted);
                 Assert.Equal(13, reread.UpgradeCompletedExitCode);
                 Assert.Equal(configuration.DeviceId, reread.DeviceId);
-                Assert.True(reread.IsFileSystemBased("FOLDERS"));
-                Assert.False(reread.IsFileSystemBased("CONTACTS"));
-                var rereadFolders = (IFileSystemSourceConfiguration)reread.OpenSourceConfiguration("FOLDERS");
+                Assert.True(reread.IsFileSystemBased("file"));
+                Assert.False(reread.IsFileSystemBased("contact"));
+                var rereadFolders = (IFileSystemSourceConfiguration)reread.OpenSourceConfiguration("file");
                 Assert.Equal("1", rereadFolders.OfflineFolderEnabled);
                 Assert.Equal(@"\\server\share", rereadFolders.GetNetworkMonitoredFolders().Single().FullPath);
                 Assert.Equal(reread.MagicFolderPath, rereadFolders.GetLocalMonitoredFolders().Single().FullPath);
                 Assert.True(rereadFolders.HasError);
                 Assert.Equal(SourceErrors.InaccessibleStorage, rereadFolders.LastError);
-                var rereadContacts = (IPimSourceConfiguration)reread.OpenSourceConfiguration("CONTACTS");
+                var rereadContacts = (IPimSourceConfiguration)reread.OpenSourceConfiguration("contact");
                 Assert.Equal(SyncBehaviors.Active, rereadContacts.SyncBehavior);
                 Assert.False(rereadContacts.GetOutlookMonitoredFolders().Single().IsEnabled);
 
@@ -86,18 +86,18 @@ namespace VELNORA.Tests.Core
             var configuration = new ApplicationConfiguration(Path.GetTempPath());
             Assert.False(configuration.AreThereVolatileSourceErrors());
 
-            configuration.AddVolatileSourceError("FOLDERS", SourceErrors.VirusFound, "a.exe");
-            configuration.AddVolatileSourceError("FOLDERS", SourceErrors.ItemTooBig, 3);
+            configuration.AddVolatileSourceError("file", SourceErrors.VirusFound, "a.exe");
+            configuration.AddVolatileSourceError("file", SourceErrors.ItemTooBig, 3);
             Assert.True(configuration.AreThereVolatileSourceErrors());
-            Assert.True(configuration.ExistsSourceKeyOfVolatileSourceError("FOLDERS"));
-            Assert.False(configuration.ExistsSourceKeyOfVolatileSourceError("CONTACTS"));
-            Assert.True(configuration.ExistsStatusKeyOfVolatileSourceError("FOLDERS", SourceErrors.VirusFound));
-            Assert.Equal("a.exe", configuration.GetValueOfVolatileSourceError("FOLDERS", SourceErrors.VirusFound));
-            Assert.Null(configuration.GetValueOfVolatileSourceError("FOLDERS", SourceErrors.IllicitContentFound));
+            Assert.True(configuration.ExistsSourceKeyOfVolatileSourceError("file"));
+            Assert.False(configuration.ExistsSourceKeyOfVolatileSourceError("contact"));
+            Assert.True(configuration.ExistsStatusKeyOfVolatileSourceError("file", SourceErrors.VirusFound));
+            Assert.Equal("a.exe", configuration.GetValueOfVolatileSourceError("file", SourceErrors.VirusFound));
+            Assert.Null(configuration.GetValueOfVolatileSourceError("file", SourceErrors.IllicitContentFound));
 
-            configuration.RemoveStatusKeyOfVolatileSourceError("FOLDERS", SourceErrors.VirusFound);
-            Assert.False(configuration.ExistsStatusKeyOfVolatileSourceError("FOLDERS", SourceErrors.VirusFound));
-            Assert.True(configuration.ExistsSourceKeyOfVolatileSourceError("FOLDERS"));
+            configuration.RemoveStatusKeyOfVolatileSourceError("file", SourceErrors.VirusFound);
+            Assert.False(configuration.ExistsStatusKeyOfVolatileSourceError("file", SourceErrors.VirusFound));
+            Assert.True(configuration.ExistsSourceKeyOfVolatileSourceError("file"));
 
             configuration.ResetVolatileSourceErrors();
             Assert.False(configuration.AreThereVolatileSourceErrors());

@@ -31,7 +31,7 @@ namespace VELNORA.Tests.Core
                 };
 
                 var refresh = new ManualRefreshOperation();
-                var reset = new PimSourceResetOperation("CONTACTS", ResetDirection.FromServerToClient);
+                var reset = new PimSourceResetOperation("contact", ResetDirection.FromServerToClient);
                 var clear = new ClearHistoryOperation();
                 sync.FailReset = true;
                 service.QueueOperation(refresh, completed);
@@ -43,7 +43,7 @@ namespace VELNORA.Tests.Core
                 Assert.Null(completions[0].Item2);
                 Assert.IsType<InvalidOperationException>(completions[1].Item2);
                 Assert.Null(completions[2].Item2);
-                Assert.Equal(new[] { "sync", "reset CONTACTS FromServerToClient" }, sync.Calls);
+                Assert.Equal(new[] { "sync", "reset contact FromServerToClient" }, sync.Calls);
             }
         }
 
