@@ -32,7 +32,8 @@ namespace VELNORA.OAuth2
         {
             public const string Code = "code";
             public const string State = "state";
-            public const string Error = "error";
+            // With its "=", so that it is no prefix of error_description and error_uri.
+            public const string Error = "error=";
             public const string ErrorDescription = "error_description";
             public const string ErrorUri = "error_uri";
         }

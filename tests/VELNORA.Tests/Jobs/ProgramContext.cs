@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Castle.MicroKernel.Registration;
+using Castle.Windsor;
+using Topics.Radical.ComponentModel;
+using Topics.Radical.ComponentModel.Messaging;
+using Topics.Radical.Windows.Presentation.Boot;
+using VELNORA.ComponentModel;
+using VELNORA.Desktop.Boot;
+using VELNORA.Helpers;
+
+namespace VELNORA.Tests.Jobs
+{
+    /// <summary>
+    /// The program joined as its start joins it (bootstrapper, ProgramInstaller, real core services
+    /// and broker), its configuration in a temporary folder and pointed at the service stand-in on a
+    /// free loopback port. The dispatcher runs work at once, on the calling thread, as the UI thread
+    /// would.
+    /// </summary>
+    public class ProgramContext : IDisposable
+    {
+        public ProgramContext()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+
+            this.Folder = Path.Combine(Path.GetTempPath(), "velnora-program-" + Guid.NewGuid().ToString("N"));
+            FileSystem.CurrentDirectory = Path.Combine(this.Folder, "logs");
+            Directory.CreateDirectory(FileSystem.CurrentDirectory);
+
+            this.Url = "http://127.0.0.1:" + port + "/";
+            this.Server = new SapiServer.Server(this.Url, Path.Combine(this.Folder, "data"));
+            this.Server.Start();
+            this.Server.AddAccount("alice", "secret");
+
+            this.Container = new WindsorContainer();
+            this.Container.Register(Component.For<IDispatcher>().Instance(new InlineDispatcher()));
+            this.Bootstrapper = new WindsorBootstrapper(this.Container);
+            this.Container.Install(new ProgramInstaller(Path.Combine(this.Folder, "client")));
+
+            this.Configuration = this.Container.Resolve<IApplicationConfiguration>();
+            this.Configuration.Initialize();
+            this.Broker = this.Container.Resolve<IMessageBroker>();
+        }
+
+        public string Folder { get; private set; }
+
+        public string Url { get; private set; }
+
+        public SapiServer.Server Server { get; private set; }
+
+        public IWindsorContainer Container { get; private set; }
+
+        public WindsorBootstrapper Bootstrapper { get; private set; }
+
+        public IApplicationConfiguration Configuration { get; private set; }
+
+        public IMessageBroker Broker { get; private set; }
+
+        /// <summary>
+        /// Signs the test account in as the wizard leaves it: connection info, a subscription
+        /// (which only a test may give), a session.
+        /// </summary>
+        public void SignIn()
+        {
+            this.Server.GrantSubscription("alice");
+            this.Configuration.SetConnectionInfo("alice", "secret", this.Url);
+            var result = this.Container.Resolve<ISecurityService>().LoginAsync(this.Url, "alice", "secret").Result;
+            if (!result.Succedeed)
+            {
+                throw new InvalidOperationException("login failed: " + result.ServerErrorCode);
+            }
+
+            this.Configuration.IsLoggedIn = true;
+        }
+
+        /// <summary>
+        /// Keeps every message of type T broadcast from now on.
+        /// </summary>
+        public List<T> Record<T>()
+        {
+            var list = new List<T>();
+            this.Broker.Subscribe<T>(list, (s, m) => { lock (list) { list.Add(m); } });
+            return list;
+        }
+
+        public void Dispose()
+        {
+            this.Server.Stop();
+            this.Container.Dispose();
+            FileSystem.CurrentDirectory = null;
+            try
+            {
+                Directory.Delete(this.Folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        private class InlineDispatcher : IDispatcher
+        {
+            public void Dispatch(Action action)
+            {
+                action();
+            }
+        }
+    }
+}
