@@ -714,8 +714,8 @@ namespace VELNORA.Desktop.Presentation {
                             StopAnimation();
                             isManualRefresh = false;
                             ClearUploadAndDownloadStatus();
-                            Tooltip = GetTooltipMessage(false);
                             CurrentSyncStatus = GetLastUpdateLabelValue(this.syncService);
+                            Tooltip = GetTooltipMessage(false);
                             break;
 
                         case SyncProcessStatus.RestartFolderMonitorRequested:
