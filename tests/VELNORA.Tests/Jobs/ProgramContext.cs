@@ -33,6 +33,8 @@ namespace VELNORA.Tests.Jobs
             SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
 
             this.Folder = Path.Combine(Path.GetTempPath(), "velnora-program-" + Guid.NewGuid().ToString("N"));
+            // The default history folder is under the application data: this test's own.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(this.Folder, "appdata"));
             FileSystem.CurrentDirectory = Path.Combine(this.Folder, "logs");
             Directory.CreateDirectory(FileSystem.CurrentDirectory);
 
@@ -95,7 +97,9 @@ namespace VELNORA.Tests.Jobs
         public void Dispose()
         {
             this.Server.Stop();
+            this.Container.Resolve<IMonitoringService>().StopAsync().Wait();
             this.Container.Dispose();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             FileSystem.CurrentDirectory = null;
             try
             {
