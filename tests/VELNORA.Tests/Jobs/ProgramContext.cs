@@ -38,6 +38,9 @@ namespace VELNORA.Tests.Jobs
             FileSystem.CurrentDirectory = Path.Combine(this.Folder, "logs");
             Directory.CreateDirectory(FileSystem.CurrentDirectory);
 
+            // Sockets of earlier tests are finalized now, not under this test's server.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             this.Url = "http://127.0.0.1:" + port + "/";
             this.Server = new SapiServer.Server(this.Url, Path.Combine(this.Folder, "data"));
             this.Server.Start();
@@ -90,7 +93,9 @@ namespace VELNORA.Tests.Jobs
         public List<T> Record<T>()
         {
             var list = new List<T>();
-            this.Broker.Subscribe<T>(list, (s, m) => { lock (list) { list.Add(m); } });
+            // Insert stores the item before it counts it, so a reader on another thread never sees a
+            // counted item that is not there yet (Add counts first).
+            this.Broker.Subscribe<T>(list, (s, m) => { lock (list) { list.Insert(list.Count, m); } });
             return list;
         }
 

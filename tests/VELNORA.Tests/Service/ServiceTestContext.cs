@@ -21,6 +21,9 @@ namespace VELNORA.Tests.Service
             probe.Stop();
 
             this.Folder = Path.Combine(Path.GetTempPath(), "velnora-service-" + Guid.NewGuid().ToString("N"));
+            // Sockets of earlier tests are finalized now, not under this test's server.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             this.Url = "http://127.0.0.1:" + port + "/";
             this.Server = new SapiServer.Server(this.Url, Path.Combine(this.Folder, "data"));
             this.Server.Start();
