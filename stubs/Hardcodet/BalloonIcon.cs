@@ -3,9 +3,7 @@ namespace Hardcodet.Wpf.TaskbarNotification
 {
     public enum BalloonIcon
     {
-        None,
         Info,
-        Warning,
-        Error
+        Warning
     }
 }

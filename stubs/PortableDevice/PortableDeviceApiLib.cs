@@ -6,8 +6,6 @@ namespace PortableDeviceApiLib
     /// </summary>
     public struct _tagpropertykey
     {
-        public System.Guid fmtid;
-        public uint pid;
     }
 
     public interface IPortableDeviceKeyCollection
@@ -31,17 +29,12 @@ namespace PortableDeviceApiLib
 
     public interface IPortableDevice
     {
-        void Open(string pnpDeviceId, IPortableDeviceValues clientInfo);
-
-        void Content(out IPortableDeviceContent content);
-
-        void Close();
     }
 
     /// <summary>
     /// No device exists here, so none can be opened.
     /// </summary>
-    public class PortableDeviceClass : IPortableDevice
+    public class PortableDeviceClass
     {
         public void Open(string pnpDeviceId, IPortableDeviceValues clientInfo)
         {
