@@ -46,17 +46,6 @@ namespace Topics.Radical.ComponentModel.ChangeTracking
             this.Revert(last);
         }
 
-        public bool IsChanged
-        {
-            get
-            {
-                lock (this.syncRoot)
-                {
-                    return this.changes.Count > 0 || this.operations.Any(o => o.Changes.Count > 0);
-                }
-            }
-        }
-
         public IEnumerable<T> GetNewItems<T>()
         {
             return this.Replay().New.OfType<T>().ToArray();

@@ -21,8 +21,6 @@ namespace Topics.Radical.ComponentModel.ChangeTracking
         /// </summary>
         void Undo();
 
-        bool IsChanged { get; }
-
         /// <summary>
         /// Items added to an attached collection (with the view models attached while adding them).
         /// </summary>
@@ -61,7 +59,7 @@ namespace Topics.Radical.ComponentModel.ChangeTracking
     /// </summary>
     public interface IMemento
     {
-        IChangeTrackingService Memento { get; set; }
+        IChangeTrackingService Memento { set; }
     }
 
     public enum ChangeTrackingRegistration

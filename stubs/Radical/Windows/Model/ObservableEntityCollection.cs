@@ -10,13 +10,9 @@ namespace Topics.Radical.Windows.Model
 {
     public class EntityCollectionSettings
     {
-        public EntityCollectionSettings()
-        {
-            this.NotifyListItemPropertyChanged = true;
-        }
-
         /// <summary>
-        /// When true, a property change of an item is raised as a Replace of that item.
+        /// The collection raises no change of its own for an item's property change, so false,
+        /// the only value the program sets, is what it does in any case.
         /// </summary>
         public bool NotifyListItemPropertyChanged { get; set; }
     }
@@ -44,10 +40,6 @@ namespace Topics.Radical.Windows.Model
 
         public IChangeTrackingService Memento
         {
-            get
-            {
-                return this.memento;
-            }
             set
             {
                 this.memento = value;
@@ -68,7 +60,6 @@ namespace Topics.Radical.Windows.Model
             foreach (var item in items)
             {
                 this.Items.Add(item);
-                this.Hook(item);
                 this.AttachItem(item);
             }
 
@@ -79,18 +70,12 @@ namespace Topics.Radical.Windows.Model
 
         public void Dispose()
         {
-            foreach (var item in this)
-            {
-                this.Unhook(item);
-            }
-
             this.memento = null;
         }
 
         protected override void InsertItem(int index, T item)
         {
             base.InsertItem(index, item);
-            this.Hook(item);
 
             var service = this.memento as ChangeTrackingService;
             if (service != null && !service.IsUndoing)
@@ -112,7 +97,6 @@ namespace Topics.Radical.Windows.Model
         {
             var item = this[index];
             base.RemoveItem(index);
-            this.Unhook(item);
 
             var service = this.memento as ChangeTrackingService;
             if (service != null)
@@ -137,36 +121,6 @@ namespace Topics.Radical.Windows.Model
             if (child != null && this.memento != null)
             {
                 child.Memento = this.memento;
-            }
-        }
-
-        private void Hook(T item)
-        {
-            var notifying = item as INotifyPropertyChanged;
-            if (notifying != null)
-            {
-                notifying.PropertyChanged += this.OnItemPropertyChanged;
-            }
-        }
-
-        private void Unhook(T item)
-        {
-            var notifying = item as INotifyPropertyChanged;
-            if (notifying != null)
-            {
-                notifying.PropertyChanged -= this.OnItemPropertyChanged;
-            }
-        }
-
-        private void OnItemPropertyChanged(object sender, PropertyChangedEventArgs e)
-        {
-            if (this.Settings.NotifyListItemPropertyChanged)
-            {
-                var index = this.IndexOf((T)sender);
-                if (index >= 0)
-                {
-                    this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, sender, sender, index));
-                }
             }
         }
     }

@@ -38,10 +38,6 @@ namespace Topics.Radical.Windows.Presentation
         /// </summary>
         public IChangeTrackingService Memento
         {
-            get
-            {
-                return this.memento;
-            }
             set
             {
                 if (ReferenceEquals(value, this.memento))
