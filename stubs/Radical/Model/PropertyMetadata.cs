@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
+using System.Threading;
 
 namespace Topics.Radical.Model
 {
@@ -18,8 +19,7 @@ namespace Topics.Radical.Model
         private readonly object syncRoot = new object();
         private readonly List<string> cascades = new List<string>();
         private readonly List<Action<PropertyValueChangedArgs<T>>> callbacks = new List<Action<PropertyValueChangedArgs<T>>>();
-        private T defaultValue;
-        private Func<T> lazyDefaultValue;
+        private Lazy<T> defaultValue = new Lazy<T>(() => default(T));
 
         internal PropertyMetadata(string propertyName)
         {
@@ -37,34 +37,7 @@ namespace Topics.Radical.Model
             get
             {
                 var interceptor = this.DefaultValueInterceptor;
-                if (interceptor != null)
-                {
-                    return interceptor();
-                }
-
-                Func<T> lazy;
-                lock (this.syncRoot)
-                {
-                    lazy = this.lazyDefaultValue;
-                }
-
-                if (lazy != null)
-                {
-                    var value = lazy();
-                    lock (this.syncRoot)
-                    {
-                        if (this.lazyDefaultValue == lazy)
-                        {
-                            this.defaultValue = value;
-                            this.lazyDefaultValue = null;
-                        }
-                    }
-                }
-
-                lock (this.syncRoot)
-                {
-                    return this.defaultValue;
-                }
+                return interceptor != null ? interceptor() : this.defaultValue.Value;
             }
         }
 
@@ -75,11 +48,8 @@ namespace Topics.Radical.Model
 
         public PropertyMetadata<T> WithDefaultValue(Func<T> lazyDefault)
         {
-            lock (this.syncRoot)
-            {
-                this.lazyDefaultValue = lazyDefault;
-            }
-
+            // Computed outside any lock; when two threads race, the first value stored is kept.
+            this.defaultValue = new Lazy<T>(lazyDefault, LazyThreadSafetyMode.PublicationOnly);
             return this;
         }
 
@@ -115,15 +85,6 @@ namespace Topics.Radical.Model
             }
 
             return this;
-        }
-
-        internal void SetDefaultValue(T value)
-        {
-            lock (this.syncRoot)
-            {
-                this.defaultValue = value;
-                this.lazyDefaultValue = null;
-            }
         }
 
         internal void NotifyChanged(T oldValue, T newValue)

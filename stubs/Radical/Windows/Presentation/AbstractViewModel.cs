@@ -76,27 +76,15 @@ namespace Topics.Radical.Windows.Presentation
         /// </summary>
         protected PropertyMetadata<T> SetInitialPropertyValue<T>(Expression<Func<T>> property, T value)
         {
-            var result = this.GetPropertyMetadata(property);
-            result.SetDefaultValue(value);
-            lock (this.syncRoot)
-            {
-                this.values.Remove(result.PropertyName);
-            }
-
-            return result;
+            return this.SetInitialPropertyValue(property, () => value);
         }
 
         /// <summary>
-        /// As the plain overload, with the initial value computed on first read (or at once when
-        /// lazy is false).
+        /// As the plain overload, with the initial value computed on first read. The optional
+        /// parameter, never passed, only makes SetInitialPropertyValue(p, null) take the plain one.
         /// </summary>
         protected PropertyMetadata<T> SetInitialPropertyValue<T>(Expression<Func<T>> property, Func<T> lazyValue, bool lazy = true)
         {
-            if (!lazy)
-            {
-                return this.SetInitialPropertyValue(property, lazyValue());
-            }
-
             var result = this.GetPropertyMetadata(property);
             result.WithDefaultValue(lazyValue);
             lock (this.syncRoot)
@@ -157,11 +145,6 @@ namespace Topics.Radical.Windows.Presentation
         public bool Validate(ValidationBehavior behavior)
         {
             var isValid = this.ValidationService.Validate();
-            if (!isValid && behavior == ValidationBehavior.TriggerValidationErrorsOnFailure)
-            {
-                this.TriggerValidation();
-            }
-
             var handler = this.Validated;
             if (handler != null)
             {

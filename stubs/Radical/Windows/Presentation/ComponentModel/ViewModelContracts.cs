@@ -36,12 +36,7 @@ namespace Topics.Radical.Windows.Presentation.ComponentModel
 
     public enum ValidationBehavior
     {
-        Default,
-
-        /// <summary>
-        /// Shows the errors (TriggerValidation) when the validation fails.
-        /// </summary>
-        TriggerValidationErrorsOnFailure
+        Default
     }
 
     public interface ICanBeValidated

@@ -66,13 +66,48 @@ namespace Topics.Radical.Windows.Presentation.Services.Validation
     }
 
     /// <summary>
+    /// Keeps the errors of the last validation by property name; the subclass finds them.
+    /// </summary>
+    public abstract class AbstractValidationService : IValidationService
+    {
+        private static readonly ILookup<string, string> noErrors = new string[0].ToLookup(e => e);
+        private ILookup<string, string> errors = noErrors;
+
+        public bool Validate()
+        {
+            var found = this.FindErrors().ToLookup(f => f.Key, f => f.Value);
+            this.errors = found;
+            return found.Count == 0;
+        }
+
+        public IEnumerable<string> InvalidProperties
+        {
+            get { return this.errors.Select(g => g.Key).ToArray(); }
+        }
+
+        public IEnumerable<string> GetPropertyErrors(string propertyName)
+        {
+            return this.errors[propertyName ?? string.Empty].ToArray();
+        }
+
+        public void Reset()
+        {
+            this.errors = noErrors;
+        }
+
+        /// <summary>
+        /// The failures as (property name, message) pairs.
+        /// </summary>
+        protected abstract IEnumerable<KeyValuePair<string, string>> FindErrors();
+    }
+
+    /// <summary>
     /// Validates the entity with the rules of a validator built by ValidatorBaseFactory.
     /// </summary>
-    public class EntityValidationService<T> : IValidationService
+    public class EntityValidationService<T> : AbstractValidationService
     {
         private readonly T entity;
         private readonly IValidator<T> validator;
-        private readonly ValidationErrors errors = new ValidationErrors();
 
         public EntityValidationService(T entity, IValidator<T> validator)
         {
@@ -80,24 +115,9 @@ namespace Topics.Radical.Windows.Presentation.Services.Validation
             this.validator = validator;
         }
 
-        public bool Validate()
+        protected override IEnumerable<KeyValuePair<string, string>> FindErrors()
         {
-            return this.errors.Set(this.validator.Validate(this.entity));
-        }
-
-        public IEnumerable<string> InvalidProperties
-        {
-            get { return this.errors.InvalidProperties; }
-        }
-
-        public IEnumerable<string> GetPropertyErrors(string propertyName)
-        {
-            return this.errors.Get(propertyName);
-        }
-
-        public void Reset()
-        {
-            this.errors.Set(Enumerable.Empty<KeyValuePair<string, string>>());
+            return this.validator.Validate(this.entity);
         }
     }
 
@@ -105,108 +125,34 @@ namespace Topics.Radical.Windows.Presentation.Services.Validation
     /// Validates the entity with the System.ComponentModel.DataAnnotations attributes on its
     /// properties.
     /// </summary>
-    public class DataAnnotationValidationService<T> : IValidationService
+    public class DataAnnotationValidationService<T> : AbstractValidationService
     {
         private readonly T entity;
-        private readonly ValidationErrors errors = new ValidationErrors();
 
         public DataAnnotationValidationService(T entity)
         {
             this.entity = entity;
         }
 
-        public bool Validate()
+        protected override IEnumerable<KeyValuePair<string, string>> FindErrors()
         {
             var results = new List<ValidationResult>();
             Validator.TryValidateObject(this.entity, new ValidationContext(this.entity, null, null), results, true);
 
-            var failures = from result in results
-                           from member in result.MemberNames.DefaultIfEmpty(string.Empty)
-                           select new KeyValuePair<string, string>(member, result.ErrorMessage);
-
-            return this.errors.Set(failures);
-        }
-
-        public IEnumerable<string> InvalidProperties
-        {
-            get { return this.errors.InvalidProperties; }
-        }
-
-        public IEnumerable<string> GetPropertyErrors(string propertyName)
-        {
-            return this.errors.Get(propertyName);
-        }
-
-        public void Reset()
-        {
-            this.errors.Set(Enumerable.Empty<KeyValuePair<string, string>>());
+            return from result in results
+                   from member in result.MemberNames.DefaultIfEmpty(string.Empty)
+                   select new KeyValuePair<string, string>(member, result.ErrorMessage);
         }
     }
 
     /// <summary>
     /// Always valid: the service of view models that declare none.
     /// </summary>
-    internal sealed class NullValidationService : IValidationService
+    internal sealed class NullValidationService : AbstractValidationService
     {
-        public bool Validate()
+        protected override IEnumerable<KeyValuePair<string, string>> FindErrors()
         {
-            return true;
-        }
-
-        public IEnumerable<string> InvalidProperties
-        {
-            get { return Enumerable.Empty<string>(); }
-        }
-
-        public IEnumerable<string> GetPropertyErrors(string propertyName)
-        {
-            return Enumerable.Empty<string>();
-        }
-
-        public void Reset()
-        {
-        }
-    }
-
-    /// <summary>
-    /// The errors of the last validation, by property name.
-    /// </summary>
-    internal sealed class ValidationErrors
-    {
-        private readonly object syncRoot = new object();
-        private ILookup<string, string> errors = new string[0].ToLookup(e => e);
-
-        /// <summary>
-        /// Keeps the failures and tells whether there are none.
-        /// </summary>
-        public bool Set(IEnumerable<KeyValuePair<string, string>> failures)
-        {
-            var lookup = failures.ToLookup(f => f.Key, f => f.Value);
-            lock (this.syncRoot)
-            {
-                this.errors = lookup;
-            }
-
-            return lookup.Count == 0;
-        }
-
-        public IEnumerable<string> InvalidProperties
-        {
-            get
-            {
-                lock (this.syncRoot)
-                {
-                    return this.errors.Select(g => g.Key).ToArray();
-                }
-            }
-        }
-
-        public IEnumerable<string> Get(string propertyName)
-        {
-            lock (this.syncRoot)
-            {
-                return this.errors[propertyName ?? string.Empty].ToArray();
-            }
+            return Enumerable.Empty<KeyValuePair<string, string>>();
         }
     }
 }
