@@ -15,15 +15,6 @@ namespace Topics.Radical.Windows.Markup
     [MarkupExtensionReturnType(typeof(ICommand))]
     public class AutoCommandBinding : MarkupExtension
     {
-        public AutoCommandBinding()
-        {
-        }
-
-        public AutoCommandBinding(string path)
-        {
-            this.Path = path;
-        }
-
         public string Path { get; set; }
 
         public override object ProvideValue(IServiceProvider serviceProvider)

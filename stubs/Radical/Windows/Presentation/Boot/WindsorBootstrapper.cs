@@ -21,44 +21,25 @@ namespace Topics.Radical.Windows.Presentation.Boot
         private static readonly MethodInfo subscribeHandler = typeof(WindsorBootstrapper).GetMethod("SubscribeHandler", BindingFlags.Static | BindingFlags.NonPublic);
 
         /// <summary>
-        /// Registers, as singletons, the container itself, IDispatcher (over the current thread's
-        /// dispatcher), IMessageBroker, IConventionsHandler and IViewResolver, each only when the
-        /// container has none yet. The view services are built on first resolve.
+        /// Registers, as singletons, IDispatcher (over the current thread's dispatcher, unless the
+        /// container has one already), IMessageBroker, IConventionsHandler and IViewResolver. The
+        /// view services are built on first resolve.
         /// </summary>
         public WindsorBootstrapper(IWindsorContainer container)
         {
             this.Container = container;
-
-            if (!container.Kernel.HasComponent(typeof(IWindsorContainer)))
-            {
-                container.Register(Component.For<IWindsorContainer>().Instance(container));
-            }
 
             if (!container.Kernel.HasComponent(typeof(IDispatcher)))
             {
                 container.Register(Component.For<IDispatcher>().Instance(new WpfDispatcher(Dispatcher.CurrentDispatcher)));
             }
 
-            if (!container.Kernel.HasComponent(typeof(IMessageBroker)))
-            {
-                container.Register(Component.For<IMessageBroker>().ImplementedBy<MessageBroker>().LifestyleSingleton());
-            }
-
-            // Built by factory methods, so that no PresentationFramework type is loaded before a
-            // view service is resolved.
-            if (!container.Kernel.HasComponent(typeof(IConventionsHandler)))
-            {
-                container.Register(Component.For<IConventionsHandler>()
-                    .UsingFactoryMethod<IConventionsHandler>(k => new DefaultConventionsHandler(k.Resolve<IWindsorContainer>()))
-                    .LifestyleSingleton());
-            }
-
-            if (!container.Kernel.HasComponent(typeof(IViewResolver)))
-            {
-                container.Register(Component.For<IViewResolver>()
-                    .UsingFactoryMethod<IViewResolver>(k => new DefaultViewResolver(k.Resolve<IWindsorContainer>(), k.Resolve<IMessageBroker>(), k.Resolve<IConventionsHandler>()))
-                    .LifestyleSingleton());
-            }
+            // The view services are built by factory methods, so that no PresentationFramework
+            // type is loaded before one of them is resolved.
+            container.Register(
+                Component.For<IMessageBroker>().ImplementedBy<MessageBroker>(),
+                Component.For<IConventionsHandler>().UsingFactoryMethod<IConventionsHandler>(k => new DefaultConventionsHandler(container)),
+                Component.For<IViewResolver>().UsingFactoryMethod<IViewResolver>(k => new DefaultViewResolver(container, k.Resolve<IMessageBroker>(), k.Resolve<IConventionsHandler>())));
         }
 
         public IWindsorContainer Container { get; private set; }

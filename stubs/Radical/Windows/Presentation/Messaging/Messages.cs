@@ -36,13 +36,13 @@ namespace Topics.Radical.Windows.Presentation.Messaging
     {
     }
 
+    /// <summary>
+    /// Nothing reads the reason, so it is not kept.
+    /// </summary>
     public class ApplicationShutdown
     {
         public ApplicationShutdown(ApplicationShutdownReason reason)
         {
-            this.Reason = reason;
         }
-
-        public ApplicationShutdownReason Reason { get; private set; }
     }
 }

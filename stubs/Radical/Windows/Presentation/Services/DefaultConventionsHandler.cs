@@ -1,6 +1,5 @@
-// Stand-in for the Radical framework's conventions handler (Topics.Radical.Windows.Presentation.Services). Uses PresentationFramework.
+// Stand-in for the Radical framework: the IConventionsHandler the bootstrapper registers. Uses PresentationFramework.
 using System;
-using System.Linq;
 using System.Windows;
 using Castle.Windsor;
 using Topics.Radical.Windows.Presentation.ComponentModel;
@@ -14,7 +13,6 @@ namespace Topics.Radical.Windows.Presentation.Services
         public DefaultConventionsHandler(IWindsorContainer container)
         {
             this.container = container;
-            this.ViewReleaseHandler = this.ReleaseView;
         }
 
         public ViewDataContextSearchBehavior DefaultViewDataContextSearchBehavior
@@ -26,7 +24,10 @@ namespace Topics.Radical.Windows.Presentation.Services
         /// Unless the view class is [ViewManualRelease] and the behavior is Default: unbinds the view
         /// model and releases it and the view through the container (which disposes what it built).
         /// </summary>
-        public Action<DependencyObject, ViewReleaseBehavior> ViewReleaseHandler { get; private set; }
+        public Action<DependencyObject, ViewReleaseBehavior> ViewReleaseHandler
+        {
+            get { return this.ReleaseView; }
+        }
 
         public object GetViewDataContext(DependencyObject view, ViewDataContextSearchBehavior behavior)
         {
@@ -34,28 +35,13 @@ namespace Topics.Radical.Windows.Presentation.Services
         }
 
         /// <summary>
-        /// The window of the view model's view; else an open window bound to the view model.
+        /// The window of the view model's view.
         /// </summary>
         public Window FindHostingWindowOf(object viewModel)
         {
             var aware = viewModel as IViewModel;
             var view = aware == null ? null : aware.View;
-            if (view != null)
-            {
-                var window = view as Window ?? Window.GetWindow(view);
-                if (window != null)
-                {
-                    return window;
-                }
-            }
-
-            var application = Application.Current;
-            if (application == null || viewModel == null)
-            {
-                return null;
-            }
-
-            return application.Windows.OfType<Window>().FirstOrDefault(w => ReferenceEquals(w.DataContext, viewModel));
+            return view == null ? null : view as Window ?? Window.GetWindow(view);
         }
 
         private void ReleaseView(DependencyObject view, ViewReleaseBehavior behavior)

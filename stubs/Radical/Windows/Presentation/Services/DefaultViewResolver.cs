@@ -1,4 +1,4 @@
-// Stand-in for the Radical framework's view resolver (Topics.Radical.Windows.Presentation.Services). Uses PresentationFramework.
+// Stand-in for the Radical framework: the IViewResolver the bootstrapper registers. Uses PresentationFramework.
 using System;
 using System.Windows;
 using Castle.MicroKernel.Registration;
@@ -34,24 +34,13 @@ namespace Topics.Radical.Windows.Presentation.Services
         public T GetView<T, TViewModel>(Action<TViewModel> interceptor) where T : DependencyObject
         {
             var view = (T)this.Resolve(typeof(T));
-
-            var viewModelType = typeof(T).Assembly.GetType(typeof(T).FullName + "Model", false);
-            if (viewModelType == null && typeof(TViewModel) != typeof(object))
+            var viewModel = this.Resolve(typeof(T).Assembly.GetType(typeof(T).FullName + "Model", true));
+            if (interceptor != null)
             {
-                viewModelType = typeof(TViewModel);
+                interceptor((TViewModel)viewModel);
             }
 
-            if (viewModelType != null)
-            {
-                var viewModel = this.Resolve(viewModelType);
-                if (interceptor != null)
-                {
-                    interceptor((TViewModel)viewModel);
-                }
-
-                this.Bind(view, viewModel);
-            }
-
+            this.Bind(view, viewModel);
             return view;
         }
 
@@ -108,16 +97,6 @@ namespace Topics.Radical.Windows.Presentation.Services
                         Close(window, m.DialogResult);
                     }
                 });
-            }
-            else if (element != null)
-            {
-                RoutedEventHandler onLoaded = null;
-                onLoaded = (s, e) =>
-                {
-                    element.Loaded -= onLoaded;
-                    this.OnShown(viewModel);
-                };
-                element.Loaded += onLoaded;
             }
         }
 
