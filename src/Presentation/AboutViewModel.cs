@@ -19,7 +19,7 @@ namespace VELNORA.Desktop.Presentation
 
         public string WindowTitle
         {
-            get { return NotificationIcon.AboutLabel.Replace("{applicationName}", this.ApplicationName); }
+            get { return NotificationIcon.AboutLabel; }
         }
 
         public string ApplicationName

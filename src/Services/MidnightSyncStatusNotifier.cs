@@ -36,7 +36,7 @@ namespace VELNORA.Desktop.Services {
         /// <summary>
         /// One second past the coming midnight, so the tick never lands on the old day.
         /// </summary>
-        internal static TimeSpan TimeToNextMidnight(DateTime now) {
+        private static TimeSpan TimeToNextMidnight(DateTime now) {
             return now.Date.AddDays(1).AddSeconds(1) - now;
         }
     }
