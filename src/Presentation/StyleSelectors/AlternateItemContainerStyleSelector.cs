@@ -34,7 +34,7 @@ namespace VELNORA.Desktop.Presentation.StyleSelectors
             if (itemsControl != null)
             {
                 //check which style should be applied
-                if (itemsControl.AlternationCount == 0)
+                if (ItemsControl.GetAlternationIndex(container) % 2 == 0)
                 {
                     return EvenStyle;
                 }
