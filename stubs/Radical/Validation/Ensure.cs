@@ -53,7 +53,7 @@ namespace Topics.Radical.Validation
         {
             if (this.obj == null)
             {
-                throw new ArgumentNullException(this.name, this.message ?? string.Format("{0} cannot be null.", this.name ?? "The value"));
+                throw this.message == null ? new ArgumentNullException(this.name) : new ArgumentNullException(this.name, this.message);
             }
 
             return this;
@@ -63,7 +63,7 @@ namespace Topics.Radical.Validation
         {
             if (!predicate(this.obj))
             {
-                throw new ArgumentException(this.message ?? string.Format("{0} does not satisfy the condition.", this.name ?? "The value"), this.name);
+                throw new ArgumentException(this.message, this.name);
             }
 
             return this;

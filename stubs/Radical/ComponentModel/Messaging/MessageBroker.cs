@@ -1,4 +1,4 @@
-// Stand-in for the Radical framework's message broker (Topics.Radical.ComponentModel.Messaging.MessageBroker).
+// Stand-in for the Radical framework: the IMessageBroker the bootstrapper registers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,11 +17,6 @@ namespace Topics.Radical.ComponentModel.Messaging
 
         public MessageBroker(IDispatcher dispatcher)
         {
-            if (dispatcher == null)
-            {
-                throw new ArgumentNullException("dispatcher");
-            }
-
             this.dispatcher = dispatcher;
         }
 
@@ -32,16 +27,6 @@ namespace Topics.Radical.ComponentModel.Messaging
 
         public void Subscribe<T>(object subscriber, InvocationModel invocationModel, Action<object, T> callback)
         {
-            if (subscriber == null)
-            {
-                throw new ArgumentNullException("subscriber");
-            }
-
-            if (callback == null)
-            {
-                throw new ArgumentNullException("callback");
-            }
-
             var subscription = new Subscription(subscriber, typeof(T), invocationModel, (s, m) => callback(s, (T)m));
             lock (this.syncRoot)
             {
@@ -64,11 +49,6 @@ namespace Topics.Radical.ComponentModel.Messaging
 
         public void Broadcast(object sender, object message)
         {
-            if (message == null)
-            {
-                throw new ArgumentNullException("message");
-            }
-
             Subscription[] targets;
             lock (this.syncRoot)
             {

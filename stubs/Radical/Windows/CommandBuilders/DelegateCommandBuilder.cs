@@ -31,8 +31,8 @@ namespace Topics.Radical.Windows.CommandBuilders
     }
 
     /// <summary>
-    /// Turns a property path ("Method" or "Property.Method") into a command that calls that method
-    /// (public or not) of the data context, gated by its Can&lt;Method&gt; bool property.
+    /// Turns a property path naming a method into a command that calls that method (public or not)
+    /// of the data context, gated by its Can&lt;Method&gt; bool property.
     /// </summary>
     public class DelegateCommandBuilder
     {
@@ -45,48 +45,21 @@ namespace Topics.Radical.Windows.CommandBuilders
 
         public bool TryGenerateCommandData(PropertyPath path, object dataContext, out CommandData data)
         {
-            data = null;
-            var segments = path.Path.Split('.');
-            var target = dataContext;
-            for (var i = 0; i < segments.Length - 1 && target != null; i++)
-            {
-                var property = FindProperty(target.GetType(), segments[i]);
-                target = property == null ? null : property.GetValue(target, null);
-            }
-
-            if (target == null)
-            {
-                return false;
-            }
-
-            var name = segments[segments.Length - 1];
-            var method = target.GetType().GetMethods(Members)
+            var name = path.Path;
+            var type = dataContext.GetType();
+            var method = type.GetMethods(Members)
                 .Where(m => m.Name == name && !m.IsGenericMethodDefinition && m.GetParameters().Length <= 1)
                 .OrderBy(m => m.GetParameters().Length)
                 .FirstOrDefault();
-            if (method == null)
-            {
-                return false;
-            }
+            var canExecute = type.GetProperties(Members).FirstOrDefault(p => p.Name == "Can" + name && p.PropertyType == typeof(bool));
 
-            var canExecute = FindProperty(target.GetType(), "Can" + name);
-            if (canExecute != null && canExecute.PropertyType != typeof(bool))
-            {
-                canExecute = null;
-            }
-
-            data = new CommandData(target, method, canExecute);
-            return true;
+            data = method == null ? null : new CommandData(dataContext, method, canExecute);
+            return data != null;
         }
 
         public IDelegateCommand CreateCommand(CommandData data)
         {
             return new MethodCommand(data);
-        }
-
-        private static PropertyInfo FindProperty(Type type, string name)
-        {
-            return type.GetProperties(Members).FirstOrDefault(p => p.Name == name && p.GetIndexParameters().Length == 0);
         }
 
         /// <summary>

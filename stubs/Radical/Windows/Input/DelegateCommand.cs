@@ -39,10 +39,7 @@ namespace Topics.Radical.Windows.Input
 
         public void Execute(object parameter)
         {
-            if (this.execute != null)
-            {
-                this.execute(parameter);
-            }
+            this.execute(parameter);
         }
     }
 }

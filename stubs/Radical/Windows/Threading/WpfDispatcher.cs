@@ -1,4 +1,4 @@
-// Stand-in for the Radical framework's WPF dispatcher (Topics.Radical.Windows.Threading.WpfDispatcher).
+// Stand-in for the Radical framework: the IDispatcher the bootstrapper registers, over a WindowsBase dispatcher.
 using System;
 using System.Windows.Threading;
 using Topics.Radical.ComponentModel;
@@ -15,11 +15,6 @@ namespace Topics.Radical.Windows.Threading
 
         public WpfDispatcher(Dispatcher dispatcher)
         {
-            if (dispatcher == null)
-            {
-                throw new ArgumentNullException("dispatcher");
-            }
-
             this.dispatcher = dispatcher;
         }
 
