@@ -476,7 +476,7 @@ namespace VELNORA.Desktop.Presentation
 
                     if (loginResult.Forbidden)
                     {
-                        string errorMsg = Resources.Localization.WelcomeWizard.LoginPage_LoginPaymentRequiredErrorText;
+                        string errorMsg = Resources.Localization.WelcomeWizard.LoginPage_LoginPaymentRequiredErrorText.Replace("{cloudName}", Properties.Settings.Default.CloudName);
                         _broker.Broadcast(this, new ShowErrorMessage(errorMsg));
                         PointBrowserToLoginPage();
                         return;
