@@ -1,4 +1,4 @@
-// Stand-in for the Radical framework's Castle Windsor bootstrapper (Topics.Radical.Windows.Presentation.Boot.WindsorBootstrapper).
+// Stand-in for the Radical framework: the bootstrapper on Castle Windsor that the program starts with.
 using System.Reflection;
 using System.Windows.Threading;
 using Castle.MicroKernel.Registration;
