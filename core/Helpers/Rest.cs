@@ -15,6 +15,7 @@ namespace VELNORA.Helpers
     {
         public const string SessionHeader = "X-Sapi-Session";
         public const string FormContentType = "application/x-www-form-urlencoded";
+        private const string ErrorCodeKey = "VELNORA.ErrorCode";
 
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         private readonly IApplicationConfiguration configuration;
@@ -106,11 +107,45 @@ namespace VELNORA.Helpers
         }
 
         /// <summary>
-        /// Sends the request and reads its JSON answer; an error status throws the WebException.
+        /// Sends the request. An error status throws the WebException, its answer closed (the status can
+        /// still be read) and the service's error code from its body kept for ErrorCodeOf.
+        /// </summary>
+        internal static WebResponse Send(WebRequest request)
+        {
+            try
+            {
+                return request.GetResponse();
+            }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                try
+                {
+                    using (var reader = new StreamReader(ex.Response.GetResponseStream(), Encoding.UTF8))
+                    {
+                        var json = Json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
+                        int code;
+                        if (json != null && int.TryParse(GetString(json, "code"), out code))
+                        {
+                            ex.Data[ErrorCodeKey] = code;
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                    // No readable error body: the HTTP status is the code.
+                }
+
+                ex.Response.Close();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Sends the request and reads its JSON answer; an error status throws as Send does.
         /// </summary>
         internal static Dictionary<string, object> GetJson(WebRequest request)
         {
-            using (var response = request.GetResponse())
+            using (var response = Send(request))
             using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
             {
                 var text = reader.ReadToEnd();
@@ -135,38 +170,11 @@ namespace VELNORA.Helpers
 
         /// <summary>
         /// The error code of a failed call: the service's code from the error body, else the HTTP status, else -1.
-        /// The response is left open, so its status can still be read from the exception.
         /// </summary>
         internal static int ErrorCodeOf(WebException ex)
         {
             var status = StatusOf(ex);
-            if (status == null)
-            {
-                return -1;
-            }
-
-            try
-            {
-                var stream = ex.Response.GetResponseStream();
-                string text;
-                using (var reader = new StreamReader(stream, Encoding.UTF8))
-                {
-                    text = reader.ReadToEnd();
-                }
-
-                var json = Json.Deserialize<Dictionary<string, object>>(text);
-                int code;
-                if (json != null && int.TryParse(GetString(json, "code"), out code))
-                {
-                    return code;
-                }
-            }
-            catch (Exception)
-            {
-                // No readable error body: the HTTP status is the code.
-            }
-
-            return (int)status.Value;
+            return status == null ? -1 : (ex.Data[ErrorCodeKey] as int?) ?? (int)status.Value;
         }
     }
 }

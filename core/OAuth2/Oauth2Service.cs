@@ -105,7 +105,7 @@ namespace VELNORA.ComponentModel
                     }
 
                     Rest.WriteBody(request, Rest.FormContentType, Encoding.UTF8.GetBytes(form));
-                    request.GetResponse().Close();
+                    Rest.Send(request).Close();
                     return new RevokeAccessTokenResult { Succedeed = true };
                 }
                 catch (Exception ex)

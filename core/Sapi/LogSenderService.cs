@@ -31,7 +31,7 @@ namespace VELNORA.ComponentModel
                 {
                     var request = this.rest.CreateHttpRequest(Rest.Combine(this.configuration.ServiceBaseUrl, "sapi/logs"), "POST", "", "", this.configuration.SessionId);
                     Rest.WriteBody(request, "application/zip", file ?? new byte[0]);
-                    using (var response = (HttpWebResponse)request.GetResponse())
+                    using (var response = (HttpWebResponse)Rest.Send(request))
                     {
                         return response.StatusCode;
                     }

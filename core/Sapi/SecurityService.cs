@@ -110,7 +110,7 @@ namespace VELNORA.ComponentModel
                 try
                 {
                     var request = this.rest.CreatePostHttpRequest(Rest.Combine(this.Server, "sapi/logout"), Rest.FormContentType, "", "", "", this.configuration.SessionId);
-                    request.GetResponse().Close();
+                    Rest.Send(request).Close();
                 }
                 catch (Exception ex)
                 {
@@ -223,7 +223,7 @@ namespace VELNORA.ComponentModel
                 try
                 {
                     var request = this.rest.CreatePostHttpRequest(Rest.Combine(this.Server, "sapi/report"), "text/plain; charset=utf-8", report, "", "", this.configuration.SessionId);
-                    request.GetResponse().Close();
+                    Rest.Send(request).Close();
                 }
                 catch (WebException ex)
                 {

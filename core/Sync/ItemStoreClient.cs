@@ -70,7 +70,6 @@ namespace VELNORA.Sync
                     throw;
                 }
 
-                ex.Response.Close();
                 Rest.WriteBody(request, Rest.FormContentType, Encoding.UTF8.GetBytes(Rest.Form("username", username, "password", password)));
                 this.configuration.SessionId = Rest.GetString(Rest.GetJson(request), "sessionId");
             }
@@ -117,7 +116,7 @@ namespace VELNORA.Sync
                 }
             }
 
-            request.GetResponse().Close();
+            Rest.Send(request).Close();
         }
 
         /// <summary>
@@ -140,7 +139,7 @@ namespace VELNORA.Sync
 
         private WebResponse Send(string method, Uri uri)
         {
-            return this.rest.CreateHttpRequest(uri, method, null, null, this.configuration.SessionId).GetResponse();
+            return Rest.Send(this.rest.CreateHttpRequest(uri, method, null, null, this.configuration.SessionId));
         }
 
         private Uri ItemUri(string sourceKey, string path)

@@ -209,11 +209,6 @@ namespace VELNORA.Sync
             catch (WebException ex)
             {
                 end = FaultOf(ex);
-                if (ex.Response != null)
-                {
-                    ex.Response.Close();
-                }
-
                 SyncLog.Write("Service call failed: {0}", ex.Message);
                 this.SetSourceErrors(end);
             }
