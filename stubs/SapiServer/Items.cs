@@ -35,11 +35,6 @@ namespace SapiServer
         /// </summary>
         private void GetItem(Call call)
         {
-            if (!this.Authorize(call))
-            {
-                return;
-            }
-
             string root;
             string file;
             string path;
@@ -86,11 +81,6 @@ namespace SapiServer
         /// </summary>
         private void PutItem(Call call)
         {
-            if (!this.Authorize(call))
-            {
-                return;
-            }
-
             string root;
             string file;
             string path;
@@ -121,11 +111,6 @@ namespace SapiServer
 
         private void DeleteItem(Call call)
         {
-            if (!this.Authorize(call))
-            {
-                return;
-            }
-
             string root;
             string file;
             string path;
@@ -154,16 +139,22 @@ namespace SapiServer
         }
 
         /// <summary>
-        /// The source's folder and, when the call names an item, its file; answers 400 itself for a bad name.
+        /// Checks the session, then gives the source's folder and, when the call names an item, its file;
+        /// answers 401/402, or 400 for a bad name, itself.
         /// </summary>
         private bool ResolveItem(Call call, out string root, out string file, out string path)
         {
-            var rest = call.PathRest ?? "";
+            var rest = call.PathRest;
             var slash = rest.IndexOf('/');
             var source = slash < 0 ? rest : rest.Substring(0, slash);
             path = slash < 0 ? "" : rest.Substring(slash + 1);
             root = null;
             file = null;
+
+            if (!this.Authorize(call))
+            {
+                return false;
+            }
 
             if (source.Length == 0 || source.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || source == "." || source == "..")
             {

@@ -2,6 +2,7 @@
 // their revocation, and the logout that ends the SAPI sessions opened with a token.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Text;
 using System.Web;
@@ -18,7 +19,7 @@ namespace SapiServer
 
         private void MapOAuth2Routes()
         {
-            this.Map("GET", "/oauth2/authorize", call => this.ShowLoginForm(call, call.Query["client_id"], call.Query["state"], call.Query["redirect_uri"], call.Query["scope"], call.Query["response_type"], null));
+            this.Map("GET", "/oauth2/authorize", call => this.ShowLoginForm(call, call.Query, null));
             this.Map("POST", "/oauth2/authorize", this.SignIn);
             this.Map("GET", "/oauth2/callback", call => call.AnswerText(200, "text/html; charset=utf-8", "<!DOCTYPE html><html><head><title>Signed in</title></head><body>Signed in.</body></html>"));
             this.Map("POST", "/oauth2/token", this.IssueToken);
@@ -26,14 +27,11 @@ namespace SapiServer
             this.Map("POST", "/oauth2/logout", this.OAuth2Logout);
         }
 
-        private void ShowLoginForm(Call call, string clientId, string state, string redirectUri, string scope, string responseType, string error)
+        /// <summary>
+        /// The login form, carrying the authorize call's client_id, state, redirect_uri and scope.
+        /// </summary>
+        private void ShowLoginForm(Call call, NameValueCollection parameters, string error)
         {
-            if (responseType != "code" || string.IsNullOrEmpty(clientId))
-            {
-                call.AnswerText(400, "text/html; charset=utf-8", "<!DOCTYPE html><html><head><title>error=invalid_request</title></head><body>response_type must be code and client_id is needed.</body></html>");
-                return;
-            }
-
             var html = new StringBuilder();
             html.Append("<!DOCTYPE html><html><head><title>Sign in</title></head><body>");
             if (error != null)
@@ -42,19 +40,14 @@ namespace SapiServer
             }
 
             html.Append("<form method=\"post\" action=\"authorize\">");
-            AppendHidden(html, "response_type", responseType);
-            AppendHidden(html, "client_id", clientId);
-            AppendHidden(html, "state", state);
-            AppendHidden(html, "redirect_uri", redirectUri);
-            AppendHidden(html, "scope", scope);
+            foreach (var name in new[] { "client_id", "state", "redirect_uri", "scope" })
+            {
+                html.AppendFormat("<input type=\"hidden\" name=\"{0}\" value=\"{1}\">", name, HttpUtility.HtmlAttributeEncode(parameters[name] ?? ""));
+            }
+
             html.Append("<p>User <input name=\"username\"></p><p>Password <input type=\"password\" name=\"password\"></p>");
             html.Append("<p><button type=\"submit\">Sign in</button></p></form></body></html>");
             call.AnswerText(200, "text/html; charset=utf-8", html.ToString());
-        }
-
-        private static void AppendHidden(StringBuilder html, string name, string value)
-        {
-            html.AppendFormat("<input type=\"hidden\" name=\"{0}\" value=\"{1}\">", name, HttpUtility.HtmlAttributeEncode(value ?? ""));
         }
 
         private void SignIn(Call call)
@@ -63,7 +56,7 @@ namespace SapiServer
             var user = form["username"] ?? "";
             if (!this.CheckPassword(user, form["password"] ?? ""))
             {
-                this.ShowLoginForm(call, form["client_id"], form["state"], form["redirect_uri"], form["scope"], form["response_type"], "Wrong user name or password.");
+                this.ShowLoginForm(call, form, "Wrong user name or password.");
                 return;
             }
 
@@ -103,25 +96,7 @@ namespace SapiServer
                 clientId = pair.Split(':')[0];
             }
 
-            if (string.IsNullOrEmpty(clientId))
-            {
-                FailOAuth2(call, 401, "invalid_client", "No client id.");
-                return;
-            }
-
-            if (form["grant_type"] != "authorization_code")
-            {
-                FailOAuth2(call, 400, "unsupported_grant_type", "Only authorization_code is supported.");
-                return;
-            }
-
-            var code = form["code"];
-            if (string.IsNullOrEmpty(code))
-            {
-                FailOAuth2(call, 400, "invalid_request", "No code.");
-                return;
-            }
-
+            var code = form["code"] ?? "";
             Grant grant;
             lock (this.SyncRoot)
             {
@@ -133,7 +108,7 @@ namespace SapiServer
 
             if (grant == null || grant.Expires < DateTime.UtcNow || grant.ClientId != clientId || grant.RedirectUri != (form["redirect_uri"] ?? ""))
             {
-                FailOAuth2(call, 400, "invalid_grant", "Unknown, used or expired code, or another client or redirect URI.");
+                call.Answer(400, new Dictionary<string, object> { { "error", "invalid_grant" }, { "error_description", "Unknown, used or expired code, or another client or redirect URI." } });
                 return;
             }
 
@@ -173,13 +148,7 @@ namespace SapiServer
 
         private void OAuth2Logout(Call call)
         {
-            var token = call.Query["access_token"];
-            if (string.IsNullOrEmpty(token))
-            {
-                FailOAuth2(call, 400, "invalid_request", "No access_token.");
-                return;
-            }
-
+            var token = call.Query["access_token"] ?? "";
             lock (this.SyncRoot)
             {
                 foreach (var id in this.sessions.Where(s => s.Value.AccessToken == token).Select(s => s.Key).ToList())
@@ -203,11 +172,6 @@ namespace SapiServer
 
                 return null;
             }
-        }
-
-        private static void FailOAuth2(Call call, int status, string error, string description)
-        {
-            call.Answer(status, new Dictionary<string, object> { { "error", error }, { "error_description", description } });
         }
 
         private class Grant

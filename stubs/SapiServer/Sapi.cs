@@ -71,21 +71,12 @@ namespace SapiServer
 
         private void Logout(Call call)
         {
-            var id = call.Request.Headers[SessionHeader] ?? "";
-            bool known;
             lock (this.SyncRoot)
             {
-                known = this.sessions.Remove(id);
+                this.sessions.Remove(call.Request.Headers[SessionHeader] ?? "");
             }
 
-            if (known)
-            {
-                call.Answer(200, null);
-            }
-            else
-            {
-                call.Fail(401, "No valid session.");
-            }
+            call.Answer(200, null);
         }
 
         private void GetAccount(Call call)
@@ -174,12 +165,6 @@ namespace SapiServer
             }
 
             var body = call.ReadBody();
-            if (body.Length == 0)
-            {
-                call.Fail(400, "Empty body.");
-                return;
-            }
-
             lock (this.SyncRoot)
             {
                 var folder = this.UserFolder(area, call.User);

@@ -38,7 +38,6 @@ namespace SapiServer
             this.listener.Prefixes.Add(prefixUrl);
             this.basePath = new Uri(prefixUrl).AbsolutePath;
             this.DataFolder = Path.GetFullPath(dataFolder);
-            this.SyncRoot = new object();
             Directory.CreateDirectory(this.DataFolder);
 
             this.MapSapiRoutes();
@@ -53,7 +52,7 @@ namespace SapiServer
 
         public string DataFolder { get; private set; }
 
-        private object SyncRoot { get; set; }
+        private object SyncRoot { get; } = new object();
 
         public void Start()
         {
@@ -101,17 +100,10 @@ namespace SapiServer
         /// </summary>
         private bool Authorize(Call call)
         {
-            var id = call.Request.Headers[SessionHeader];
-            Session session = null;
-            bool subscribed;
+            Session session;
             lock (this.SyncRoot)
             {
-                if (!string.IsNullOrEmpty(id))
-                {
-                    this.sessions.TryGetValue(id, out session);
-                }
-
-                subscribed = session != null && this.subscriptions.Contains(session.User);
+                this.sessions.TryGetValue(call.Request.Headers[SessionHeader] ?? "", out session);
             }
 
             if (session == null)
@@ -120,14 +112,13 @@ namespace SapiServer
                 return false;
             }
 
-            if (!subscribed)
+            if (!this.HasSubscription(session.User))
             {
                 call.Fail(402, "The account has no subscription.");
                 return false;
             }
 
             call.User = session.User;
-            call.SessionId = id;
             return true;
         }
 
@@ -228,11 +219,10 @@ namespace SapiServer
                 var path = context.Request.Url.AbsolutePath;
                 path = path.StartsWith(this.basePath) ? "/" + path.Substring(this.basePath.Length) : path;
 
-                var matching = this.routes.Where(r => r.Path.EndsWith("/") ? path.StartsWith(r.Path) : path == r.Path).ToList();
-                var route = matching.FirstOrDefault(r => r.Method == context.Request.HttpMethod);
+                var route = this.routes.FirstOrDefault(r => r.Method == context.Request.HttpMethod && (r.Path.EndsWith("/") ? path.StartsWith(r.Path) : path == r.Path));
                 if (route == null)
                 {
-                    call.Fail(matching.Count == 0 ? 404 : 405, "No such call: " + context.Request.HttpMethod + " " + path);
+                    call.Fail(404, "No such call: " + context.Request.HttpMethod + " " + path);
                     return;
                 }
 
@@ -295,8 +285,6 @@ namespace SapiServer
 
             public string User { get; internal set; }
 
-            public string SessionId { get; internal set; }
-
             public NameValueCollection Query
             {
                 get { return this.Request.QueryString; }
@@ -311,14 +299,9 @@ namespace SapiServer
                 }
             }
 
-            public string ReadText()
-            {
-                return Encoding.UTF8.GetString(this.ReadBody());
-            }
-
             public NameValueCollection ReadForm()
             {
-                return HttpUtility.ParseQueryString(this.ReadText(), Encoding.UTF8);
+                return HttpUtility.ParseQueryString(Encoding.UTF8.GetString(this.ReadBody()), Encoding.UTF8);
             }
 
             public void Answer(int status, object json)
