@@ -73,11 +73,6 @@ namespace VELNORA
             this.WriteEntry(eventType, message);
         }
 
-        public override void TraceData(TraceEventCache eventCache, string source, TraceEventType eventType, int id, object data)
-        {
-            this.WriteEntry(eventType, Convert.ToString(data, CultureInfo.InvariantCulture));
-        }
-
         public override void Write(string message)
         {
             this.Append(message);

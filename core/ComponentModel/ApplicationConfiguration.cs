@@ -95,7 +95,7 @@ namespace VELNORA.ComponentModel
         /// Writes the whole configuration (through a temporary file, so a failure leaves the
         /// previous file whole).
         /// </summary>
-        public void Save()
+        private void Save()
         {
             lock (this.syncRoot)
             {

@@ -11,7 +11,6 @@ namespace VELNORA.ComponentModel
     public interface IApplicationConfiguration
     {
         bool Initialize();
-        void Save();
 
         /// <summary>True until the welcome wizard has completed (the first login).</summary>
         bool IsFirstRun { get; }

@@ -15,12 +15,11 @@ namespace VELNORA.ComponentModel
         bool HasError { get; }
         SourceErrors LastError { get; }
         void SetError(SourceErrors error);
-        void ClearError();
     }
 
     public interface IFileSystemSourceConfiguration : ISourceConfiguration
     {
-        SyncDirections SyncDirection { get; set; }
+        SyncDirections SyncDirection { get; }
         string DownloadDirectory { get; set; }
         string OfflineFolderEnabled { get; set; }
         long SyncItemMaxSize { get; set; }

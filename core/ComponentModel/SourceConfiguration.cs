@@ -51,11 +51,6 @@ namespace VELNORA.ComponentModel
         {
             this.owner.Change(s => this.state.LastError = error);
         }
-
-        public void ClearError()
-        {
-            this.owner.Change(s => this.state.LastError = SourceErrors.None);
-        }
     }
 
     internal class FileSystemSourceConfiguration : SourceConfiguration, IFileSystemSourceConfiguration
@@ -68,7 +63,6 @@ namespace VELNORA.ComponentModel
         public SyncDirections SyncDirection
         {
             get { return this.state.SyncDirection; }
-            set { this.owner.Change(s => this.state.SyncDirection = value); }
         }
 
         public string DownloadDirectory

@@ -144,7 +144,6 @@ namespace VELNORA.Data
 
             var media = entry as MediaHistoryEntry;
             var contact = entry as ContactHistoryEntry;
-            var calendar = entry as CalendarHistoryEntry;
             if (media != null)
             {
                 record["kind"] = "media";
@@ -157,12 +156,6 @@ namespace VELNORA.Data
                 record["type"] = contact.Type.ToString();
                 record["result"] = contact.Result.ToString();
             }
-            else if (calendar != null)
-            {
-                record["kind"] = "calendar";
-                record["type"] = calendar.Type.ToString();
-                record["result"] = calendar.Result.ToString();
-            }
 
             return record;
         }
@@ -172,17 +165,13 @@ namespace VELNORA.Data
             HistoryEntry entry;
             var type = (string)record["type"];
             var result = (string)record["result"];
-            switch ((string)record["kind"])
+            if ((string)record["kind"] == "media")
             {
-                case "media":
-                    entry = new MediaHistoryEntry { Type = Parse<MediaActivityType>(type), Result = Parse<MediaActivityResult>(result) };
-                    break;
-                case "contact":
-                    entry = new ContactHistoryEntry { Type = Parse<PimActivityType>(type), Result = Parse<PimActivityResult>(result) };
-                    break;
-                default:
-                    entry = new CalendarHistoryEntry { Type = Parse<PimActivityType>(type), Result = Parse<PimActivityResult>(result) };
-                    break;
+                entry = new MediaHistoryEntry { Type = Parse<MediaActivityType>(type), Result = Parse<MediaActivityResult>(result) };
+            }
+            else
+            {
+                entry = new ContactHistoryEntry { Type = Parse<PimActivityType>(type), Result = Parse<PimActivityResult>(result) };
             }
 
             entry.Id = Convert.ToInt64(record["id"], CultureInfo.InvariantCulture);

@@ -92,38 +92,21 @@ namespace VELNORA.Messaging
 
     public class ItemValidatorInfo
     {
-        public ItemValidatorInfo(string sourceKey, string itemPath, SourceErrors status)
+        public ItemValidatorInfo(SourceErrors status)
         {
-            this.SourceKey = sourceKey;
-            this.ItemPath = itemPath;
             this.Status = status;
         }
 
-        public string SourceKey { get; private set; }
-        public string ItemPath { get; private set; }
         public SourceErrors Status { get; private set; }
     }
 
     public class UpdateCompleted
     {
         /// <summary>
-        /// The exit codes an upgrade can end with.
+        /// The upgrade exit codes the tray acts on.
         /// </summary>
         public enum UpdateCompletedCode
         {
-            Success = 0,
-            Failed = 1,
-            Canceled = 2,
-            Rollback = 3,
-            FilesInUse = 4,
-            RebootRequired = 5,
-            InvalidPackage = 6,
-            AccessDenied = 7,
-            DiskFull = 8,
-            DownloadFailed = 9,
-            VersionNotNewer = 10,
-            ConfigurationMigrated = 11,
-            SettingsReset = 12,
             OfflineFolderChanged = 13
         }
 

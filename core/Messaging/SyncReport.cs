@@ -124,10 +124,8 @@ namespace VELNORA.Messaging
     {
         public ItemReport(string sourceKey)
         {
-            this.SourceKey = sourceKey;
         }
 
-        public string SourceKey { get; private set; }
         public SyncDirection Direction { get; private set; }
         public string ActivityType { get; private set; }
 

@@ -18,28 +18,13 @@ namespace VELNORA.Model
     {
         Success = 0,
         BlockedByExtensionOrSize,
-        ExcludedByInvalidChar,
-        ExcludedByName,
-        ExcludedBySize,
-        ExcludedByType,
-        ExcludedByTypeDeselected,
-        ExcludedByZeroSize,
-        ItemIllicit,
-        ItemInvalid,
-        ItemVirus,
-        LocalQuotaExceeded,
-        ServerQuotaExceeded,
-        NoSubscriptionServerQuotaExceeded,
-        NetworkError,
-        UndefinedError,
-        UnknownkError
+        UndefinedError
     }
 
     public enum PimActivityType
     {
         None = 0,
-        ContactSync,
-        CalendarSync
+        ContactSync
     }
 
     public enum PimActivityResult

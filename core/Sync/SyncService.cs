@@ -273,7 +273,7 @@ namespace VELNORA.Sync
                 source.LastUpdate = DateTime.UtcNow;
                 if (source.HasError)
                 {
-                    source.ClearError();
+                    source.SetError(SourceErrors.None);
                 }
 
                 this.Broadcast(new SyncSourceStatusChanged(source.Key, SyncSourceStatus.RefreshEnd, 0, 0));
@@ -672,7 +672,7 @@ namespace VELNORA.Sync
             run.DidWork = true;
             run.HasErrors = true;
             this.configuration.AddVolatileSourceError(sourceKey, error, itemPath);
-            this.Broadcast(new ItemValidatorInfo(sourceKey, itemPath, error));
+            this.Broadcast(new ItemValidatorInfo(error));
             this.Broadcast(new ItemValidatorChanged());
         }
 

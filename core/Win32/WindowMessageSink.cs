@@ -8,16 +8,14 @@ namespace VELNORA.Win32
     /// </summary>
     public class WndProcMessage : EventArgs
     {
-        public WndProcMessage(int message, IntPtr wParam, IntPtr lParam)
+        public WndProcMessage(int message, IntPtr wParam)
         {
             this.Message = message;
             this.WParam = wParam;
-            this.LParam = lParam;
         }
 
         public int Message { get; private set; }
         public IntPtr WParam { get; private set; }
-        public IntPtr LParam { get; private set; }
     }
 
     /// <summary>
@@ -62,7 +60,7 @@ namespace VELNORA.Win32
             var handler = this.WndProcMessageReceived;
             if (handler != null)
             {
-                handler(this, new WndProcMessage(m.Msg, m.WParam, m.LParam));
+                handler(this, new WndProcMessage(m.Msg, m.WParam));
             }
         }
 
