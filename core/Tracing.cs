@@ -25,7 +25,7 @@ namespace VELNORA
                 {
                     var source = new TraceSource("VELNORA", SourceLevels.All);
                     source.Listeners.Remove("Default");
-                    source.Listeners.Add(new RollingFileTraceListener());
+                    source.Listeners.Add(new RollingFileTraceListener("client.log"));
                     defaultSource = source;
                 }
 
@@ -35,23 +35,21 @@ namespace VELNORA
     }
 
     /// <summary>
-    /// Writes one line per event to client.log; when the file passes MaxFileSize it becomes
-    /// client00.log, the older ones move up one number and client04.log is dropped.
+    /// Writes one line per event to its file in the log folder (e.g. client.log); when the file passes
+    /// MaxFileSize it becomes client00.log, the older ones move up one number and client04.log is dropped.
     /// </summary>
     internal class RollingFileTraceListener : TraceListener
     {
-        internal const string FileName = "client.log";
-        internal const int ArchiveCount = 5;
-        private const long DefaultMaxFileSize = 2 * 1024 * 1024;
+        private const int ArchiveCount = 5;
+        private const long MaxFileSize = 2 * 1024 * 1024;
 
         private readonly object writeLock = new object();
+        private readonly string fileName;
 
-        public RollingFileTraceListener()
+        public RollingFileTraceListener(string fileName)
         {
-            this.MaxFileSize = DefaultMaxFileSize;
+            this.fileName = fileName;
         }
-
-        internal long MaxFileSize { get; set; }
 
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message)
         {
@@ -108,11 +106,11 @@ namespace VELNORA
                 {
                     var directory = FileSystem.GetCurrentDirectory();
                     Directory.CreateDirectory(directory);
-                    var path = Path.Combine(directory, FileName);
+                    var path = Path.Combine(directory, this.fileName);
                     var info = new FileInfo(path);
-                    if (info.Exists && info.Length >= this.MaxFileSize)
+                    if (info.Exists && info.Length >= MaxFileSize)
                     {
-                        Roll(directory, path);
+                        this.Roll(directory, path);
                     }
 
                     using (var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
@@ -130,9 +128,9 @@ namespace VELNORA
             }
         }
 
-        private static void Roll(string directory, string path)
+        private void Roll(string directory, string path)
         {
-            Func<int, string> archive = i => Path.Combine(directory, string.Format(CultureInfo.InvariantCulture, "client{0:00}.log", i));
+            Func<int, string> archive = i => Path.Combine(directory, string.Format(CultureInfo.InvariantCulture, "{0}{1:00}{2}", Path.GetFileNameWithoutExtension(this.fileName), i, Path.GetExtension(this.fileName)));
             var oldest = archive(ArchiveCount - 1);
             if (File.Exists(oldest))
             {

@@ -554,11 +554,11 @@ namespace VELNORA.ComponentModel
             }
         }
 
-        internal void Read(Action read)
+        internal T Read<T>(Func<T> read)
         {
             lock (this.syncRoot)
             {
-                read();
+                return read();
             }
         }
 
@@ -568,17 +568,9 @@ namespace VELNORA.ComponentModel
             this.sourceConfigurations.Clear();
             foreach (var source in newState.Sources)
             {
-                SourceConfiguration configuration;
-                if (source.IsFileSystem)
-                {
-                    configuration = new FileSystemSourceConfiguration(this, source);
-                }
-                else
-                {
-                    configuration = new PimSourceConfiguration(this, source);
-                }
-
-                this.sourceConfigurations[source.Key] = configuration;
+                this.sourceConfigurations[source.Key] = source.IsFileSystem
+                    ? (SourceConfiguration)new FileSystemSourceConfiguration(this, source)
+                    : new PimSourceConfiguration(this, source);
             }
         }
 

@@ -88,10 +88,9 @@ namespace VELNORA.ComponentModel
                     SyncDirection = SyncDirections.MagicFolder,
                     OfflineFolderEnabled = "0",
                     DownloadDirectory = Path.Combine(this.MagicFolderPath, "Offline"),
-                    SyncItemMaxSize = 1024L * 1024 * 1024
+                    SyncItemMaxSize = 1024L * 1024 * 1024,
+                    LocalFolders = new List<LocalMonitoredFolder> { new LocalMonitoredFolder { FullPath = this.MagicFolderPath, IsEnabled = true, IsSpecialFolder = true } }
                 };
-                folders.EnsureLists();
-                folders.LocalFolders.Add(new LocalMonitoredFolder { FullPath = this.MagicFolderPath, IsEnabled = true, IsSpecialFolder = true });
                 this.Sources.Insert(0, folders);
             }
 

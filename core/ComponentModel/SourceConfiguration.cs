@@ -87,17 +87,17 @@ namespace VELNORA.ComponentModel
 
         public IEnumerable<LocalMonitoredFolder> GetLocalMonitoredFolders()
         {
-            return this.Read(() => this.state.LocalFolders.ToList());
+            return this.owner.Read(() => this.state.LocalFolders.ToList());
         }
 
         public IEnumerable<NetworkMonitoredFolder> GetNetworkMonitoredFolders()
         {
-            return this.Read(() => this.state.NetworkFolders.ToList());
+            return this.owner.Read(() => this.state.NetworkFolders.ToList());
         }
 
         public IEnumerable<RemovableMonitoredFolder> GetRemovableMonitoredFolders()
         {
-            return this.Read(() => this.state.RemovableFolders.ToList());
+            return this.owner.Read(() => this.state.RemovableFolders.ToList());
         }
 
         public LocalMonitoredFolder AddLocalMonitoredFolder(string fullPath, bool isEnabled, bool isSpecialFolder)
@@ -163,13 +163,6 @@ namespace VELNORA.ComponentModel
             return result;
         }
 
-        private TResult Read<TResult>(Func<TResult> read)
-        {
-            TResult result = default(TResult);
-            this.owner.Read(() => result = read());
-            return result;
-        }
-
         private static bool SamePath(string a, string b)
         {
             var trim = new[] { '\\', '/', ' ' };
@@ -219,9 +212,7 @@ namespace VELNORA.ComponentModel
 
         public IEnumerable<OutlookMonitoredFolder> GetOutlookMonitoredFolders()
         {
-            List<OutlookMonitoredFolder> result = null;
-            this.owner.Read(() => result = this.state.OutlookFolders.ToList());
-            return result;
+            return this.owner.Read(() => this.state.OutlookFolders.ToList());
         }
 
         private void OnFolderChanged()

@@ -13,5 +13,10 @@ namespace VELNORA.Helpers
         {
             return (long)(utc.ToUniversalTime() - Epoch).TotalMilliseconds;
         }
+
+        internal static DateTime FromUnixTimestampInMillisecs(long milliseconds)
+        {
+            return Epoch.AddMilliseconds(milliseconds);
+        }
     }
 }

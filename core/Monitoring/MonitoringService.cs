@@ -10,6 +10,7 @@ using Topics.Radical.Diagnostics;
 using VELNORA.Messaging;
 using VELNORA.Model;
 using VELNORA.Operations;
+using VELNORA.Sync;
 
 namespace VELNORA.ComponentModel
 {
@@ -135,7 +136,7 @@ namespace VELNORA.ComponentModel
         {
             return this.configuration.Sources
                 .Select(key => this.configuration.OpenSourceConfiguration(key) as IFileSystemSourceConfiguration)
-                .Where(s => s != null && (s.SyncBehavior == SyncBehaviors.Active || s.SyncBehavior == SyncBehaviors.EnabledStandard))
+                .Where(s => s != null && SyncService.IsActive(s.SyncBehavior))
                 .ToList();
         }
 

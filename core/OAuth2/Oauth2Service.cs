@@ -56,16 +56,8 @@ namespace VELNORA.ComponentModel
                 var response = new AccessTokenResponse();
                 try
                 {
-                    var uri = Rest.Combine(this.configuration.ServiceBaseUrl, Settings.Default.OAuth2TokenPath);
-                    var request = this.CreateClientRequest(uri, clientId, clientSecret, proxyUser, proxyPassword);
                     var form = Rest.Form("grant_type", "authorization_code", "code", authCode, "redirect_uri", redirectUri);
-                    if (!this.AddClientId_SecredId_in_header)
-                    {
-                        form += "&" + Rest.Form("client_id", clientId, "client_secret", clientSecret);
-                    }
-
-                    Rest.WriteBody(request, Rest.FormContentType, Encoding.UTF8.GetBytes(form));
-                    var json = Rest.GetJson(request);
+                    var json = Rest.GetJson(this.CreateClientRequest(Settings.Default.OAuth2TokenPath, form, clientId, clientSecret, proxyUser, proxyPassword));
                     response.AccessToken = Rest.GetString(json, "access_token");
                     response.RefreshToken = Rest.GetString(json, "refresh_token");
                     response.ExpiresIn = Convert.ToInt32(Rest.GetString(json, "expires_in") ?? "0");
@@ -97,15 +89,7 @@ namespace VELNORA.ComponentModel
             {
                 try
                 {
-                    var request = this.CreateClientRequest(Rest.Combine(this.configuration.ServiceBaseUrl, revokeUri), clientId, clientSecret, proxyUser, proxyPassword);
-                    var form = Rest.Form("token", accessToken);
-                    if (!this.AddClientId_SecredId_in_header)
-                    {
-                        form += "&" + Rest.Form("client_id", clientId, "client_secret", clientSecret);
-                    }
-
-                    Rest.WriteBody(request, Rest.FormContentType, Encoding.UTF8.GetBytes(form));
-                    Rest.Send(request).Close();
+                    Rest.Send(this.CreateClientRequest(revokeUri, Rest.Form("token", accessToken), clientId, clientSecret, proxyUser, proxyPassword)).Close();
                     return new RevokeAccessTokenResult { Succedeed = true };
                 }
                 catch (Exception ex)
@@ -115,13 +99,21 @@ namespace VELNORA.ComponentModel
             });
         }
 
-        private HttpWebRequest CreateClientRequest(Uri uri, string clientId, string clientSecret, string proxyUser, string proxyPassword)
+        /// <summary>
+        /// A POST of the form to <paramref name="path"/> (relative to the service URL, or absolute), with the
+        /// client id and secret as a Basic header or form fields, and the client certificate when asked.
+        /// </summary>
+        private HttpWebRequest CreateClientRequest(string path, string form, string clientId, string clientSecret, string proxyUser, string proxyPassword)
         {
-            var request = this.rest.CreateHttpRequest(uri, "POST", proxyUser, proxyPassword, null);
+            var request = this.rest.CreateHttpRequest(Rest.Combine(this.configuration.ServiceBaseUrl, path), "POST", proxyUser, proxyPassword, null);
             if (this.AddClientId_SecredId_in_header)
             {
                 var pair = Convert.ToBase64String(Encoding.UTF8.GetBytes(clientId + ":" + clientSecret));
                 request.Headers[HttpRequestHeader.Authorization] = "Basic " + pair;
+            }
+            else
+            {
+                form += "&" + Rest.Form("client_id", clientId, "client_secret", clientSecret);
             }
 
             if (this.UseSSLClientCert)
@@ -130,6 +122,7 @@ namespace VELNORA.ComponentModel
                 request.ClientCertificates.Add(new X509Certificate2(file, this.ClientCertPasswd));
             }
 
+            Rest.WriteBody(request, Rest.FormContentType, Encoding.UTF8.GetBytes(form));
             return request;
         }
     }

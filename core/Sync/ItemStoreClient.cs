@@ -89,7 +89,7 @@ namespace VELNORA.Sync
                     {
                         Path = Rest.GetString(item, "path"),
                         Size = Convert.ToInt64(item["size"]),
-                        Modified = FromUnixMilliseconds(Convert.ToInt64(item["modified"])),
+                        Modified = Time.FromUnixTimestampInMillisecs(Convert.ToInt64(item["modified"])),
                         Hash = Rest.GetString(item, "hash")
                     });
                 }
@@ -164,11 +164,6 @@ namespace VELNORA.Sync
                 done += read;
                 progress(done);
             }
-        }
-
-        private static DateTime FromUnixMilliseconds(long milliseconds)
-        {
-            return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(milliseconds);
         }
     }
 }

@@ -753,7 +753,7 @@ namespace VELNORA.Sync
 
         #endregion
 
-        private static bool IsActive(SyncBehaviors behavior)
+        internal static bool IsActive(SyncBehaviors behavior)
         {
             return behavior == SyncBehaviors.Active || behavior == SyncBehaviors.EnabledStandard;
         }
