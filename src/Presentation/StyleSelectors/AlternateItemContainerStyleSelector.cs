@@ -4,8 +4,8 @@ using System.Windows.Controls;
 namespace VELNORA.Desktop.Presentation.StyleSelectors
 {
     /// <summary>
-    /// This class checks the value of the AlternationCount of the ItemsControl the given item container 
-    /// is in and returns the EvenStyle or OddStyle accordingly.
+    /// This class checks the alternation index of the given item container in its ItemsControl
+    /// and returns the EvenStyle or OddStyle accordingly.
     /// </summary>
     public class AlternateItemContainerStyleSelector : StyleSelector
     {
