@@ -37,8 +37,7 @@ namespace SapiServer
         {
             string root;
             string file;
-            string path;
-            if (!this.ResolveItem(call, out root, out file, out path))
+            if (!this.ResolveItem(call, out root, out file))
             {
                 return;
             }
@@ -69,7 +68,7 @@ namespace SapiServer
 
             if (content == null)
             {
-                call.Fail(404, "No such item: " + path);
+                call.Fail(404, "No such item: " + call.PathRest);
                 return;
             }
 
@@ -83,19 +82,12 @@ namespace SapiServer
         {
             string root;
             string file;
-            string path;
-            if (!this.ResolveItem(call, out root, out file, out path))
+            if (!this.ResolveItem(call, out root, out file))
             {
                 return;
             }
 
-            long modified;
-            if (file == null || !long.TryParse(call.Query["modified"], out modified))
-            {
-                call.Fail(400, "An item path and its modified time are needed.");
-                return;
-            }
-
+            var modified = long.Parse(call.Query["modified"]);
             var content = call.ReadBody();
             object item;
             lock (this.SyncRoot)
@@ -113,8 +105,7 @@ namespace SapiServer
         {
             string root;
             string file;
-            string path;
-            if (!this.ResolveItem(call, out root, out file, out path))
+            if (!this.ResolveItem(call, out root, out file))
             {
                 return;
             }
@@ -122,7 +113,7 @@ namespace SapiServer
             bool deleted = false;
             lock (this.SyncRoot)
             {
-                if (file != null && File.Exists(file))
+                if (File.Exists(file))
                 {
                     File.Delete(file);
                     deleted = true;
@@ -131,7 +122,7 @@ namespace SapiServer
 
             if (!deleted)
             {
-                call.Fail(404, "No such item: " + path);
+                call.Fail(404, "No such item: " + call.PathRest);
                 return;
             }
 
@@ -142,12 +133,12 @@ namespace SapiServer
         /// Checks the session, then gives the source's folder and, when the call names an item, its file;
         /// answers 401/402, or 400 for a bad name, itself.
         /// </summary>
-        private bool ResolveItem(Call call, out string root, out string file, out string path)
+        private bool ResolveItem(Call call, out string root, out string file)
         {
             var rest = call.PathRest;
             var slash = rest.IndexOf('/');
             var source = slash < 0 ? rest : rest.Substring(0, slash);
-            path = slash < 0 ? "" : rest.Substring(slash + 1);
+            var path = slash < 0 ? "" : rest.Substring(slash + 1);
             root = null;
             file = null;
 
