@@ -19,6 +19,7 @@ namespace Topics.Radical.Windows.Presentation.Boot
     public class WindsorBootstrapper
     {
         private static readonly MethodInfo subscribeHandler = typeof(WindsorBootstrapper).GetMethod("SubscribeHandler", BindingFlags.Static | BindingFlags.NonPublic);
+        private readonly IWindsorContainer container;
 
         /// <summary>
         /// Registers, as singletons, IDispatcher (over the current thread's dispatcher, unless the
@@ -27,7 +28,7 @@ namespace Topics.Radical.Windows.Presentation.Boot
         /// </summary>
         public WindsorBootstrapper(IWindsorContainer container)
         {
-            this.Container = container;
+            this.container = container;
 
             if (!container.Kernel.HasComponent(typeof(IDispatcher)))
             {
@@ -42,22 +43,20 @@ namespace Topics.Radical.Windows.Presentation.Boot
                 Component.For<IViewResolver>().UsingFactoryMethod<IViewResolver>(k => new DefaultViewResolver(container, k.Resolve<IMessageBroker>(), k.Resolve<IConventionsHandler>())));
         }
 
-        public IWindsorContainer Container { get; private set; }
-
         /// <summary>
         /// Subscribes every registered IHandleMessage to the broker (Safe when it implements
         /// INeedSafeSubscription, else Synchronous), then calls every IExpectBootCallback.
         /// </summary>
         public void Boot()
         {
-            var broker = this.Container.Resolve<IMessageBroker>();
-            foreach (var handler in this.Container.ResolveAll<IHandleMessage>())
+            var broker = this.container.Resolve<IMessageBroker>();
+            foreach (var handler in this.container.ResolveAll<IHandleMessage>())
             {
                 var invocationModel = handler is INeedSafeSubscription ? InvocationModel.Safe : InvocationModel.Synchronous;
                 subscribeHandler.MakeGenericMethod(handler.MessageType).Invoke(null, new object[] { broker, handler, invocationModel });
             }
 
-            foreach (var callback in this.Container.ResolveAll<IExpectBootCallback>())
+            foreach (var callback in this.container.ResolveAll<IExpectBootCallback>())
             {
                 callback.OnBootCompleted();
             }
@@ -65,7 +64,7 @@ namespace Topics.Radical.Windows.Presentation.Boot
 
         public void Shutdown(ApplicationShutdownReason reason)
         {
-            foreach (var callback in this.Container.ResolveAll<IExpectShutdownCallback>())
+            foreach (var callback in this.container.ResolveAll<IExpectShutdownCallback>())
             {
                 callback.OnShutdown(reason);
             }
