@@ -58,17 +58,7 @@ namespace VELNORA
 
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args)
         {
-            string message;
-            try
-            {
-                message = args == null || args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args);
-            }
-            catch (FormatException)
-            {
-                message = format + " " + string.Join(", ", args);
-            }
-
-            this.WriteEntry(eventType, message);
+            this.WriteEntry(eventType, args == null || args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args));
         }
 
         public override void Write(string message)

@@ -62,14 +62,7 @@ namespace VELNORA.ComponentModel
                     {
                         using (var stream = File.OpenRead(this.FilePath))
                         {
-                            var loaded = (ConfigurationState)CreateSerializer().ReadObject(stream);
-                            if (loaded == null)
-                            {
-                                return false;
-                            }
-
-                            loaded.EnsureDefaults();
-                            this.SetState(loaded);
+                            this.SetState((ConfigurationState)CreateSerializer().ReadObject(stream));
                         }
 
                         this.initialized = true;
@@ -92,27 +85,18 @@ namespace VELNORA.ComponentModel
         }
 
         /// <summary>
-        /// Writes the whole configuration (through a temporary file, so a failure leaves the
-        /// previous file whole).
+        /// Writes the whole configuration.
         /// </summary>
         private void Save()
         {
             lock (this.syncRoot)
             {
                 Directory.CreateDirectory(this.folder);
-                var temp = this.FilePath + ".tmp";
-                using (var stream = File.Create(temp))
+                using (var stream = File.Create(this.FilePath))
                 using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Indent = true }))
                 {
                     CreateSerializer().WriteObject(writer, this.state);
                 }
-
-                if (File.Exists(this.FilePath))
-                {
-                    File.Delete(this.FilePath);
-                }
-
-                File.Move(temp, this.FilePath);
             }
         }
 

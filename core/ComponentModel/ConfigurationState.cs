@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Runtime.Serialization;
 using VELNORA.Model;
 using VELNORA.Sapi.Constants;
@@ -49,65 +48,34 @@ namespace VELNORA.ComponentModel
 
         public static ConfigurationState CreateDefault()
         {
-            var state = new ConfigurationState
+            var magicFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "VELNORA");
+            return new ConfigurationState
             {
                 AuthenticationType = LoginType.Sapi,
-                DefaultSyncBaloonCheckBoxValue = true
+                DefaultSyncBaloonCheckBoxValue = true,
+                DeviceId = Guid.NewGuid().ToString("N"),
+                MagicFolderPath = magicFolderPath,
+                Sources = new List<SourceState>
+                {
+                    new SourceState
+                    {
+                        Key = ApplicationConfiguration.FoldersSourceKey,
+                        IsFileSystem = true,
+                        SyncBehavior = SyncBehaviors.Active,
+                        SyncDirection = SyncDirections.MagicFolder,
+                        OfflineFolderEnabled = "0",
+                        DownloadDirectory = Path.Combine(magicFolderPath, "Offline"),
+                        SyncItemMaxSize = 1024L * 1024 * 1024,
+                        LocalFolders = new List<LocalMonitoredFolder> { new LocalMonitoredFolder { FullPath = magicFolderPath, IsEnabled = true, IsSpecialFolder = true } }
+                    },
+                    new SourceState
+                    {
+                        Key = ApplicationConfiguration.ContactsSourceKey,
+                        IsFileSystem = false,
+                        SyncBehavior = SyncBehaviors.None
+                    }
+                }
             };
-            state.EnsureDefaults();
-            return state;
-        }
-
-        /// <summary>
-        /// Fills what a new or older file lacks: the device id, the magic folder and the two sources.
-        /// </summary>
-        public void EnsureDefaults()
-        {
-            if (string.IsNullOrEmpty(this.DeviceId))
-            {
-                this.DeviceId = Guid.NewGuid().ToString("N");
-            }
-
-            if (string.IsNullOrEmpty(this.MagicFolderPath))
-            {
-                this.MagicFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "VELNORA");
-            }
-
-            if (this.Sources == null)
-            {
-                this.Sources = new List<SourceState>();
-            }
-
-            if (!this.Sources.Any(s => s.Key == ApplicationConfiguration.FoldersSourceKey))
-            {
-                var folders = new SourceState
-                {
-                    Key = ApplicationConfiguration.FoldersSourceKey,
-                    IsFileSystem = true,
-                    SyncBehavior = SyncBehaviors.Active,
-                    SyncDirection = SyncDirections.MagicFolder,
-                    OfflineFolderEnabled = "0",
-                    DownloadDirectory = Path.Combine(this.MagicFolderPath, "Offline"),
-                    SyncItemMaxSize = 1024L * 1024 * 1024,
-                    LocalFolders = new List<LocalMonitoredFolder> { new LocalMonitoredFolder { FullPath = this.MagicFolderPath, IsEnabled = true, IsSpecialFolder = true } }
-                };
-                this.Sources.Insert(0, folders);
-            }
-
-            if (!this.Sources.Any(s => s.Key == ApplicationConfiguration.ContactsSourceKey))
-            {
-                this.Sources.Add(new SourceState
-                {
-                    Key = ApplicationConfiguration.ContactsSourceKey,
-                    IsFileSystem = false,
-                    SyncBehavior = SyncBehaviors.None
-                });
-            }
-
-            foreach (var source in this.Sources)
-            {
-                source.EnsureLists();
-            }
         }
     }
 
@@ -126,19 +94,11 @@ namespace VELNORA.ComponentModel
         [DataMember] public string OfflineFolderEnabled { get; set; }
         [DataMember] public string DownloadDirectory { get; set; }
         [DataMember] public long SyncItemMaxSize { get; set; }
-        [DataMember] public List<LocalMonitoredFolder> LocalFolders { get; set; }
-        [DataMember] public List<NetworkMonitoredFolder> NetworkFolders { get; set; }
-        [DataMember] public List<RemovableMonitoredFolder> RemovableFolders { get; set; }
+        [DataMember] public List<LocalMonitoredFolder> LocalFolders { get; set; } = new List<LocalMonitoredFolder>();
+        [DataMember] public List<NetworkMonitoredFolder> NetworkFolders { get; set; } = new List<NetworkMonitoredFolder>();
+        [DataMember] public List<RemovableMonitoredFolder> RemovableFolders { get; set; } = new List<RemovableMonitoredFolder>();
         [DataMember] public string FolderPath { get; set; }
         [DataMember] public bool IncludeSubfolders { get; set; }
-        [DataMember] public List<OutlookMonitoredFolder> OutlookFolders { get; set; }
-
-        public void EnsureLists()
-        {
-            this.LocalFolders = this.LocalFolders ?? new List<LocalMonitoredFolder>();
-            this.NetworkFolders = this.NetworkFolders ?? new List<NetworkMonitoredFolder>();
-            this.RemovableFolders = this.RemovableFolders ?? new List<RemovableMonitoredFolder>();
-            this.OutlookFolders = this.OutlookFolders ?? new List<OutlookMonitoredFolder>();
-        }
+        [DataMember] public List<OutlookMonitoredFolder> OutlookFolders { get; set; } = new List<OutlookMonitoredFolder>();
     }
 }
