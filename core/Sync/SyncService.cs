@@ -28,11 +28,6 @@ namespace VELNORA.Sync
     {
         private static readonly TraceSource logger = Tracing.GetDefaultSource();
 
-        /// <summary>
-        /// Times closer than this count as equal (FAT keeps times to 2 seconds).
-        /// </summary>
-        private const double TimeToleranceMilliseconds = 2000;
-
         private readonly IApplicationConfiguration configuration;
         private readonly IMessageBroker broker;
         private readonly IHistoryService historyService;
@@ -758,9 +753,12 @@ namespace VELNORA.Sync
             return behavior == SyncBehaviors.Active || behavior == SyncBehaviors.EnabledStandard;
         }
 
+        /// <summary>
+        /// Equal to the millisecond, as the service keeps the time this client sent.
+        /// </summary>
         private static bool SameTime(DateTime a, DateTime b)
         {
-            return Math.Abs((a - b).TotalMilliseconds) < TimeToleranceMilliseconds;
+            return Time.UnixTimestampInMillisecs(a) == Time.UnixTimestampInMillisecs(b);
         }
 
         private void ThrowIfCanceled()

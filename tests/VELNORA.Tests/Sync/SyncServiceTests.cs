@@ -89,6 +89,14 @@ namespace VELNORA.Tests.Sync
             this.sync.Synchronize();
 
             Assert.Equal(new[] { "Started", "file RefreshBegin 0 0", "file RefreshEnd 0 0", "SuccessfulAfterNotNeededSync" }, this.messages);
+
+            var edited = Path.Combine(this.monitored, "a.txt");
+            var sent = File.GetLastWriteTimeUtc(edited);
+            File.WriteAllText(edited, "HELLO");
+            File.SetLastWriteTimeUtc(edited, sent.AddMilliseconds(20));
+            this.sync.Synchronize();
+
+            Assert.Equal("HELLO", File.ReadAllText(this.ServiceItem("file", "Photos/a.txt")));
         }
 
         [Fact]
