@@ -194,6 +194,7 @@ namespace VELNORA.Data
             if (media != null)
             {
                 record["type"] = media.Type.ToString();
+                record["itemPath"] = media.ItemPath;
             }
 
             return record;
@@ -205,7 +206,7 @@ namespace VELNORA.Data
             object type;
             if (record.TryGetValue("type", out type))
             {
-                item = new MediaActivityItemDetails { Type = Parse<MediaActivityType>((string)type) };
+                item = new MediaActivityItemDetails { Type = Parse<MediaActivityType>((string)type), ItemPath = (string)record["itemPath"] };
             }
             else
             {

@@ -605,7 +605,7 @@ namespace VELNORA.Sync
 
                 this.Broadcast(new TransferStatusChanged(itemKey, "SEND_DATA_END", upload.Size));
                 this.Broadcast(new SyncSourceItemChanged(sourceKey, itemKey, upload.Name, "UPLOADED", SyncDirection.Upload, i + 1, uploads.Count, false));
-                history.Add(new HistoryItem(upload.Type, MediaActivityResult.Success, upload.Name, upload.LocalPath));
+                history.Add(new HistoryItem(upload.Type, MediaActivityResult.Success, upload.Name, upload.LocalPath, upload.Path));
                 SyncLog.Write("{0}: uploaded {1} ({2} bytes).", sourceKey, upload.Path, upload.Size);
             }
         }
@@ -643,7 +643,7 @@ namespace VELNORA.Sync
 
                 this.Broadcast(new TransferStatusChanged(itemKey, "RECEIVE_DATA_END", download.Item.Size));
                 this.Broadcast(new SyncSourceItemChanged(sourceKey, itemKey, download.Name, "DOWNLOADED", SyncDirection.Download, i + 1, downloads.Count, false));
-                history.Add(new HistoryItem(download.Type, MediaActivityResult.Success, download.Name, download.LocalPath));
+                history.Add(new HistoryItem(download.Type, MediaActivityResult.Success, download.Name, download.LocalPath, download.Item.Path));
                 SyncLog.Write("{0}: downloaded {1} ({2} bytes).", sourceKey, download.Item.Path, download.Item.Size);
             }
         }
@@ -714,7 +714,7 @@ namespace VELNORA.Sync
             {
                 this.historyService.Add(
                     new MediaHistoryEntry { EndedOn = DateTime.UtcNow, HasErrors = activity.Key.Result != MediaActivityResult.Success, ItemsCount = activity.Count(), Type = activity.Key.Type, Result = activity.Key.Result },
-                    activity.Select(i => new MediaActivityItemDetails { ItemName = i.Name, LocalPath = i.LocalPath, Type = i.Type }).ToList());
+                    activity.Select(i => new MediaActivityItemDetails { ItemName = i.Name, LocalPath = i.LocalPath, ItemPath = i.ItemPath, Type = i.Type }).ToList());
             }
         }
 
@@ -818,18 +818,20 @@ namespace VELNORA.Sync
 
         private class HistoryItem
         {
-            public HistoryItem(MediaActivityType type, MediaActivityResult result, string name, string localPath)
+            public HistoryItem(MediaActivityType type, MediaActivityResult result, string name, string localPath, string itemPath = null)
             {
                 this.Type = type;
                 this.Result = result;
                 this.Name = name;
                 this.LocalPath = localPath;
+                this.ItemPath = itemPath;
             }
 
             public MediaActivityType Type { get; private set; }
             public MediaActivityResult Result { get; private set; }
             public string Name { get; private set; }
             public string LocalPath { get; private set; }
+            public string ItemPath { get; private set; }
         }
 
         /// <summary>

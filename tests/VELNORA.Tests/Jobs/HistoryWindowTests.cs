@@ -48,6 +48,10 @@ namespace VELNORA.Tests.Jobs
                 var item = (VELNORA.Model.MediaActivityItemDetails)upload.ActivityDetails.Single();
                 Assert.Equal("a.txt", item.ItemName);
                 Assert.Equal("Cloud/VELNORA/a.txt", item.DestinationPath);
+                var download = entries.Single(e => e.Description == "1 file added to this computer");
+                download.ToggleEntryDetails();
+                Assert.True(OwnFolders.Until(() => download.ActivityDetails != null && !download.IsBusy));
+                Assert.Equal("Cloud/Other/remote.txt", ((VELNORA.Model.MediaActivityItemDetails)download.ActivityDetails.Single()).DestinationPath);
 
                 history.ClearHistory();
 

@@ -140,6 +140,7 @@ namespace VELNORA.Tests.Sync
             Assert.Equal(MediaActivityType.ItemExcluded, entry.Type);
             Assert.Equal(MediaActivityResult.BlockedByExtensionOrSize, entry.Result);
             Assert.True(entry.HasErrors);
+            Assert.Null(((MediaActivityItemDetails)(await this.history.LoadHistoryEntryDetails(entry)).Single()).ItemPath);
         }
 
         [Fact]
