@@ -48,8 +48,10 @@ namespace VELNORA.Desktop.Presentation.WelcomeWizard
             {
                 GetServerInformation();
                 // Handles the first query and every retry started after proxy credentials are
-                // entered.
-                securityService.GetServerInformation_Completed += (obj, args) =>
+                // entered. The service is shared, so the page stops listening once its own query
+                // is answered: later queries of other callers must not move the wizard.
+                EventHandler<VELNORA.ComponentModel.GetServerInformationCompletedEventArgs> completed = null;
+                completed = (obj, args) =>
                 {
                     IsBusy = false;
                     serverInfoRetrieved = true;
@@ -69,6 +71,7 @@ namespace VELNORA.Desktop.Presentation.WelcomeWizard
                             // server's version.
                             logger.Error("Get server information SAPI failed: {0}. No proxy error so move next anyway", result.Error.Message);
                             IsBusy = false;
+                            securityService.GetServerInformation_Completed -= completed;
                             if (isMoveNextClicked) MoveNext();
                         }
                     }
@@ -81,9 +84,11 @@ namespace VELNORA.Desktop.Presentation.WelcomeWizard
                             appSettings.ServerSapiVersion = result.ServerSapiVersion;
                         }
                         IsBusy = false;
+                        securityService.GetServerInformation_Completed -= completed;
                         if (isMoveNextClicked) MoveNext();
                     }
                 };
+                securityService.GetServerInformation_Completed += completed;
             }
         }
 

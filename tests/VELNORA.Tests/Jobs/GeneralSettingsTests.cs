@@ -6,6 +6,7 @@ using VELNORA.Desktop.Messaging;
 using VELNORA.Desktop.Presentation;
 using VELNORA.Desktop.Presentation.Model;
 using VELNORA.Desktop.Presentation.Settings;
+using VELNORA.Desktop.Presentation.WelcomeWizard;
 using VELNORA.Messaging;
 using VELNORA.Sapi.Constants;
 using Xunit;
@@ -96,8 +97,8 @@ namespace VELNORA.Tests.Jobs
             {
                 var closes = OAuth2SignInTests.Prepare(program);
                 program.Server.GrantSubscription("alice");
-                program.Configuration.AuthenticationType = LoginType.OAuth2;
-                var general = Open(program);
+                VELNORA.Desktop.Properties.Settings.Default["DefaultAuthenticationType"] = LoginType.OAuth2;
+                var windows = program.Record<ShowLoginOAuth2WebView>();
 
                 // As ShowLoginOAuth2WebViewHandler: the web view's model, its browser, the callback once it closes.
                 program.Broker.Subscribe<ShowLoginOAuth2WebView>(this, (s, m) =>
@@ -112,16 +113,27 @@ namespace VELNORA.Tests.Jobs
                     m.LoginCompletedCallback(new OAuth2Results(true, web.AuthCode, web.AccessToken, web.RefreshToken, web.Username));
                 });
 
+                // Next is pressed before the server's version is known: its answer opens the sign-in,
+                // and the welcome page must not answer the sign-in's own server queries (nor later ones).
+                var ui = new UiContext();
+                System.Threading.SynchronizationContext.SetSynchronizationContext(ui);
+                var wizard = program.Container.Resolve<WelcomeWizardViewModel>();
+                Press(wizard.CurrentPage, "MoveNext");
+                ui.Free.Set();
+                Wait(() => wizard.CurrentPage is FinishPage);
+                var general = Open(program);
                 Press(general, "AccountAction");
                 Assert.True(program.Configuration.IsLoggedIn);
                 Assert.Equal("alice", Assert.IsType<ReadonlyAccountModel>(general.Account).DisplayName);
                 Press(general, "AccountAction");
                 Assert.False(program.Configuration.IsLoggedIn);
                 Assert.IsType<EditAccountModel>(general.Account);
+                Assert.Equal(3, windows.Count);
             }
             finally
             {
                 OAuth2Settings.Default.Reload();
+                VELNORA.Desktop.Properties.Settings.Default.Reload();
             }
         }
 

@@ -186,13 +186,13 @@ namespace VELNORA.Tests.Jobs
             Wait(() => { lock (recorded) { return recorded.Any(match); } });
         }
 
-        private sealed class UiContext : SynchronizationContext
+        internal sealed class UiContext : SynchronizationContext
         {
             public readonly ManualResetEventSlim Free = new ManualResetEventSlim();
 
             public override void Post(SendOrPostCallback d, object state)
             {
-                base.Post(s => { this.Free.Wait(); d(s); }, state);
+                base.Post(s => { this.Free.Wait(); SetSynchronizationContext(this); d(s); }, state);
             }
 
             public override SynchronizationContext CreateCopy()
