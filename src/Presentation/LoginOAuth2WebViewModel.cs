@@ -238,8 +238,9 @@ namespace VELNORA.Desktop.Presentation
             }
             else
             {
-                // Cleared when the browser is pointed back to the login page: nothing to parse.
-                if (string.IsNullOrEmpty(WebBrowserNavigatedUrl)) return;
+                // Nothing to parse while no authorization request is pending (the browser is being
+                // pointed back to the login page) or once the address is cleared.
+                if (string.IsNullOrEmpty(_authState) || string.IsNullOrEmpty(WebBrowserNavigatedUrl)) return;
                 Logger.Debug("[OAuth2] Auth request: parsing response from URI fragment...param url:{0}", WebBrowserNavigatedUrl);
                 Uri url = new Uri(WebBrowserNavigatedUrl);
                 params1 = url.Fragment;

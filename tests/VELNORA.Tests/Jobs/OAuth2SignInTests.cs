@@ -74,6 +74,8 @@ namespace VELNORA.Tests.Jobs
                         errors.Clear();
                     }
 
+                    // As the view: the login page's title is loaded before the browser is redirected.
+                    login.WebBrowserHtmlTitle = "Sign in";
                     login.WebBrowserNavigatedUrl = url.StartsWith("#") || url.StartsWith("?") ? OAuth2Settings.Default.RedirectUri + url : url;
                     Wait(() => login.WebBrowserUrl != before);
                     lock (errors)
