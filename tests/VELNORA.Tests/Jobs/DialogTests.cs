@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Topics.Radical.Messaging;
 using Topics.Radical.Windows.Presentation.Messaging;
 using VELNORA.Desktop.Messaging;
@@ -36,6 +37,8 @@ namespace VELNORA.Tests.Jobs
                 Assert.Equal(Texts.CancelButtonText, offline.CancelButtonText);
                 Assert.Equal("", completed.Note);
                 Assert.Equal(Texts.TermsAndConditionsMessage, terms.TermsAndCondition);
+                // The link InlinesBuilder makes of "{url command=Method}" runs that method of the view model.
+                Assert.NotNull(terms.GetType().GetMethod(Regex.Match(terms.TermsAndCondition, @"\{url command=(\w+)\}").Groups[1].Value));
                 Assert.Equal(Texts.UpdateAvailableMessage, available.UpdateAvailable);
                 Assert.Equal(VELNORA.Desktop.Properties.Settings.Default.ApplicationName, terms.WindowTitle);
 
