@@ -1,3 +1,5 @@
+using System;
+using System.Windows.Threading;
 using Topics.Radical.ComponentModel.Messaging;
 using Topics.Radical.Messaging;
 using Topics.Radical.Windows.Presentation.Boot;
@@ -23,6 +25,13 @@ namespace VELNORA.Desktop.Messaging.Handlers
         }
 
         public override void Handle(object sender, ApplicationShutdownRequest message)
+        {
+            // Asked once the broadcast has returned, so the sender's own steps (the tray hides its
+            // icon) come before the answer's messages.
+            Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(this.Confirm));
+        }
+
+        private void Confirm()
         {
             var view = this.resolver.GetView<ShutdownConfirmationView>();
             var confirmed = view.ShowDialog();

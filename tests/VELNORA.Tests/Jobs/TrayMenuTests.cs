@@ -1,7 +1,9 @@
 using System.Linq;
+using Topics.Radical.ComponentModel.Messaging;
 using Topics.Radical.Windows.Presentation.Boot;
 using Topics.Radical.Windows.Presentation.Messaging;
 using VELNORA.Desktop.Messaging;
+using VELNORA.Desktop.Messaging.Handlers;
 using VELNORA.Desktop.Presentation;
 using Xunit;
 
@@ -21,6 +23,11 @@ namespace VELNORA.Tests.Jobs
                 var about = program.Record<ShowAboutCommand>();
                 var requests = program.Record<ApplicationShutdownRequest>();
                 var closed = program.Record<CloseViewRequest>();
+
+                // The start's exit handler, subscribed as Boot subscribes it. Its question (a WPF view,
+                // which cannot load here) comes only after Exit has returned and hidden the tray.
+                var handler = new ApplicationShutdownRequestHandler(null, program.Broker);
+                program.Broker.Subscribe<ApplicationShutdownRequest>(handler, InvocationModel.Safe, handler.Handle);
 
                 tray.ShowAbout();
                 tray.Exit();
