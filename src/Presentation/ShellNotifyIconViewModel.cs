@@ -1477,7 +1477,7 @@ namespace VELNORA.Desktop.Presentation {
 
         private static String GetLastUpdateLabelValue(ISyncService syncService)
         {
-            DateTime? dateOfLastUpdate = syncService.GetLastUpdateTime();
+            DateTime? dateOfLastUpdate = syncService.GetLastUpdateTime()?.ToLocalTime();
             if (dateOfLastUpdate != null)
             {
             string day;

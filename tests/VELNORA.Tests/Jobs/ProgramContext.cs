@@ -105,6 +105,8 @@ namespace VELNORA.Tests.Jobs
             this.Container.Resolve<IMonitoringService>().StopAsync().Wait();
             this.Container.Dispose();
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+            Environment.SetEnvironmentVariable("TZ", null);
+            TimeZoneInfo.ClearCachedData();
             FileSystem.CurrentDirectory = null;
             try
             {

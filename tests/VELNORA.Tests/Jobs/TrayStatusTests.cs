@@ -20,6 +20,9 @@ namespace VELNORA.Tests.Jobs
         [Fact]
         public void A_sync_drives_status_tooltip_icon_balloons_report_and_monitor_restart()
         {
+            // A zone whose date differs from UTC's now: the last update is today only by its local date.
+            Environment.SetEnvironmentVariable("TZ", DateTime.UtcNow.Hour < 12 ? "Etc/GMT+12" : "Etc/GMT-12");
+            TimeZoneInfo.ClearCachedData();
             using (var program = new ProgramContext())
             {
                 var magic = OwnFolders.Use(program, false);
