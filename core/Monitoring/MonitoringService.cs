@@ -64,6 +64,13 @@ namespace VELNORA.ComponentModel
                     this.StopWatchers();
                     this.watchedFolders = this.ReadFolders();
                     this.offlineFolders = this.ReadOfflineFolders();
+                    // The first sync creates a missing magic (special) folder only after this start:
+                    // created here, it is watched from the start.
+                    foreach (var folder in this.ActiveSources().SelectMany(s => s.GetLocalMonitoredFolders()).Where(f => f.IsEnabled && f.IsSpecialFolder))
+                    {
+                        Directory.CreateDirectory(folder.FullPath);
+                    }
+
                     foreach (var folder in this.watchedFolders.Where(Directory.Exists))
                     {
                         var watcher = new FileSystemWatcher(folder) { IncludeSubdirectories = true };

@@ -21,6 +21,10 @@ namespace VELNORA.Tests.Jobs
             using (var program = new ProgramContext())
             {
                 Assert.True(ShowsWizard(program.Configuration));
+                // As on a fresh machine, the magic folder does not exist yet.
+                var magic = OwnFolders.Use(program, false);
+                Directory.Delete(magic);
+
                 program.SignIn();
                 var statuses = program.Record<SyncProcessStatusChanged>();
 
@@ -37,6 +41,9 @@ namespace VELNORA.Tests.Jobs
                 await program.Container.Resolve<IMonitoringService>().StartAsync();
                 Assert.True(SpinWait.SpinUntil(() => { lock (statuses) { return statuses.Count == 2; } }, 15000));
                 Assert.Equal(new[] { SyncProcessStatus.Started, SyncProcessStatus.SuccessfulAfterNotNeededSync }, statuses.Select(s => s.Status).ToArray());
+                // The magic folder, new on this first run, is watched: a file dropped into it syncs.
+                File.WriteAllText(Path.Combine(magic, "new.txt"), "new");
+                Assert.True(OwnFolders.Until(() => File.Exists(OwnFolders.ServiceItem(program, "VELNORA/new.txt"))));
                 program.Bootstrapper.Shutdown(ApplicationShutdownReason.UserRequest);
 
                 var folder = Path.Combine(program.Folder, "client");
