@@ -36,11 +36,6 @@ namespace VELNORA.Sync
         private readonly object runLock = new object();
         private readonly object stateLock = new object();
 
-        /// <summary>
-        /// Over-size file versions already reported, so each is reported once.
-        /// </summary>
-        private readonly HashSet<string> reportedTooBig = new HashSet<string>();
-
         private bool isRunning;
 
         /// <summary>
@@ -368,7 +363,6 @@ namespace VELNORA.Sync
                     });
                 }
 
-                EnsureFreeSpace(offlineFolder, downloads.Sum(d => d.Item.Size));
                 this.DownloadAll(key, downloads, run, history);
             }
 
@@ -434,37 +428,9 @@ namespace VELNORA.Sync
 
         private void ReportTooBig(string sourceKey, LocalFile file, RunState run, List<HistoryItem> history)
         {
-            if (!this.reportedTooBig.Add(file.FullPath + "|" + file.Size + "|" + file.Modified.Ticks))
-            {
-                return;
-            }
-
             SyncLog.Write("{0}: {1} is over the maximum size ({2} bytes), not sent.", sourceKey, file.Path, file.Size);
             history.Add(new HistoryItem(MediaActivityType.ItemExcluded, MediaActivityResult.BlockedByExtensionOrSize, Path.GetFileName(file.FullPath), file.FullPath));
             this.ReportItemError(sourceKey, file.FullPath, SourceErrors.ItemTooBig, run);
-        }
-
-        private static void EnsureFreeSpace(string folder, long needed)
-        {
-            if (needed == 0)
-            {
-                return;
-            }
-
-            DriveInfo drive;
-            try
-            {
-                drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(folder)));
-            }
-            catch (ArgumentException)
-            {
-                return;
-            }
-
-            if (drive.IsReady && drive.AvailableFreeSpace < needed)
-            {
-                throw new ClientQuotaException();
-            }
         }
 
         #endregion
