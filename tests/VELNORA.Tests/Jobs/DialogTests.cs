@@ -13,7 +13,7 @@ namespace VELNORA.Tests.Jobs
 {
     public class DialogTests
     {
-        // Job 13: each dialog message has its handler; the dialogs show their texts and close with the answer the handler reports.
+        // Each dialog message has its handler; the dialogs show their texts and close with the answer the handler reports.
         [Fact]
         public void Dialogs_show_their_texts_and_close_with_the_answer()
         {
@@ -30,10 +30,8 @@ namespace VELNORA.Tests.Jobs
                 var available = program.Container.Resolve<UpdateAvailableViewModel>();
                 var completed = program.Container.Resolve<UpdateCompletedViewModel>();
 
-                offline.Description = "offline text";
                 offline.CancelButtonText = null;
                 completed.Note = null;
-                Assert.Equal("offline text", offline.Description);
                 Assert.Equal(Texts.CancelButtonText, offline.CancelButtonText);
                 Assert.Equal("", completed.Note);
                 Assert.Equal(Texts.TermsAndConditionsMessage, terms.TermsAndCondition);

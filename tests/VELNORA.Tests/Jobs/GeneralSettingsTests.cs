@@ -11,6 +11,7 @@ using VELNORA.Messaging;
 using VELNORA.Sapi.Constants;
 using Xunit;
 using static VELNORA.Tests.Jobs.WelcomeWizardTests;
+using static VELNORA.Tests.Service.ServiceTestContext;
 using Main = VELNORA.Desktop.Resources.Localization.Main;
 using OAuth2Settings = VELNORA.Desktop.Properties.OAuth2;
 using Texts = VELNORA.Desktop.Resources.Localization.GeneralSettings;

@@ -9,7 +9,7 @@ namespace VELNORA.Tests.Jobs
 {
     public class LibraryTests
     {
-        // Job 17: the default convention of ConventionTemplateSelector (WPF) finds a layout for every wizard and settings page.
+        // The default convention of ConventionTemplateSelector (WPF) finds a layout for every wizard and settings page.
         [Fact]
         public void Every_registered_page_has_its_layout_by_convention()
         {

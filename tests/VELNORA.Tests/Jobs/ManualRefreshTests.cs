@@ -45,11 +45,22 @@ namespace VELNORA.Tests.Jobs
                 }, OwnFolders.Snapshot(messages).TakeWhile(m => m != "Completed").Where(m => m != "RestartFolderMonitorRequested").Distinct().ToArray());
                 Assert.Equal("hello", File.ReadAllText(OwnFolders.ServiceItem(program, "VELNORA/a.txt")));
                 Assert.Equal("from service", File.ReadAllText(Path.Combine(magic, "Offline", "Other", "remote.txt")));
+                Assert.False(File.Exists(Path.Combine(magic, "Offline", "VELNORA", "a.txt")));
                 var entries = (await program.Container.Resolve<IHistoryService>().LoadHistoryPageAsync(0, 10)).Page.Cast<MediaHistoryEntry>();
                 Assert.Equal(new[] { MediaActivityType.LocalAdd, MediaActivityType.RemoteAdd }, entries.Select(e => e.Type).OrderBy(t => t).ToArray());
                 Assert.NotNull(program.Configuration.LastUpdateTime);
                 Assert.True(duration > 0);
                 OwnFolders.WaitForMonitorRefresh(statuses);
+                Assert.Equal(SyncProcessStatus.SuccessfulAfterNotNeededSync, OwnFolders.Snapshot(statuses).Last().Status);
+
+                // A same-size edit saved 20 ms after the version sent is sent too (moved in whole, so no run sees another time).
+                var edited = Path.Combine(program.Folder, "a.txt");
+                File.WriteAllText(edited, "HELLO");
+                File.SetLastWriteTimeUtc(edited, File.GetLastWriteTimeUtc(Path.Combine(magic, "a.txt")).AddMilliseconds(20));
+                File.Delete(Path.Combine(magic, "a.txt"));
+                File.Move(edited, Path.Combine(magic, "a.txt"));
+                Assert.True(OwnFolders.Until(() => OwnFolders.Snapshot(statuses).Count(m => m.Status == SyncProcessStatus.Completed) == 2));
+                Assert.Equal("HELLO", File.ReadAllText(OwnFolders.ServiceItem(program, "VELNORA/a.txt")));
             }
         }
 

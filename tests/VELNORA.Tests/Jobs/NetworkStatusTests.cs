@@ -12,7 +12,7 @@ namespace VELNORA.Tests.Jobs
 {
     public class NetworkStatusTests
     {
-        // Job 15: availability asked asynchronously; OS availability changes broadcast after boot, not after shutdown.
+        // Availability asked asynchronously; OS availability changes broadcast after boot, not after shutdown.
         [Fact]
         public async Task Availability_changes_are_broadcast_after_boot_and_not_after_shutdown()
         {

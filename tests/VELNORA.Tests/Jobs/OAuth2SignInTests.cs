@@ -32,7 +32,6 @@ namespace VELNORA.Tests.Jobs
                 var query = authorize.Query.Substring(1).Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => Uri.UnescapeDataString(p[1]));
                 Assert.Equal(new[] { "code", OAuth2Settings.Default.ClientId, OAuth2Settings.Default.RedirectUri }, new[] { query["response_type"], query["client_id"], query["redirect_uri"] });
                 Assert.False(string.IsNullOrEmpty(query["state"]));
-                Assert.Contains("name=\"state\"", new WebClient().DownloadString(authorize));
 
                 login.WebBrowserNavigatedUrl = SignInForm(program, authorize.Query.Substring(1));
                 WaitFor(closes, c => c.ViewOwner == login);

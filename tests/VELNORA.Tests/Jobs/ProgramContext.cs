@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Castle.MicroKernel.Registration;
 using Castle.Windsor;
@@ -12,6 +10,7 @@ using Topics.Radical.Windows.Presentation.Boot;
 using VELNORA.ComponentModel;
 using VELNORA.Desktop.Boot;
 using VELNORA.Helpers;
+using VELNORA.Tests.Service;
 
 namespace VELNORA.Tests.Jobs
 {
@@ -25,11 +24,6 @@ namespace VELNORA.Tests.Jobs
     {
         public ProgramContext()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
             SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
 
             this.Folder = Path.Combine(Path.GetTempPath(), "velnora-program-" + Guid.NewGuid().ToString("N"));
@@ -38,13 +32,9 @@ namespace VELNORA.Tests.Jobs
             FileSystem.CurrentDirectory = Path.Combine(this.Folder, "logs");
             Directory.CreateDirectory(FileSystem.CurrentDirectory);
 
-            // Sockets of earlier tests are finalized now, not under this test's server.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            this.Url = "http://127.0.0.1:" + port + "/";
-            this.Server = new SapiServer.Server(this.Url, Path.Combine(this.Folder, "data"));
-            this.Server.Start();
-            this.Server.AddAccount("alice", "secret");
+            string url;
+            this.Server = ServiceTestContext.StartServer(Path.Combine(this.Folder, "data"), out url);
+            this.Url = url;
 
             this.Container = new WindsorContainer();
             this.Container.Register(Component.For<IDispatcher>().Instance(new InlineDispatcher()));

@@ -11,7 +11,7 @@ namespace VELNORA.Tests.Jobs
 {
     public class TrayMenuTests
     {
-        // Job 14: About and Exit go out as messages; the confirmation's answer (as the start's handler relays it) shows or ends the tray.
+        // About and Exit go out as messages; the confirmation's answer (as the start's handler relays it) shows or ends the tray.
         [Fact]
         public void About_and_exit_are_asked_for_and_the_exit_answer_shows_or_ends_the_tray()
         {

@@ -17,7 +17,7 @@ namespace VELNORA.Tests.Jobs
 {
     public class TroubleshootingTests
     {
-        // Job 11: headers then sync, push, client logs; send zips and uploads them, closes the window, stores the result.
+        // Headers then sync, push, client logs; send zips and uploads them, closes the window, stores the result.
         [Fact]
         public void Send_logs_uploads_the_zipped_headers_and_logs_and_stores_the_result()
         {

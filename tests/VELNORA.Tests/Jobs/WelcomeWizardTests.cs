@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -11,6 +10,7 @@ using VELNORA.Desktop.Messaging;
 using VELNORA.Desktop.Presentation;
 using VELNORA.Desktop.Presentation.WelcomeWizard;
 using Xunit;
+using static VELNORA.Tests.Service.ServiceTestContext;
 using Extended = VELNORA.Desktop.Resources.Localization.LoginExtendedErrorMessages;
 using Main = VELNORA.Desktop.Resources.Localization.Main;
 using Texts = VELNORA.Desktop.Resources.Localization.WelcomeWizard;
@@ -156,15 +156,6 @@ namespace VELNORA.Tests.Jobs
             var wizard = program.Container.Resolve<WelcomeWizardViewModel>();
             ui.Free.Set();
             return wizard;
-        }
-
-        internal static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         // As the view's AutoCommandBinding: the command runs only when its Can property allows it.

@@ -15,19 +15,10 @@ namespace VELNORA.Tests.Service
     {
         protected ServiceTestContext()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
             this.Folder = Path.Combine(Path.GetTempPath(), "velnora-service-" + Guid.NewGuid().ToString("N"));
-            // Sockets of earlier tests are finalized now, not under this test's server.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            this.Url = "http://127.0.0.1:" + port + "/";
-            this.Server = new SapiServer.Server(this.Url, Path.Combine(this.Folder, "data"));
-            this.Server.Start();
-            this.Server.AddAccount("alice", "secret");
+            string url;
+            this.Server = StartServer(Path.Combine(this.Folder, "data"), out url);
+            this.Url = url;
 
             this.Configuration = new ApplicationConfiguration(Path.Combine(this.Folder, "client"));
             this.Configuration.Initialize();
@@ -49,6 +40,30 @@ namespace VELNORA.Tests.Service
         {
             var folder = Path.Combine(this.Folder, "data", area, "alice");
             return Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
+        }
+
+        /// <summary>
+        /// The stand-in on a free loopback port with the test account "alice" / "secret".
+        /// </summary>
+        internal static SapiServer.Server StartServer(string dataFolder, out string url)
+        {
+            url = "http://127.0.0.1:" + FreePort() + "/";
+            // Sockets of earlier tests are finalized now, not under this test's server.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            var server = new SapiServer.Server(url, dataFolder);
+            server.Start();
+            server.AddAccount("alice", "secret");
+            return server;
+        }
+
+        internal static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public void Dispose()
