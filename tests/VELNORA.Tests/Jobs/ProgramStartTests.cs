@@ -26,6 +26,12 @@ namespace VELNORA.Tests.Jobs
                 Directory.Delete(magic);
 
                 program.SignIn();
+                // A later start on the same folder, while nothing else writes it: the tray, or nothing when the file cannot be read.
+                var folder = Path.Combine(program.Folder, "client");
+                Assert.False(ShowsWizard(Start(folder)));
+                File.WriteAllText(Path.Combine(folder, "configuration.xml"), "<Configuration><IsLoggedIn>tru");
+                Assert.Null(Start(folder));
+
                 var statuses = program.Record<SyncProcessStatusChanged>();
 
                 var network = program.Container.Resolve<INetworkStatusService>();
@@ -45,11 +51,6 @@ namespace VELNORA.Tests.Jobs
                 File.WriteAllText(Path.Combine(magic, "new.txt"), "new");
                 Assert.True(OwnFolders.Until(() => File.Exists(OwnFolders.ServiceItem(program, "VELNORA/new.txt"))));
                 program.Bootstrapper.Shutdown(ApplicationShutdownReason.UserRequest);
-
-                var folder = Path.Combine(program.Folder, "client");
-                Assert.False(ShowsWizard(Start(folder)));
-                File.WriteAllText(Path.Combine(folder, "configuration.xml"), "<Configuration><IsLoggedIn>tru");
-                Assert.Null(Start(folder));
             }
         }
 
