@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.NetworkInformation;
 using System.Threading;
 using Castle.MicroKernel.Registration;
 using Castle.Windsor;
@@ -22,6 +23,14 @@ namespace VELNORA.Tests.Jobs
     /// </summary>
     public class ProgramContext : IDisposable
     {
+        static ProgramContext()
+        {
+            // Mono closes its network-change socket when the last handler leaves, and that socket's
+            // handle closes the same descriptor again when finalized, by then another file's or
+            // listener's: one handler stays for the whole run, so the socket is never closed.
+            NetworkChange.NetworkAvailabilityChanged += (s, e) => { };
+        }
+
         public ProgramContext()
         {
             SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());

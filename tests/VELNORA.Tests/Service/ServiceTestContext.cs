@@ -48,9 +48,6 @@ namespace VELNORA.Tests.Service
         internal static SapiServer.Server StartServer(string dataFolder, out string url)
         {
             url = "http://127.0.0.1:" + FreePort() + "/";
-            // Sockets of earlier tests are finalized now, not under this test's server.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             var server = new SapiServer.Server(url, dataFolder);
             server.Start();
             server.AddAccount("alice", "secret");
@@ -59,11 +56,12 @@ namespace VELNORA.Tests.Service
 
         internal static int FreePort()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
+            // A plain socket, closed here (TcpListener.Stop opens a new socket that only the finalizer closes).
+            using (var probe = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                return ((IPEndPoint)probe.LocalEndPoint).Port;
+            }
         }
 
         public void Dispose()
