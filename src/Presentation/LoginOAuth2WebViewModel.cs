@@ -70,7 +70,7 @@ namespace VELNORA.Desktop.Presentation
             {
                 Logger.Information("oauth service,enable ssl check: {0}", _oauth2Service.EnableSSLCertificateCheck);
                 ServicePointManager.Expect100Continue = true;
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 ServicePointManager.ServerCertificateValidationCallback 
                     = (sender, certificate, chain, sslPolicyErrors) => (sslPolicyErrors == SslPolicyErrors.None);
             }
@@ -477,7 +477,7 @@ namespace VELNORA.Desktop.Presentation
 
                     if (loginResult.Forbidden)
                     {
-                        string errorMsg = Resources.Localization.WelcomeWizard.LoginPage_LoginPaymentRequiredErrorText.Replace("{cloudName}", Properties.Settings.Default.CloudName);
+                        string errorMsg = Resources.Localization.WelcomeWizard.LoginPage_LoginIsInvalidErrorText;
                         _broker.Broadcast(this, new ShowErrorMessage(errorMsg));
                         PointBrowserToLoginPage();
                         return;
@@ -692,7 +692,7 @@ namespace VELNORA.Desktop.Presentation
                 return AuthorizationStatus.AuthCodeNotFound;
             }
 
-            if (!string.IsNullOrEmpty(state) && _authState != state)
+            if (_authState != state)
             {
                 AuthCode = null;
                 return AuthorizationStatus.StateDontMatch;

@@ -307,7 +307,7 @@ namespace VELNORA.Desktop.Presentation.Settings
                     CredentialsCancelledCallback = () => { }
                 });
             }
-            else if (result.PaymentRequired || result.Forbidden)
+            else if (result.PaymentRequired)
             {
                 this.ErrorText = VELNORA.Desktop.Resources.Localization.WelcomeWizard.LoginPage_LoginPaymentRequiredErrorText.Replace("{cloudName}", Properties.Settings.Default.CloudName);
             }

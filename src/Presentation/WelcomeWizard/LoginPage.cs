@@ -478,8 +478,7 @@ namespace VELNORA.Desktop.Presentation.WelcomeWizard
 							else if (completedInfo.Forbidden)
 							{
 								Logger.Error("SAPI Login error: Forbidden");
-								FaultText = VELNORA.Desktop.Resources.Localization.WelcomeWizard.LoginPage_LoginPaymentRequiredErrorText.Replace(
-									"{cloudName}", VELNORA.Desktop.Properties.Settings.Default.CloudName);
+								FaultText = VELNORA.Desktop.Resources.Localization.WelcomeWizard.LoginPage_LoginIsInvalidErrorText;
 
 								IsBusy = false;
 								IsFault = true;
@@ -510,6 +509,8 @@ namespace VELNORA.Desktop.Presentation.WelcomeWizard
 								{
 									IsBusy = false;
 									Logger.Error("SAPI Login permanent error (HTTP status 417: {0}", completedInfo.Error.Message);
+									FaultText = VELNORA.Desktop.Resources.Localization.WelcomeWizard.LoginPage_LoginIsInvalidErrorText;
+									IsFault = true;
 								}
 							}
 							else

@@ -84,6 +84,11 @@ namespace VELNORA.Tests.Jobs
                 Assert.Equal(Texts.LoginIsInvalidErrorText, logIn(" ", program.Url));
                 Assert.Equal(Texts.LoginIsInvalidErrorText, logIn("wrong", program.Url));
                 Assert.Equal(Wizard.LoginPage_LoginPaymentRequiredErrorText.Replace("{cloudName}", "Cloud"), logIn("secret", program.Url));
+                using (var refuser = new Refuser { Status = 403, Code = 403 })
+                {
+                    Assert.Equal(Texts.LoginIsInvalidErrorText, logIn("secret", refuser.Url));
+                }
+
                 Assert.Equal(Main.ServiceUnreachableErrorLoginText, logIn("secret", "http://127.0.0.1:" + FreePort() + "/"));
                 Assert.False(program.Configuration.IsLoggedIn);
                 Assert.IsType<EditAccountModel>(general.Account);

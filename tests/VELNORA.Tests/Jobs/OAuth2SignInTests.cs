@@ -9,6 +9,7 @@ using VELNORA.Desktop.Messaging;
 using VELNORA.Desktop.Presentation;
 using Xunit;
 using static VELNORA.Tests.Jobs.WelcomeWizardTests;
+using static VELNORA.Tests.Service.ServiceTestContext;
 using Main = VELNORA.Desktop.Resources.Localization.Main;
 using OAuth2Settings = VELNORA.Desktop.Properties.OAuth2;
 using Wizard = VELNORA.Desktop.Resources.Localization.WelcomeWizard;
@@ -60,11 +61,17 @@ namespace VELNORA.Tests.Jobs
         public void Refused_redirects_codes_and_accounts_show_their_error_and_restart_the_sign_in()
         {
             using (var program = new ProgramContext())
+            using (var refuser = new Refuser { Status = 403, Code = 403 })
             try
             {
                 Prepare(program);
                 var errors = program.Record<ShowErrorMessage>();
+                // The SAPI login that follows the token goes to sapi.
+                var sapi = program.Url;
+                program.Container.Resolve<IOauth2Service>().AccessTokenResponse_Completed += (s, e) => program.Configuration.SetConnectionInfo("", "", sapi);
+                VELNORA.Properties.Settings.Default["OAuth2EnableSSLCertificateCheck"] = false;
                 var login = program.Container.Resolve<LoginOAuth2WebViewModel>();
+                Assert.NotEqual(SecurityProtocolType.Tls, ServicePointManager.SecurityProtocol);
                 Func<string, string> navigate = url =>
                 {
                     var before = login.WebBrowserUrl;
@@ -89,12 +96,17 @@ namespace VELNORA.Tests.Jobs
                 Assert.Equal(unhandled, navigate("?error=access_denied&error_description=no"));
                 Assert.Null(navigate("#error=tcs_disagreed&error_description=declined"));
                 Assert.Equal(unhandled, navigate("#code=c0de&" + new Uri(login.WebBrowserUrl).Query.Split('&').Single(p => p.StartsWith("state="))));
+                var fields = new Uri(login.WebBrowserUrl).Query.Substring(1).Split('&');
+                Assert.Equal(unhandled, navigate(SignInForm(program, string.Join("&", fields.Where(p => !p.StartsWith("state="))))));
                 var payment = Wizard.LoginPage_LoginPaymentRequiredErrorText.Replace("{cloudName}", "Cloud");
                 Assert.Equal(payment, navigate(SignInForm(program, new Uri(login.WebBrowserUrl).Query.Substring(1))));
+                sapi = refuser.Url;
+                Assert.Equal(Wizard.LoginPage_LoginIsInvalidErrorText, navigate(SignInForm(program, new Uri(login.WebBrowserUrl).Query.Substring(1))));
             }
             finally
             {
                 OAuth2Settings.Default.Reload();
+                VELNORA.Properties.Settings.Default.Reload();
             }
         }
 

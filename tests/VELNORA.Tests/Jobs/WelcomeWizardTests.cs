@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using Topics.Radical.Windows.Presentation.Messaging;
 using VELNORA.Desktop.Messaging;
@@ -81,29 +79,8 @@ namespace VELNORA.Tests.Jobs
         public void Login_refusals_show_the_text_of_their_cause()
         {
             using (var program = new ProgramContext())
-            using (var refuser = new HttpListener())
+            using (var refuser = new Refuser())
             {
-                var url = "http://127.0.0.1:" + FreePort() + "/";
-                int status = 0, code = 0;
-                refuser.Prefixes.Add(url);
-                refuser.Start();
-                new Thread(() =>
-                {
-                    try
-                    {
-                        while (true)
-                        {
-                            var call = refuser.GetContext();
-                            call.Response.StatusCode = status;
-                            var body = Encoding.UTF8.GetBytes("{\"code\":" + code + "}");
-                            call.Response.OutputStream.Write(body, 0, body.Length);
-                            call.Response.Close();
-                        }
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }) { IsBackground = true }.Start();
                 var updates = program.Record<ShowUpdateAvailableAlert>();
                 var proxies = program.Record<ShowProxyRequiredAlert>();
                 var login = (LoginPage)OpenLoginPage(program).CurrentPage;
@@ -112,8 +89,8 @@ namespace VELNORA.Tests.Jobs
 
                 Func<string, int, int, string> refusal = (server, s, c) =>
                 {
-                    status = s;
-                    code = c;
+                    refuser.Status = s;
+                    refuser.Code = c;
                     login.Server = server;
                     Press(login, "MoveNext");
                     Wait(() => login.IsFault || (updates.Count == 1 && !login.IsBusy));
@@ -123,12 +100,13 @@ namespace VELNORA.Tests.Jobs
                 };
                 Assert.Equal(Texts.LoginPage_LoginIsInvalidErrorText, refusal(program.Url, 0, 0));
                 Assert.Equal(Main.ServiceUnreachableErrorLoginText, refusal("http://127.0.0.1:" + FreePort() + "/", 0, 0));
-                Assert.Equal(Extended.LoginExtendedErrorMessage751, refusal(url, 400, 751));
-                Assert.Equal(Texts.LoginPage_LoginPaymentRequiredErrorText.Replace("{cloudName}", "Cloud"), refusal(url, 403, 403));
-                Assert.Null(refusal(url, 400, 758));
+                Assert.Equal(Extended.LoginExtendedErrorMessage751, refusal(refuser.Url, 400, 751));
+                Assert.Equal(Texts.LoginPage_LoginIsInvalidErrorText, refusal(refuser.Url, 403, 403));
+                Assert.Equal(Texts.LoginPage_LoginIsInvalidErrorText, refusal(refuser.Url, 417, 417));
+                Assert.Null(refusal(refuser.Url, 400, 758));
                 Assert.Single(updates);
 
-                status = 407;
+                refuser.Status = 407;
                 Press(login, "MoveNext");
                 WaitFor(proxies, p => true);
                 Assert.True(login.IsBusy);

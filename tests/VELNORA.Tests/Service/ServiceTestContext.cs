@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Topics.Radical.ComponentModel.Messaging;
 using VELNORA.ComponentModel;
 
@@ -68,6 +70,44 @@ namespace VELNORA.Tests.Service
         {
             this.Server.Stop();
             Directory.Delete(this.Folder, true);
+        }
+
+        /// <summary>
+        /// A server on a free loopback port that answers every call with Status and the body {"code": Code}.
+        /// </summary>
+        internal sealed class Refuser : IDisposable
+        {
+            public readonly string Url = "http://127.0.0.1:" + FreePort() + "/";
+            public int Status, Code;
+            private readonly HttpListener listener = new HttpListener();
+
+            public Refuser()
+            {
+                this.listener.Prefixes.Add(this.Url);
+                this.listener.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            var call = this.listener.GetContext();
+                            call.Response.StatusCode = this.Status;
+                            var body = Encoding.UTF8.GetBytes("{\"code\":" + this.Code + "}");
+                            call.Response.OutputStream.Write(body, 0, body.Length);
+                            call.Response.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }) { IsBackground = true }.Start();
+            }
+
+            public void Dispose()
+            {
+                this.listener.Close();
+            }
         }
 
         /// <summary>
