@@ -43,11 +43,11 @@ namespace VELNORA.Desktop.Presentation.Model
 
             var endedOn = this.entry.EndedOn;
 
-            // Both sides are compared as UTC dates, so "today" and "yesterday" follow the UTC day,
-            // while the shown time is converted to local time.
-            if (endedOn.Date == DateTime.UtcNow.Date)
+            // Both sides are compared as local dates, so "today" and "yesterday" follow the local
+            // day, as the shown local time does.
+            if (endedOn.ToLocalTime().Date == DateTime.Today)
                 this.OccurredOn = string.Format(Localization.History.OccurredOnTodayText, endedOn.ToLocalTime());
-            else if (endedOn.Date == DateTime.UtcNow.Date.AddDays(-1))
+            else if (endedOn.ToLocalTime().Date == DateTime.Today.AddDays(-1))
                 this.OccurredOn = string.Format(Localization.History.OccurredOnYesterdayText, endedOn.ToLocalTime());
             else
                 this.OccurredOn = string.Format(Localization.History.OccurredOnEarlierText, endedOn.ToLocalTime());
@@ -136,10 +136,14 @@ namespace VELNORA.Desktop.Presentation.Model
                     var task = detailsLoader(entry);                    
                     task.ContinueWith(t =>
                                           {
-                                              // t.Result rethrows if the loader failed, so IsBusy
-                                              // would stay true and details would stay null.
-                                              _details = t.Result;
-                                              OnPropertyChanged(() => ActivityDetails);
+                                              // A failed load ends the wait with no details (reading
+                                              // Exception marks the failure as seen); the next read
+                                              // of ActivityDetails loads again.
+                                              if (t.Exception == null)
+                                              {
+                                                  _details = t.Result;
+                                                  OnPropertyChanged(() => ActivityDetails);
+                                              }
                                               IsBusy = false;
                                           }, scheduler);
                 }

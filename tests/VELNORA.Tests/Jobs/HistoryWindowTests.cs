@@ -43,6 +43,15 @@ namespace VELNORA.Tests.Jobs
                 Assert.All(entries, e => Assert.StartsWith("Today at ", e.OccurredOn));
                 var upload = entries.Single(e => e.Description == "1 file added online");
                 Assert.Equal(History.MediaActivityResult_Success_RemoteAdd_Description, upload.StatusDetails);
+                // A details load that fails ends the wait with no details; expanded again, the row loads anew.
+                var details = Path.Combine(program.Folder, "history", "details.txt");
+                var stored = File.ReadAllText(details);
+                File.WriteAllText(details, "not a record");
+                upload.ToggleEntryDetails();
+                Assert.Null(upload.ActivityDetails);
+                Assert.True(OwnFolders.Until(() => !upload.IsBusy));
+                File.WriteAllText(details, stored);
+                upload.ToggleEntryDetails();
                 upload.ToggleEntryDetails();
                 Assert.True(OwnFolders.Until(() => upload.ActivityDetails != null && !upload.IsBusy));
                 var item = (VELNORA.Model.MediaActivityItemDetails)upload.ActivityDetails.Single();
