@@ -143,9 +143,8 @@ namespace VELNORA.Desktop.Behaviors
                 if (cache == string.Empty)
                     break;
 
-                // This search is case-sensitive, unlike the first one, so a later "{URL" is
-                // emitted as plain text.
-                int newIdx = cache.IndexOf("{url");
+                // Case-insensitive, as the first search, so a later "{URL" is a link too.
+                int newIdx = cache.IndexOf("{url", StringComparison.OrdinalIgnoreCase);
                 if(newIdx >= 0)
                 {
                     index = newIdx;
@@ -182,14 +181,14 @@ namespace VELNORA.Desktop.Behaviors
 
             // Split lines
             string[] lines = source.Split(new string[] { "{lb}" }, StringSplitOptions.RemoveEmptyEntries);
-            var lastLine = lines.Last();
+            var lastLine = lines.LastOrDefault();
 
             foreach (var line in lines)
             {
                 owner.Inlines.AddRange(GetInlines(line));
 
-                // Compares by value. An earlier line equal to the last one gets no break after it.
-                if (line != lastLine)
+                // Compares by reference, so an earlier line equal to the last one still gets its break.
+                if (!ReferenceEquals(line, lastLine))
                 {
                     owner.Inlines.Add(new LineBreak());
                 }
@@ -210,15 +209,15 @@ namespace VELNORA.Desktop.Behaviors
             // Same "{lb}" splitting as Source, but joined with newlines into a plain-text tooltip.
             // Link markup is left untouched.
             var lines = source.Split(new string[] { "{lb}" }, StringSplitOptions.RemoveEmptyEntries);
-            var lastLine = lines.Last();
+            var lastLine = lines.LastOrDefault();
 
             var builder = new StringBuilder();
             foreach (var line in lines)
             {
                 builder.Append(line);
-                // Compares by value, so a line repeated earlier with the same text as the last
-                // line gets no newline after it.
-                if (line != lastLine)
+                // Compares by reference, so a line repeated earlier with the same text as the last
+                // line still gets its newline.
+                if (!ReferenceEquals(line, lastLine))
                 {
                     builder.Append(Environment.NewLine);
                 }

@@ -245,12 +245,13 @@ namespace VELNORA.Desktop.Presentation {
         }
 
         private String FindFirstValidFolder(String path) {
-            // Walks up the parents until a directory exists. For example, if only a exists in
-            // a\b\c, the result is a.
+            // Walks up the parents until a directory exists or the root is reached. For example,
+            // if only a exists in a\b\c, the result is a.
             if (!System.IO.Directory.Exists(path))
             {
                 System.IO.DirectoryInfo d = new System.IO.DirectoryInfo(path);
-                return FindFirstValidFolder(d.Parent.FullName);
+                if (d.Parent != null)
+                    return FindFirstValidFolder(d.Parent.FullName);
             }
             return path;
         }

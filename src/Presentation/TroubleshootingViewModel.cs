@@ -212,8 +212,10 @@ namespace VELNORA.Desktop.Presentation
 
         /// <summary>
         /// Prepares the log file with all logs.
+        /// One call at a time: the window's first load and a send share the "_temp" copies.
         /// </summary>
         /// <returns></returns>
+	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 	    public string PrepareLogFile()
 	    {
 	        //Get all log files which need to be prepared and zipped

@@ -91,11 +91,12 @@ namespace VELNORA.Desktop.Presentation
 
         /// <summary>
         /// If a page answers anything other than AllowNavigation, it is skipped, and the next
-        /// page in the same direction is tried recursively. The index must stay inside the array,
-        /// because indexing past either end throws.
+        /// page in the same direction is tried recursively. When every page up to the end declines,
+        /// the current page stays.
         /// </summary>
         private void MoveToPage(int index, VELNORA.Desktop.ComponentModel.WizardNavigationDirection direction)
         {
+            if (index < 0 || index >= pages.Length) return;
             var selectedPage = pages[index];
             var result = selectedPage.OnNavigatingTo(direction);
 

@@ -45,6 +45,8 @@ namespace VELNORA.Desktop.Services {
                         // Flags 0 sends notifications to the window handle, and they arrive as
                         // WM_DEVICECHANGE in OnWndProcMessageReceived.
                         notificationHandle = API.RegisterDeviceNotification(messageSink.Handle, devBroadcastDeviceInterfaceBuffer, 0);
+                        // The registration keeps its own copy of the filter.
+                        Marshal.FreeHGlobal(devBroadcastDeviceInterfaceBuffer);
                     }
                 }
             }
@@ -67,6 +69,21 @@ namespace VELNORA.Desktop.Services {
             return result;
         }
 
+        // The same read for an integer property, such as the device type.
+        UInt32 GetUnsignedIntegerProperty(PortableDeviceClass device, _tagpropertykey propertyKey) {
+            IPortableDeviceContent content;
+            device.Content(out content);
+            IPortableDeviceProperties properties;
+            content.Properties(out properties);
+
+            IPortableDeviceValues propertyValues;
+            properties.GetValues("DEVICE", null, out propertyValues);
+
+            UInt32 result;
+            propertyValues.GetUnsignedIntegerValue(ref propertyKey, out result);
+            return result;
+        }
+
         private void OnWndProcMessageReceived(object sender, WndProcMessage e) {
 
             if (e.Message == API.WM_DEVICECHANGE) {
@@ -86,10 +103,13 @@ namespace VELNORA.Desktop.Services {
                             var portableDevice = new PortableDeviceClass();
                             IPortableDeviceValues propertyAttributes = (IPortableDeviceValues)new PortableDeviceValuesClass();
                             portableDevice.Open(device, propertyAttributes);
-                            var friendlyName = this.GetStringProperty(portableDevice, PortableDevicePKeys.WPD_DEVICE_FRIENDLY_NAME);
-                            var deviceType = this.GetStringProperty(portableDevice, PortableDevicePKeys.WPD_DEVICE_TYPE);
-
-                            portableDevice.Close();
+                            try {
+                                var friendlyName = this.GetStringProperty(portableDevice, PortableDevicePKeys.WPD_DEVICE_FRIENDLY_NAME);
+                                var deviceType = this.GetUnsignedIntegerProperty(portableDevice, PortableDevicePKeys.WPD_DEVICE_TYPE);
+                            }
+                            finally {
+                                portableDevice.Close();
+                            }
 
                         }
                     }

@@ -15,6 +15,8 @@ namespace PortableDeviceApiLib
     public interface IPortableDeviceValues
     {
         void GetStringValue(ref _tagpropertykey key, out string value);
+
+        void GetUnsignedIntegerValue(ref _tagpropertykey key, out uint value);
     }
 
     public interface IPortableDeviceProperties

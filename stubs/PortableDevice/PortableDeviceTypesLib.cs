@@ -10,5 +10,10 @@ namespace PortableDeviceTypesLib
         {
             throw new KeyNotFoundException("The value bag holds no value for this key.");
         }
+
+        public void GetUnsignedIntegerValue(ref _tagpropertykey key, out uint value)
+        {
+            throw new KeyNotFoundException("The value bag holds no value for this key.");
+        }
     }
 }

@@ -39,8 +39,8 @@ namespace VELNORA.Desktop.Presentation.Model
             this.appSettings = appSettings;
 
             // Any folder's change re-evaluates the group through the dispatcher, since a folder
-            // may raise IsEnabledChanged off the UI thread; IsExisting takes only the changed
-            // folder's value, not the aggregate used at start.
+            // may raise IsEnabledChanged off the UI thread; IsExisting is the aggregate used at
+            // start.
             this.Folders.ForEach(f =>
             {
                 f.IsEnabledChanged += (s, e) =>
@@ -48,7 +48,7 @@ namespace VELNORA.Desktop.Presentation.Model
                     this.dispatcher.Dispatch(() =>
                         {
                             this.IsEnabled = this.EvaluateIsEnabledValue();
-                            this.IsExisting = f.IsExisting;
+                            this.IsExisting = this.Folders.All(g => g.IsExisting);
                         });
                 };
             });

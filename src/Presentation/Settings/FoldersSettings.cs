@@ -532,11 +532,14 @@ namespace VELNORA.Desktop.Presentation.Settings {
             })
             .ContinueWith(groupModels =>
             {
-                // Reading Result rethrows any exception from the background scan here. In that
-                // case IsLoadingFolders stays true.
-                MonitoredFolders.BulkLoad(groupModels.Result);
+                // A failed background scan leaves the list empty (reading Exception marks the
+                // failure as seen) and still ends the loading.
+                if (groupModels.Exception == null)
+                {
+                    MonitoredFolders.BulkLoad(groupModels.Result);
 
-                this.SelectedMonitoredFolder = MonitoredFolders.FirstOrDefault();
+                    this.SelectedMonitoredFolder = MonitoredFolders.FirstOrDefault();
+                }
 
                 IsLoadingFolders = false;
 
@@ -679,7 +682,7 @@ namespace VELNORA.Desktop.Presentation.Settings {
                     // The group key is the lower-cased path plus a trailing backslash. Example:
                     // C:\Media becomes c:\media\, matching the form the prefix checks below
                     // compare against.
-                    var newGroupKey = string.Format("{0}\\", folderBrowserDialog.SelectedPath.ToLowerInvariant());
+                    var newGroupKey = string.Format("{0}\\", folderBrowserDialog.SelectedPath.ToLowerInvariant().TrimEnd('\\'));
 
                     if (MonitoredFolders.Any(x => x.GroupKey.Equals(newGroupKey, StringComparison.OrdinalIgnoreCase)))
                     {

@@ -13,10 +13,10 @@ namespace VELNORA.Desktop.Presentation.TemplateSelectors {
     /// </summary>
     public class ConventionTemplateSelector : DataTemplateSelector {
         /// <summary>
-        /// Keyed by the item instance itself, so each distinct item gets its own template, and
-        /// items that are equal by Equals share one.
+        /// Keyed by the item's type, as the convention chooses the template by type, so all items
+        /// of one type share one template.
         /// </summary>
-        private Dictionary<object, DataTemplate> templatesCache = new Dictionary<object, DataTemplate>();
+        private Dictionary<Type, DataTemplate> templatesCache = new Dictionary<Type, DataTemplate>();
 
         /// <summary>
         /// Initializes a new instance of the <see cref="ConventionTemplateSelector"/> class.
@@ -53,7 +53,7 @@ namespace VELNORA.Desktop.Presentation.TemplateSelectors {
             if (item != null) {
                 DataTemplate result;
                 // With CacheTemplates off, a fresh template and factory are built on every call.
-                if (!templatesCache.TryGetValue(item, out result)) {
+                if (!templatesCache.TryGetValue(item.GetType(), out result)) {
 
                     var templateType = this.ConventionHandler.GetTemplateTypeFor(item);
 
@@ -80,7 +80,7 @@ namespace VELNORA.Desktop.Presentation.TemplateSelectors {
                     };
 
                     if (this.CacheTemplates) {
-                        this.templatesCache.Add(item, result);
+                        this.templatesCache.Add(item.GetType(), result);
                     }
                 }
 
