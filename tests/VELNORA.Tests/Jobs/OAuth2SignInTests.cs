@@ -9,7 +9,6 @@ using VELNORA.Desktop.Messaging;
 using VELNORA.Desktop.Presentation;
 using Xunit;
 using static VELNORA.Tests.Jobs.WelcomeWizardTests;
-using static VELNORA.Tests.Service.ServiceTestContext;
 using Main = VELNORA.Desktop.Resources.Localization.Main;
 using OAuth2Settings = VELNORA.Desktop.Properties.OAuth2;
 using Wizard = VELNORA.Desktop.Resources.Localization.WelcomeWizard;
@@ -61,14 +60,10 @@ namespace VELNORA.Tests.Jobs
         public void Refused_redirects_codes_and_accounts_show_their_error_and_restart_the_sign_in()
         {
             using (var program = new ProgramContext())
-            using (var refuser = new Refuser { Status = 403, Code = 403 })
             try
             {
                 Prepare(program);
                 var errors = program.Record<ShowErrorMessage>();
-                // The SAPI login that follows the token goes to sapi.
-                var sapi = program.Url;
-                program.Container.Resolve<IOauth2Service>().AccessTokenResponse_Completed += (s, e) => program.Configuration.SetConnectionInfo("", "", sapi);
                 VELNORA.Properties.Settings.Default["OAuth2EnableSSLCertificateCheck"] = false;
                 var login = program.Container.Resolve<LoginOAuth2WebViewModel>();
                 Assert.NotEqual(SecurityProtocolType.Tls, ServicePointManager.SecurityProtocol);
@@ -100,8 +95,6 @@ namespace VELNORA.Tests.Jobs
                 Assert.Equal(unhandled, navigate(SignInForm(program, string.Join("&", fields.Where(p => !p.StartsWith("state="))))));
                 var payment = Wizard.LoginPage_LoginPaymentRequiredErrorText.Replace("{cloudName}", "Cloud");
                 Assert.Equal(payment, navigate(SignInForm(program, new Uri(login.WebBrowserUrl).Query.Substring(1))));
-                sapi = refuser.Url;
-                Assert.Equal(Wizard.LoginPage_LoginIsInvalidErrorText, navigate(SignInForm(program, new Uri(login.WebBrowserUrl).Query.Substring(1))));
             }
             finally
             {

@@ -116,21 +116,11 @@ namespace VELNORA.Tests.Jobs
             }
         }
 
-        // As the UI thread: the action runs at once, where a synchronization context is current.
         private class InlineDispatcher : IDispatcher
         {
             public void Dispatch(Action action)
             {
-                var previous = SynchronizationContext.Current;
-                SynchronizationContext.SetSynchronizationContext(previous ?? new SynchronizationContext());
-                try
-                {
-                    action();
-                }
-                finally
-                {
-                    SynchronizationContext.SetSynchronizationContext(previous);
-                }
+                action();
             }
         }
     }

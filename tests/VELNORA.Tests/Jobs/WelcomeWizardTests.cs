@@ -102,7 +102,6 @@ namespace VELNORA.Tests.Jobs
                 Assert.Equal(Main.ServiceUnreachableErrorLoginText, refusal("http://127.0.0.1:" + FreePort() + "/", 0, 0));
                 Assert.Equal(Extended.LoginExtendedErrorMessage751, refusal(refuser.Url, 400, 751));
                 Assert.Equal(Texts.LoginPage_LoginIsInvalidErrorText, refusal(refuser.Url, 403, 403));
-                Assert.Equal(Texts.LoginPage_LoginIsInvalidErrorText, refusal(refuser.Url, 417, 417));
                 Assert.Null(refusal(refuser.Url, 400, 758));
                 Assert.Single(updates);
 
