@@ -41,13 +41,13 @@ namespace VELNORA.Desktop.Presentation.Model
             this.GetPropertyMetadata(() => IsExpanded)
                 .AddCascadeChangeNotifications(() => ActivityDetails);
 
-            var endedOn = this.entry.EndedOn;
+            var endedOn = this.entry.EndedOn.ToLocalTime();
 
             // Both sides are compared as local dates, so "today" and "yesterday" follow the local
             // day, as the shown local time does.
-            if (endedOn.ToLocalTime().Date == DateTime.Today)
+            if (endedOn.Date == DateTime.Today)
                 this.OccurredOn = string.Format(Localization.History.OccurredOnTodayText, endedOn.ToLocalTime());
-            else if (endedOn.ToLocalTime().Date == DateTime.Today.AddDays(-1))
+            else if (endedOn.Date == DateTime.Today.AddDays(-1))
                 this.OccurredOn = string.Format(Localization.History.OccurredOnYesterdayText, endedOn.ToLocalTime());
             else
                 this.OccurredOn = string.Format(Localization.History.OccurredOnEarlierText, endedOn.ToLocalTime());
