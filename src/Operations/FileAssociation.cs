@@ -32,8 +32,7 @@ namespace VELNORA.Desktop.Operations
             AssocQueryString(AssocF.Verify, AssocStr.Executable, doctype ,
                              null, pszOutBuilder, ref pcchOut);
  
-            string sProgramPath = pszOutBuilder.ToString();
-            return sProgramPath;
+            return pszOutBuilder.ToString();
         }
     }
 }

@@ -48,10 +48,8 @@ namespace VELNORA.Desktop.Presentation
             { 
                 // The placeholder "{mediaHubFolderName}" is replaced with the configured hub
                 // folder name; text without it is returned unchanged.
-                var message = VELNORA.Desktop.Resources.Localization.Settings.ErrorInitializingConfigSoAbortClient
+                return VELNORA.Desktop.Resources.Localization.Settings.ErrorInitializingConfigSoAbortClient
                     .Replace("{mediaHubFolderName}", VELNORA.Desktop.Properties.Settings.Default.MediaHubFolderName);
-
-                return message;
              } 
         }
 

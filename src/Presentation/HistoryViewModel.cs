@@ -90,7 +90,7 @@ namespace VELNORA.Desktop.Presentation
 
             MediaActivityItemDetails.Configuration = this.configuration;
             // Destination paths are shown only for the HttpHeader folder sync type.
-            MediaActivityItemDetails.ShowFilesDestinationPath = (Desktop.Properties.Settings.Default.FolderSyncType == Sapi.Constants.FolderSyncType.HttpHeader) ? true : false;
+            MediaActivityItemDetails.ShowFilesDestinationPath = Desktop.Properties.Settings.Default.FolderSyncType == Sapi.Constants.FolderSyncType.HttpHeader;
             MediaActivityItemDetails.RemoteFolderRoot = VELNORA.Desktop.Properties.Settings.Default.HistoryRemoteFolderRoot;
 
             this.broker.Subscribe<SyncProcessStatusChanged>(this, InvocationModel.Queued, (s, msg) =>
@@ -271,9 +271,7 @@ namespace VELNORA.Desktop.Presentation
         {
             get
             {
-                bool result = this.PageIndex + 1 < this.TotalPages;
-
-                return result;
+                return this.PageIndex + 1 < this.TotalPages;
             }
         }
 
@@ -350,9 +348,7 @@ namespace VELNORA.Desktop.Presentation
         {
             get
             {
-                bool result = this.PageIndex > 0;
-
-                return result;
+                return this.PageIndex > 0;
             }
         }
 

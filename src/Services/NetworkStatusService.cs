@@ -51,10 +51,7 @@ namespace VELNORA.Desktop.Services {
         public Task<bool> IsNetworkAvailableAsync() {
             // Runs the check on the thread pool so callers can await it without blocking their own
             // thread.
-            return Task.Factory.StartNew(() => {
-                var result = NetworkInterface.GetIsNetworkAvailable();
-                return result;
-            });
+            return Task.Factory.StartNew(() => NetworkInterface.GetIsNetworkAvailable());
         }
     }
 }

@@ -38,8 +38,7 @@ namespace VELNORA.Desktop.Presentation.Model
         /// </summary>
         protected override FileSystemMonitoredFolder OnCommit(IFileSystemSourceConfiguration config)
         {
-            var result = config.AddNetworkMonitoredFolder(FullPath, IsEnabled, IsSpecialFolder);
-            return result;
+            return config.AddNetworkMonitoredFolder(FullPath, IsEnabled, IsSpecialFolder);
         }
     }
 }

@@ -66,12 +66,7 @@ namespace VELNORA.Desktop.Presentation.Settings {
 
       // Until something sets it, SelectedFolder reads the saved path from the configuration.
       this.GetPropertyMetadata(() => this.SelectedFolder)
-        .DefaultValueInterceptor = () => { // read the value from the configuration
-
-          var currentValue = this.sourceConfiguration.FolderPath;
-
-          return currentValue;
-        };
+        .DefaultValueInterceptor = () => this.sourceConfiguration.FolderPath; // read the value from the configuration
 
       this.GetPropertyMetadata(() => this.IsEnabled).OnChanged(e => {
         var currentValue = this.sourceConfiguration.FolderPath;

@@ -11,9 +11,7 @@ namespace VELNORA.Desktop.Presentation.TemplateSelectors
             var templateType = $"{itemType.Namespace}.{itemType.Name}Layout";
             // With no assembly name given, only this assembly and mscorlib are searched. A missing
             // type throws.
-            var result = Type.GetType(templateType, true);
-
-            return result;
+            return Type.GetType(templateType, true);
         }
     }
 }
