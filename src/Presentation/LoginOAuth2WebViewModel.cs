@@ -227,14 +227,14 @@ namespace VELNORA.Desktop.Presentation
         {
             if (!string.IsNullOrEmpty(AuthCode)) return;
 
-            string params1;
+            string authorizationParams;
             //sapi return redirect for auth with param after # (eg: http://mysapiserver?...#code=f911d429-cb6e-45fd-ba3e-261505216214&state=v1nr310o&lang=en)
             //but som IdP return one after ? (eg: http://mysapiserver?...?code=f911d429-cb6e-45fd-ba3e-261505216214&state=v1nr310o&lang=en)
             //so we read both
             if (OAuth2.Default.RedirectUri == Constants.RedirectToHTMLTitle)
             {
                 Logger.Debug("[OAuth2] Auth request: parsing response from HTML title");
-                params1 = WebBrowserHtmlTitle;
+                authorizationParams = WebBrowserHtmlTitle;
             }
             else
             {
@@ -243,16 +243,14 @@ namespace VELNORA.Desktop.Presentation
                 if (string.IsNullOrEmpty(_authState) || string.IsNullOrEmpty(WebBrowserNavigatedUrl)) return;
                 Logger.Debug("[OAuth2] Auth request: parsing response from URI fragment...param url:{0}", WebBrowserNavigatedUrl);
                 Uri url = new Uri(WebBrowserNavigatedUrl);
-                params1 = url.Fragment;
-                if (params1 == string.Empty || params1 == "#")
+                authorizationParams = url.Fragment;
+                if (authorizationParams == string.Empty || authorizationParams == "#")
                 {
-                    params1 = url.Query;
+                    authorizationParams = url.Query;
                 }
             }
 
-            var params2 = params1;
-
-            var status = ParseAuthorizationParams(params2);
+            var status = ParseAuthorizationParams(authorizationParams);
 
             switch (status)
             {

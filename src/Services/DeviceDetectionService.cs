@@ -87,8 +87,8 @@ namespace VELNORA.Desktop.Services {
         private void OnWndProcMessageReceived(object sender, WndProcMessage e) {
 
             if (e.Message == API.WM_DEVICECHANGE) {
-                int event_Type = ((IntPtr)e.WParam).ToInt32();
-                if (event_Type == API.DBT_DEVICEARRIVAL) {
+                int eventType = e.WParam.ToInt32();
+                if (eventType == API.DBT_DEVICEARRIVAL) {
                     PortableDeviceManager deviceManager = new PortableDeviceManagerClass();
                     deviceManager.RefreshDeviceList();
                     // The first call, with a null array, only reports in count how many devices

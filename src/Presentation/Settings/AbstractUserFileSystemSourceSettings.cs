@@ -35,7 +35,7 @@ namespace VELNORA.Desktop.Presentation.Settings
         private readonly IDispatcher dispatcher;
         private readonly IApplicationConfiguration configuration;
         private readonly IMessageBroker broker;
-        private bool autodownloadtemp;
+        private bool loadedAutoDownload;
         #endregion
 
         #region constructors
@@ -74,7 +74,7 @@ namespace VELNORA.Desktop.Presentation.Settings
 
             // This is the value loaded from configuration. OnAcceptingChanges compares against it
             // to decide whether an offline-folder action must be flagged.
-            autodownloadtemp = this.AutoDownload;
+            loadedAutoDownload = this.AutoDownload;
         }
 
         #endregion
@@ -413,7 +413,7 @@ namespace VELNORA.Desktop.Presentation.Settings
 
             // A pending offline action is flagged and a status change is broadcast only when
             // AutoDownload differs from the value loaded at construction.
-            if (autodownloadtemp != AutoDownload)
+            if (loadedAutoDownload != AutoDownload)
             {
                 this.configuration.OfflineFolderPendingAction = true;
 

@@ -33,7 +33,7 @@ namespace VELNORA.Desktop.Presentation.Settings {
         private readonly IDispatcher _dispatcher;
         private readonly IMessageBroker _broker;
         private Topics.Radical.ComponentModel.ChangeTracking.IAtomicOperation _editOfflineFolderOperation;
-        private string ofpath;
+        private string offlineFolderPath;
 
         public FoldersSettings(IApplicationConfiguration configuration, IMessageBroker broker, ISyncService syncService, IDispatcher dispatcher, IPushNotificationService push)
             : base(configuration, broker, syncService) {
@@ -135,7 +135,7 @@ namespace VELNORA.Desktop.Presentation.Settings {
             InitializeFoldersAsync();
 			// The path is captured once at construction. Alert texts built later use this value
 			// even if Configuration.OfflineFolderPath changes.
-			ofpath = this.OfflineFolderPath;
+			offlineFolderPath = this.OfflineFolderPath;
         }
 
         /// <summary>
@@ -326,7 +326,7 @@ namespace VELNORA.Desktop.Presentation.Settings {
         {
             // Editing is allowed when the aggregate is on or mixed (null), and blocked only when
             // every source is off.
-            get => this.OfflineFolderEnabled == null ? true : (this.OfflineFolderEnabled.HasValue ? this.OfflineFolderEnabled.Value : false);
+            get => this.OfflineFolderEnabled != false;
         }
 
         public void EditOfflineFolder()
@@ -375,9 +375,9 @@ namespace VELNORA.Desktop.Presentation.Settings {
             if (anyEnabled)
             {
                 ShowOfflineFolderAlert alert = null;
-                var sourceNamesCount = sourcesEnabled.Count;
+                var enabledCount = sourcesEnabled.Count;
                 var disabledCount = sourcesDisabled.Count;
-                if (sourceNamesCount > 0 || disabledCount > 0)
+                if (enabledCount > 0 || disabledCount > 0)
                 {
                     string description = "";
                     string note = "";
@@ -387,7 +387,7 @@ namespace VELNORA.Desktop.Presentation.Settings {
                     // The separator depends on the content. With both lists, the description gets
                     // a line break followed by bullet lines; with one list, it continues inline
                     // after a comma.
-                    if (sourceNamesCount > 0 && disabledCount > 0)
+                    if (enabledCount > 0 && disabledCount > 0)
                     {
                         description += ":\n";
                     }
@@ -396,16 +396,16 @@ namespace VELNORA.Desktop.Presentation.Settings {
                         description += ", ";
                     }
 
-                    if (sourceNamesCount > 0)
+                    if (enabledCount > 0)
                     {
                         string names = "";
                         // Joins names as "A, B and C": a comma before every name except the last,
                         // which gets the localized "and". A single name gets no separator.
-                        for (int i = 0; i < sourceNamesCount; i++)
+                        for (int i = 0; i < enabledCount; i++)
                         {
                             if (i != 0)
                             {
-                                if (i == (sourceNamesCount - 1))
+                                if (i == (enabledCount - 1))
                                 {
                                     names += " ";
                                     names += VELNORA.Desktop.Resources.Localization.FoldersSettings.andText;
@@ -424,7 +424,7 @@ namespace VELNORA.Desktop.Presentation.Settings {
                         {
                             description += "• ";
                         }
-                        description += VELNORA.Desktop.Resources.Localization.FoldersSettings.OfflineFolderSourcesEnableDescriptionLabel.Replace("{enabledSources}", names).Replace("{offlineFolderPath}", (string.IsNullOrEmpty(ofpath)?"":ofpath));
+                        description += VELNORA.Desktop.Resources.Localization.FoldersSettings.OfflineFolderSourcesEnableDescriptionLabel.Replace("{enabledSources}", names).Replace("{offlineFolderPath}", (string.IsNullOrEmpty(offlineFolderPath)?"":offlineFolderPath));
                         if (disabledCount > 0)
                         {
                             description += "\n";
@@ -456,7 +456,7 @@ namespace VELNORA.Desktop.Presentation.Settings {
                             names += sourcesDisabled[i];
                         }
 
-                        if (sourceNamesCount > 0)
+                        if (enabledCount > 0)
                         {
                             description += "• ";
                         }
@@ -758,8 +758,7 @@ namespace VELNORA.Desktop.Presentation.Settings {
         {
             if (!path.EndsWith("\\"))
             {
-                var fullPath = string.Format("{0}\\", path);
-                return fullPath;
+                return string.Format("{0}\\", path);
             }
             return path;
         }
@@ -806,7 +805,7 @@ namespace VELNORA.Desktop.Presentation.Settings {
 				return VELNORA.Desktop.Resources.Localization.FoldersSettings.OfflineFolderEnabled
 					.Replace("{cloudName}", VELNORA.Desktop.Properties.Settings.Default.CloudName)
 					.Replace("{mediaHubFolderName}", VELNORA.Desktop.Properties.Settings.Default.MediaHubFolderName).Replace("{applicationName}", Properties.Settings.Default.ApplicationName)
-					.Replace("{offlineFolderPath}", (string.IsNullOrEmpty(ofpath)?"":ofpath));
+					.Replace("{offlineFolderPath}", (string.IsNullOrEmpty(offlineFolderPath)?"":offlineFolderPath));
 			}
 		}
 
@@ -817,7 +816,7 @@ namespace VELNORA.Desktop.Presentation.Settings {
 				return VELNORA.Desktop.Resources.Localization.FoldersSettings.OfflineFolderDisabled
 					.Replace("{cloudName}", VELNORA.Desktop.Properties.Settings.Default.CloudName)
 					.Replace("{mediaHubFolderName}", VELNORA.Desktop.Properties.Settings.Default.MediaHubFolderName).Replace("{applicationName}", Properties.Settings.Default.ApplicationName)
-					.Replace("{offlineFolderPath}", (string.IsNullOrEmpty(ofpath)?"":ofpath));
+					.Replace("{offlineFolderPath}", (string.IsNullOrEmpty(offlineFolderPath)?"":offlineFolderPath));
 			}
 		}
 
@@ -829,7 +828,7 @@ namespace VELNORA.Desktop.Presentation.Settings {
 					+ VELNORA.Desktop.Resources.Localization.FoldersSettings.OfflineFolderEnabledNote
 					.Replace("{cloudName}", VELNORA.Desktop.Properties.Settings.Default.CloudName)
 					.Replace("{mediaHubFolderName}", VELNORA.Desktop.Properties.Settings.Default.MediaHubFolderName).Replace("{applicationName}", Properties.Settings.Default.ApplicationName)
-					.Replace("{offlineFolderPath}", (string.IsNullOrEmpty(ofpath)?"":ofpath));
+					.Replace("{offlineFolderPath}", (string.IsNullOrEmpty(offlineFolderPath)?"":offlineFolderPath));
 			}
 		}
 
@@ -841,7 +840,7 @@ namespace VELNORA.Desktop.Presentation.Settings {
 					+ VELNORA.Desktop.Resources.Localization.FoldersSettings.OfflineFolderDisabledNote
 					.Replace("{cloudName}", VELNORA.Desktop.Properties.Settings.Default.CloudName)
 					.Replace("{mediaHubFolderName}", VELNORA.Desktop.Properties.Settings.Default.MediaHubFolderName).Replace("{applicationName}", Properties.Settings.Default.ApplicationName)
-					.Replace("{offlineFolderPath}", (string.IsNullOrEmpty(ofpath)?"":ofpath));
+					.Replace("{offlineFolderPath}", (string.IsNullOrEmpty(offlineFolderPath)?"":offlineFolderPath));
 			}
 		}
 
