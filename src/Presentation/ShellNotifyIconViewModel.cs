@@ -1030,10 +1030,10 @@ namespace VELNORA.Desktop.Presentation {
                 {
 
                         // Codes outside UpdateCompletedCode are ignored. Among the defined ones,
-                        // only 13 leads to any action here.
+                        // only OfflineFolderChanged leads to any action here.
                         if (Enum.IsDefined(typeof(UpdateCompleted.UpdateCompletedCode), msg.CodeFromUpdate))
                         {
-                            if (msg.CodeFromUpdate == 13)
+                            if (msg.CodeFromUpdate == (int)UpdateCompleted.UpdateCompletedCode.OfflineFolderChanged)
                             {
                                 ShowMessageAfterUpdateCode = 1;  //offline folder disabled
 
@@ -1496,10 +1496,10 @@ namespace VELNORA.Desktop.Presentation {
 
             else
                 {
-                    day = String.Format("{0:dd/MM/yyyy}", dateOfLastUpdate.Value.ToLocalTime());
+                    day = String.Format("{0:dd/MM/yyyy}", dateOfLastUpdate.Value);
                 }
 
-                return String.Format(NotificationIcon.RefreshLastUpdateFormat, day, dateOfLastUpdate.Value.ToLocalTime());
+                return String.Format(NotificationIcon.RefreshLastUpdateFormat, day, dateOfLastUpdate.Value);
             }
             else
             {

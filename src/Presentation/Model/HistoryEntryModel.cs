@@ -46,11 +46,11 @@ namespace VELNORA.Desktop.Presentation.Model
             // Both sides are compared as local dates, so "today" and "yesterday" follow the local
             // day, as the shown local time does.
             if (endedOn.Date == DateTime.Today)
-                this.OccurredOn = string.Format(Localization.History.OccurredOnTodayText, endedOn.ToLocalTime());
+                this.OccurredOn = string.Format(Localization.History.OccurredOnTodayText, endedOn);
             else if (endedOn.Date == DateTime.Today.AddDays(-1))
-                this.OccurredOn = string.Format(Localization.History.OccurredOnYesterdayText, endedOn.ToLocalTime());
+                this.OccurredOn = string.Format(Localization.History.OccurredOnYesterdayText, endedOn);
             else
-                this.OccurredOn = string.Format(Localization.History.OccurredOnEarlierText, endedOn.ToLocalTime());
+                this.OccurredOn = string.Format(Localization.History.OccurredOnEarlierText, endedOn);
         }
 
         public string Description
