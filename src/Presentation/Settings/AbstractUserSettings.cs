@@ -17,17 +17,14 @@ using Topics.Radical.Windows.Presentation.Messaging;
 namespace VELNORA.Desktop.Presentation.Settings
 {
     /// <summary>
-    /// Base class for all user settings.
+    /// Shared base for a settings page: works out availability and order from the configured
+    /// sources, handles the alert state, and updates the lock state on login, logoff and sync
+    /// status messages.
     /// </summary>
     abstract class AbstractUserSettings : AbstractMementoViewModel, ComponentModel.IUserSettings
     {
         private static readonly TraceSource logger = Tracing.GetDefaultSource();
 
-        /// <summary>
-        /// Shared base for a settings page: works out availability and order from the configured
-        /// sources, handles the alert state, and updates the lock state on login, logoff and sync
-        /// status messages.
-        /// </summary>
         protected readonly IApplicationConfiguration Configuration;
 
         /// <summary>
