@@ -79,7 +79,7 @@ namespace VELNORA.Desktop.Presentation.WelcomeWizard
 
         public override void OnWizardFinished()
         {
-            TraceSourceExtensions.Information(logger, "Welcome Wizard - Finish Page");
+            logger.Information("Welcome Wizard - Finish Page");
 
             base.OnWizardFinished();
 
@@ -87,13 +87,13 @@ namespace VELNORA.Desktop.Presentation.WelcomeWizard
             // both fire, settings goes first.
             if (this.OpenPreferencesOnFinish)
             {
-                TraceSourceExtensions.Information(logger, "Welcome Wizard - Finish Page open preferences on finish");
+                logger.Information("Welcome Wizard - Finish Page open preferences on finish");
                 _broker.Broadcast(this, new ShowSettingsCommand());
             }
 
             if (this.OpenMagicFolderOnFinish)
             {
-                TraceSourceExtensions.Information(logger, "Welcome Wizard - Finish Page open magic folder on finish");
+                logger.Information("Welcome Wizard - Finish Page open magic folder on finish");
                 _broker.Broadcast(this, new OpenMagicFolderInExplorer());
             }
         }
